@@ -44,6 +44,31 @@ internal sealed class HarnessWiringPrint : IDisposable
         // union gets a 16 px margin on each side.
         bounds = all.Count == 0 ? new Rect(0, 0, 1, 1) : new Rect(new Point(all.Min(r => r.Left), all.Min(r => r.Top)), new Point(all.Max(r => r.Right), all.Max(r => r.Bottom))).Inflate(16);
     }
+    /// <summary>
+    /// Fits the diagram bounds into the area, centred, then draws the traces in their wire
+    /// colours, the wire labels and the boxes, in the order the screen uses.
+    /// </summary>
+    public void Draw(SKCanvas c, SKRect area)
+    {
+        var scale = (float)Math.Min(area.Width / bounds.Width, area.Height / bounds.Height);
+        c.Save();
+        c.Translate(area.MidX - (float)(bounds.Width * scale) / 2, area.MidY - (float)(bounds.Height * scale) / 2);
+        c.Scale(scale); c.Translate(-(float)bounds.X, -(float)bounds.Y);
+        foreach (var t in scene.Traces.Where(t => t.Points.Count > 1))
+        {
+            using var path = new SKPath(); path.MoveTo(P(t.Points[0])); foreach (var p in t.Points.Skip(1)) path.LineTo(P(p));
+            Stroke(SKColors.White, 4.5f); c.DrawPath(path, paint);
+            Stroke(WireColor(t.Wire.Color), 1.8f); c.DrawPath(path, paint);
+        }
+        foreach (var (id, r) in labels)
+        {
+            var wire = scene.Traces.First(t => t.Wire.Id == id).Wire;
+            Fill(SKColors.White); c.DrawRoundRect(R(r), 3, 3, paint);
+            Text(c, WiringDiagramCanvas.WireLabelText(wire), (float)r.X + 4, (float)r.Y + 1, 12, Ink, true);
+        }
+        foreach (var box in scene.Boxes) DrawBox(c, box);
+        c.Restore();
+    }
     private void DrawBox(SKCanvas c, DiagramBox box)
     {
         var a = box.Bounds;

@@ -19,10 +19,13 @@ namespace ValmeLix
 {
     public sealed partial class MainWindow
     {
+    private sealed partial class gh
+    {
         // Apre il percorso fisico senza passare dai campi tecnici interni.
-        private async void EditWireRoute(HarnessWire wire)
+        internal async void bew(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
-            var selected=await new WireRouteWindow(_project,wire).ShowDialog<WireRouteChoice>(window);
+            var _project=bev.owner._project;
+            var selected=await new WireRouteWindow(_project,wire).ShowDialog<WireRouteChoice>(bev.window);
             // A null result means the dialog was cancelled, so the wire is left as it was and the
             // panels are not refreshed.
             if(selected==null)return;
@@ -32,10 +35,11 @@ namespace ValmeLix
             {
                 // ToList stores a new list on the wire rather than the one held by the dialog
                 // result.
-                BeforeEdit();wire.RouteMode=selected.Mode;wire.RouteSegmentIds=selected.SegmentIds.ToList();RefreshViews();
+                bev.owner.BeforeEdit();wire.RouteMode=selected.Mode;wire.RouteSegmentIds=selected.SegmentIds.ToList();bev.owner.RefreshViews();
             }
-            ShowTechnical();
-            if(_canvas.Selected is HarnessSegment selectedSegment)ShowProperties(selectedSegment);
+            bev.Rebuild();
+            if(bev.owner._canvas.Selected is HarnessSegment selectedSegment)bev.owner.ShowProperties(selectedSegment);
         }
+    }
     }
 }

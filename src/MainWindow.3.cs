@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
 
         var bandStartIndex = _props.Children.Count;
         var addLabel = new Button { Content = "Aggiungi etichetta bianca / gialla" };
-        addLabel.Click += async (_, _) => await EditSurfaceItem(segment);
+        addLabel.Click += async (_, _) => await EditSurfaceItem(segment, null);
         _props.Children.Add(addLabel);
         var addShrink = new Button { Content = "Applica spezzone termorestringente" };
         addShrink.Click += async (_, _) => await ChooseHeatShrink(segment);

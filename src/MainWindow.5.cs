@@ -23,31 +23,9 @@ public sealed partial class MainWindow : Window
         var name = Field("Nome progetto *", ""); var code = Field("Codice progetto", ""); var rev = Field("Revisione", "REV.00"); var ret = Field("Riserva lavorazione (mm)", "100"); var notes = Field("Note", "");
         var warn = new TextBlock { Foreground = Brushes.DarkRed }; body.Children.Add(warn);
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
-        // Validation runs before anything is built. On error only the warning text changes and the
-        // current project is left as it was.
-        var ok = new Button { Content = "CREA PROGETTO", Padding = new Thickness(20, 11), Background = StudioTheme.Accent }; ok.Click += (_, _) =>
-        {
-            string error = ValidateProject(name.Text ?? "", code.Text ?? "", rev.Text ?? "", ret.Text ?? "");
-            if (error.Length > 0) { warn.Text = error; return; }
-            // A comma is accepted as the decimal separator, so "100,5" is stored as 100.5 mm. If
-            // parsing fails, reserve stays 0.
-            double.TryParse(ret.Text?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var reserve);
-            // A blank revision falls back to "REV.00", the same default the form shows.
-            _project = new HarnessProject { Name = name.Text!.Trim(), ProjectCode = code.Text!.Trim(), Revision = string.IsNullOrWhiteSpace(rev.Text) ? "REV.00" : rev.Text!.Trim(), LavorazioneReserveMm = reserve, BuildMode = mode, Classic = mode == HarnessBuildMode.Classic, Notes = notes.Text ?? "" };
-            _canvas.Load(_project);
-            RefreshViews();
-            HideStartupPage();
-            _status.Text = "Progetto creato. Precaricamento automatico dal catalogo attivo in corso...";
-            // The catalog, rectangles and connector library are loaded into the project already
-            // shown on the canvas. The second RefreshViews below then shows what they added.
-            AutoLoadActiveComponentSafely();
-            LoadConnectorCatalog(showDialog: false, refreshAfter: false, target: _project);
-            LoadRectangles(_project);
-            BootstrapConnectorLibrary(_project);
-            RefreshViews();
-            _status.Text = "Progetto pronto. La libreria eletto era già precaricata.";
-        }; row.Children.Add(ok);
-        var back = new Button { Content = "Indietro", Padding = new Thickness(18, 11) }; back.Click += (_, _) => ShowStartupPage(); row.Children.Add(back);
+        var ok = new Button { Content = "CREA PROGETTO", Padding = new Thickness(20, 11), Background = StudioTheme.Accent }; row.Children.Add(ok);
+        var back = new Button { Content = "Indietro", Padding = new Thickness(18, 11) }; row.Children.Add(back);
+        BindNewProjectForm(mode, name, code, rev, ret, notes, warn, ok, back);
         body.Children.Add(row);
         SetStartupPanel(body);
 
@@ -61,6 +39,25 @@ public sealed partial class MainWindow : Window
             body.Children.Add(box);
             return box;
         }
+    }
+
+    /// <summary>A number typed with a comma or a dot; unparsable text gives the fallback.</summary>
+    private static double Num(string text, double fallback)
+        => double.TryParse((text ?? "").Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && double.IsFinite(value) ? value : fallback;
+
+    /// <summary>An angle in degrees wrapped into 0–360; unparsable text gives 0.</summary>
+    private static double Norm(string text) => (Num(text, 0) % 360 + 360) % 360;
+
+    private void StartConnectorExitEdit(HarnessNode node)
+    {
+        _canvas.BeginCableExitSelection(node);
+        _status.Text = "USCITA CAVI: clicca sul bordo della spina " + node.Name + ". Esc annulla.";
+    }
+
+    private void SaveConnectorExitToCatalog(HarnessNode node)
+    {
+        ConnectorLibraryWindow.SaveAnchorDefaults(node.ConnectorVisualKey, node.CableExitX, node.CableExitY);
+        _status.Text = "Uscita cavi salvata nella libreria per " + node.ConnectorVisualKey + ".";
     }
 
     private void SetStartupPanel(Avalonia.Controls.Control content)
@@ -196,15 +193,9 @@ public sealed partial class MainWindow : Window
             int styleFirstControl = _props.Children.Count;
             // Any path style other than "Lineare" is shown and stored as "Curvo".
             var pathChoice = new ComboBox { ItemsSource = new[] { "Curvo", "Lineare" }, SelectedItem = s.PathStyle == "Lineare" ? "Lineare" : "Curvo" };
-            pathChoice.SelectionChanged += (_, _) =>
-            {
-                // Ignores selection changes raised while the panel is being built, so no undo step
-                // is recorded for them.
-                if (_updatingProperties) return;
-                BeforeEdit();
-                s.PathStyle = pathChoice.SelectedItem as string ?? "Curvo";
-                RefreshViews();
-            };
+            // The panel is rebuilt after a path change, since the curve buttons depend on it.
+            var segmentHandlers = new fl { pathChoice = pathChoice, bcr = new() { bcm = new() { bbw = this }, s = s, bcp = () => ShowProperties(s) } };
+            pathChoice.SelectionChanged += segmentHandlers.OnPathStyleChanged;
             _props.Children.Add(new TextBlock { Text = "Percorso grafico", Margin = new Thickness(0, 8, 0, 2) });
             _props.Children.Add(pathChoice);
             _props.Children.Add(new TextBlock { Text = "Clicca ancora sul cavo selezionato per aggiungere un punto. Trascina punti e maniglie BLU; doppio clic su un punto per rimuoverlo. Alt: tangente indipendente. Le estremità seguono le spine.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 4) });
@@ -214,14 +205,8 @@ public sealed partial class MainWindow : Window
             var resetCurve = new Button { Content = "Ripristina curva automatica" }; resetCurve.Click += (_, _) => _canvas.ResetSelectedCurve(); _props.Children.Add(resetCurve);
             _props.Children.Add(new TextBlock { Text = "Tipo tratto" });
             var typeChoice = new ComboBox { ItemsSource = new[] { "Automatico", "Tronco principale", "Tronco secondario", "Diramazione", "Filo singolo" }, SelectedItem = s.SegmentType };
-            typeChoice.SelectionChanged += (_, _) =>
-            {
-                // Same rebuild guard as the path-style choice.
-                if (_updatingProperties) return;
-                BeforeEdit();
-                s.SegmentType = typeChoice.SelectedItem as string ?? "Automatico";
-                RefreshViews();
-            };
+            segmentHandlers.typeChoice = typeChoice;
+            typeChoice.SelectionChanged += segmentHandlers.OnSegmentTypeChanged;
             _props.Children.Add(typeChoice);
             // Zero is a valid value here and means the diagram estimates the diameter. Negative
             // input is raised to 0.

@@ -12,16 +12,16 @@ namespace ValmeLix;
 
 public sealed partial class MainWindow : Window
 {
-    private readonly HarnessCanvas _canvas;
-    private readonly StackPanel _props;
-    private readonly TabControl _tabs;
-    private HarnessProject _project;
+    private readonly HarnessCanvas _canvas = new();
+    private readonly StackPanel _props = new();
+    private readonly TabControl _tabs = new();
+    private HarnessProject _project = new();
     /// <summary>
     /// Assigned in MakeStudioHeader. These fields stay null until that method has run, so nothing
     /// may update them before then.
     /// </summary>
-    private TextBlock _headerProject = null!;
-    private TextBlock _headerRevision = null!;
+    private TextBlock? _headerProject;
+    private TextBlock? _headerRevision;
     private readonly Dictionary<EditorTool, Button> _studioTools = [];
     /// <summary>
     /// Initial expanded state of each property group, keyed by Expander name. The transform group
@@ -133,19 +133,20 @@ public sealed partial class MainWindow : Window
     {
         var root = new Grid { Name = "StudioDesigner", ColumnDefinitions = new ColumnDefinitions("80,*,290") };
         var rail = new StackPanel { Spacing = 10, Margin = new Thickness(5, 16, 5, 8) };
-        AddToolButton(rail, "Seleziona", "M4 2 L4 19 L9 14 L13 22 L16 20 L12 13 L20 13 Z", EditorTool.Select);
-        AddToolButton(rail, "Fascio", "M2 18 C9 18 9 3 21 3", EditorTool.Harness);
-        AddToolButton(rail, "Dirama", "M4 2 V20 M4 11 C12 11 10 5 21 5", EditorTool.Branch);
+        var tools = new ToolRailBuilder { owner = this, rail = rail };
+        tools.AddToolButton("Seleziona", "M4 2 L4 19 L9 14 L13 22 L16 20 L12 13 L20 13 Z", EditorTool.Select);
+        tools.AddToolButton("Fascio", "M2 18 C9 18 9 3 21 3", EditorTool.Harness);
+        tools.AddToolButton("Dirama", "M4 2 V20 M4 11 C12 11 10 5 21 5", EditorTool.Branch);
         // Passing a null tool keeps the button out of AddToolButton's own registration. It is then
         // registered under Connector so that tool lights up the Inserisci button.
-        var insert = AddToolButton(rail, "Inserisci", "M2 2 H9 V9 H2 Z M14 2 H21 V9 H14 Z M2 14 H9 V21 H2 Z M14 14 H21 V21 H14 Z", null);
+        var insert = tools.AddToolButton("Inserisci", "M2 2 H9 V9 H2 Z M14 2 H21 V9 H14 Z M2 14 H9 V21 H2 Z M14 14 H21 V21 H14 Z", null);
         _studioTools[EditorTool.Connector] = insert;
         var menu = new MenuFlyout();
-        menu.Items.Add(StudioCommand("Libreria componenti / CAD e colori", OpenLibraryDialog));
-        menu.Items.Add(StudioCommand("Connettore rapido — senza modello STEP", AddConnector));
+        menu.Items.Add(StudioCommand("Libreria componenti / CAD e colori", tools.ImportStep));
+        menu.Items.Add(StudioCommand("Connettore rapido — senza modello STEP", tools.SelectConnectorTool));
         menu.Items.Add(StudioCommand("Filo elettrico", AddWire));
-        menu.Items.Add(StudioCommand("Terminale / massa", AddTerminal));
-        menu.Items.Add(StudioCommand("Giunzione SPLICE", AddSplice));
+        menu.Items.Add(StudioCommand("Terminale / massa", tools.AddTerminal));
+        menu.Items.Add(StudioCommand("Giunzione SPLICE", tools.AddSplice));
         insert.Flyout = menu;
         ToolTip.SetTip(insert, "Inserisci componenti, importa STEP / STL o immagini dalla libreria");
         root.Children.Add(new Border { Background = StudioTheme.Chrome, BorderBrush = StudioTheme.Line, BorderThickness = new Thickness(0, 0, 1, 0), Child = rail });

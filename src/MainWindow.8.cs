@@ -344,13 +344,13 @@ public sealed partial class MainWindow : Window
                 connectorPanel.Children.Add(new TextBlock { Text = "⇄", VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center });
                 row.Children.Add(connectorPanel);
                 var terminals = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4) };
-                terminals.Children.Add(new TextBlock { Text = connection.FromPin, Margin = new Thickness(0, 8, 6, 0) });
+                terminals.Children.Add(new TextBlock { Text = connection.FromPin.ToString(), Margin = new Thickness(0, 8, 6, 0) });
                 terminals.Children.Add(new TextBlock { Text = "⇄", Margin = new Thickness(0, 8, 6, 0) });
-                terminals.Children.Add(new TextBlock { Text = connection.ToPin, Margin = new Thickness(0, 8, 0, 0) });
+                terminals.Children.Add(new TextBlock { Text = connection.ToPin.ToString(), Margin = new Thickness(0, 8, 0, 0) });
                 row.Children.Add(terminals);
                 var gauge = new ComboBox { Items = { "AWG 16", "AWG 14", "AWG 12", "AWG 10", "AWG 8" }, Text = "AWG " + connection.WireGauge, IsEditable = true, Margin = new Thickness(4) };
                 row.Children.Add(gauge);
-                var reserve = new NumericUpDown { Minimum = 0, Maximum = 10000, Increment = 25, Value = (decimal)connection.ReserveLength, FormatString = "0 mm", Height = 32, Margin = new Thickness(4) };
+                var reserve = new NumericUpDown { Minimum = 0, Maximum = 10000, Increment = 25, Value = (decimal)connection.ExtraLengthMm, FormatString = "0 mm", Height = 32, Margin = new Thickness(4) };
                 row.Children.Add(reserve);
                 row.Children.Add(new TextBox { Text = connection.Color, Margin = new Thickness(4) });
                 row.Children.Add(wireVoltage);
@@ -373,7 +373,7 @@ public sealed partial class MainWindow : Window
                     connection.FromConnector = from.Text.Trim();
                     connection.ToConnector = to.Text.Trim();
                     connection.WireVoltageClass = wireVoltage.Text?.Trim() ?? "";
-                    connection.ReserveLength = (double)(reserve.Value ?? 0);
+                    connection.ExtraLengthMm = (double)(reserve.Value ?? 0);
                     var wireSize = (gauge.Text ?? "").Replace("AWG", "").Trim();
                     // "AWG 12" → 12; a blank field or "DA DEFINIRE" stores 0.
                     connection.WireGauge = wireSize.Length == 0 || wireSize == "DA DEFINIRE" ? 0 : int.Parse(wireSize);

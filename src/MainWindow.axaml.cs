@@ -119,15 +119,15 @@ public sealed partial class MainWindow : Window
         string prefix=kind==NodeKind.Splice ? "SPL" : "TERM";
         // Finds the first free number, ignoring case. With SPL001 and SPL002 taken, the default is
         // SPL003.
-        int n=1;while(_project.Nodes.Any(x=>x.Id.Equals($"{prefix}{n:000}",StringComparison.OrdinalIgnoreCase))) n++;
-        var dialog=new Window { Title=kind==NodeKind.Splice ? "Nuova giunzione SPLICE" : "Nuovo terminale esterno", Width=480, Height=360, WindowStartupLocation=WindowStartupLocation.CenterOwner };var name=new TextBox { Text=kind==NodeKind.Splice ? $"SPL{n:000}" : "GND_ENGINE" };var description=new TextBox { Text=kind==NodeKind.Splice ? "Distribuzione massa / alimentazione" : "Massa motore" };var hardware=new TextBox { Text=catalogItem?.Part??(kind==NodeKind.Splice ? "Giunzione crimpata (da specificare)" : "Capocorda M6 (da verificare)") };
-        var stack=new StackPanel { Margin=new Thickness(20), Spacing=9 };stack.Children.Add(Form("Identificativo UNIVOCO (es. GND_ENGINE, SPL001)",name));stack.Children.Add(Form("Descrizione",description));stack.Children.Add(Form("Hardware / metodo di terminazione",hardware));
+        var state=new PointDialogState{prefix=prefix,number=1};while(_project.Nodes.Any(state.MatchesNumberedName)) state.number++;int n=state.number;
+        var dialog=state.dialog=new Window { Title=kind==NodeKind.Splice ? "Nuova giunzione SPLICE" : "Nuovo terminale esterno", Width=480, Height=360, WindowStartupLocation=WindowStartupLocation.CenterOwner };var name=new TextBox { Text=kind==NodeKind.Splice ? $"SPL{n:000}" : "GND_ENGINE" };var description=new TextBox { Text=kind==NodeKind.Splice ? "Distribuzione massa / alimentazione" : "Massa motore" };var hardware=new TextBox { Text=catalogItem?.Part??(kind==NodeKind.Splice ? "Giunzione crimpata (da specificare)" : "Capocorda M6 (da verificare)") };
+        var stack=state.stack=new StackPanel { Margin=new Thickness(20), Spacing=9 };state.AddField("Identificativo UNIVOCO (es. GND_ENGINE, SPL001)",name);state.AddField("Descrizione",description);state.AddField("Hardware / metodo di terminazione",hardware);
         stack.Children.Add(new TextBlock { Text=kind==NodeKind.Splice ? "La SPLICE non appare nel Layout Drawing: assegna i fili e la distanza spina-giunzione dal CONNECTOR PINOUT EDITOR." : "Il terminale appare sul Layout Drawing. Collegalo con Disegna fascio per ottenere la lunghezza fisica del filo.", TextWrapping=TextWrapping.Wrap, Foreground=Brushes.DimGray });
         var buttons=new StackPanel { Orientation=Avalonia.Layout.Orientation.Horizontal, Spacing=12 };var create=new Button { Content="CREA PUNTO" };var cancel=new Button { Content="ANNULLA" };buttons.Children.Add(create);buttons.Children.Add(cancel);stack.Children.Add(buttons);
-        dialog.Content=new ScrollViewer { Content=stack };cancel.Click += (_,_)=>dialog.Close(false);create.Click += (_,_)=>dialog.Close(true);
+        dialog.Content=new ScrollViewer { Content=stack };cancel.Click += state.OnCancel;create.Click += state.OnConfirm;
         if(!await dialog.ShowDialog<bool>(this))return;
-        // Rejects an empty id or one already used as a node Id, before any edit is recorded.
-        var id=(name.Text??"").Trim();if(id.Length==0 || _project.Nodes.Any(x=>x.Id==id)){_status.Text="Nome vuoto o gia' utilizzato: punto NON creato.";return;}
+        // Rejects an empty name or one already used by a node, before any edit is recorded.
+        var id=state.id=(name.Text??"").Trim();if(id.Length==0 || _project.Nodes.Any(state.MatchesId)){_status.Text="Nome vuoto o gia' utilizzato: punto NON creato.";return;}
         BeforeEdit();
         var anchor=_canvas.Selected as HarnessNode ?? _project.Nodes.FirstOrDefault(n=>n.Kind==NodeKind.Connector);
         // Places the point 130 right and 80 down from the anchor. With no anchor it goes to (450,
@@ -143,19 +143,16 @@ public sealed partial class MainWindow : Window
     {
         var dialog=new Window{Title="Terminali esterni e giunzioni",Width=620,Height=470,WindowStartupLocation=WindowStartupLocation.CenterOwner};
         var list=new ListBox{Height=270};
-        void Bind()=>list.ItemsSource=_project.Nodes.Where(n=>n.Kind!=NodeKind.Connector).Select(n=>$"{(n.Kind==NodeKind.Splice?"SPLICE":"TERMINALE")} · {n.Name} · {n.ElectricalDescription}").ToList();
-        Bind();
+        var state=new PointListDialogState{list=list,owner=this,dialog=dialog};
+        state.RefreshList();
         var panel=new StackPanel{Margin=new Thickness(18),Spacing=12};
         panel.Children.Add(new TextBlock{Text="PUNTI ELETTRICI / SPLICE",FontWeight=FontWeight.Bold,FontSize=18});
         panel.Children.Add(new TextBlock{Text="Le SPLICE sono giunzioni interne: non appaiono nel Layout Drawing. Distanza spina-giunzione nel PINOUT EDITOR.",TextWrapping=TextWrapping.Wrap});
         panel.Children.Add(list);
         var actions=new StackPanel{Orientation=Avalonia.Layout.Orientation.Horizontal,Spacing=8};
         var delete=new Button{Content="ELIMINA SELEZIONATO"};
-        // The list is rebuilt with the same filter as Bind, so SelectedIndex maps to the same
-        // node. Node-sourced wires that end on the removed point are redirected to the root
-        // connector id.
-        delete.Click += (_,_)=>{int index=list.SelectedIndex;var items=_project.Nodes.Where(n=>n.Kind!=NodeKind.Connector).ToList();if(index<0||index>=items.Count)return;BeforeEdit();var victim=items[index];foreach(var wire in _project.Wires.Where(w=>w.SourceKind==WireSource.Node && w.FromConnector==victim.Id))wire.FromConnector=AtlasNode.RootConnectorId;foreach(var wire in _project.Wires.Where(w=>w.SourceKind==WireSource.Node && w.ToConnector==victim.Id))wire.ToConnector=AtlasNode.RootConnectorId;_project.Nodes.Remove(victim);Bind();RefreshViews();};
-        var close=new Button{Content="CHIUDI"};close.Click += (_,_)=>dialog.Close();
+        delete.Click += state.OnDelete;
+        var close=new Button{Content="CHIUDI"};close.Click += state.OnClose;
         actions.Children.Add(delete);actions.Children.Add(close);panel.Children.Add(actions);
         dialog.Content=panel;await dialog.ShowDialog(this);RefreshViews();
     }

@@ -25,18 +25,14 @@ public sealed partial class MainWindow : Window
     bool _sheetCentimeters = false;
     string? _sheetSearch, _materialSearch, _materialCategory;
     bool _materialOnlyMissing;
-    readonly HarnessCanvas _canvas;
-    readonly StackPanel _props;
-    readonly TextBlock _status;
-    readonly TabControl _tabs;
-    readonly Grid _workspace;
+    readonly TextBlock _status = new();
+    readonly Grid _workspace = new();
     Border? _startupPanel;
-    HarnessProject _project;
     string? _filePath;
     bool _savingProject;
     bool _diagramDialogOpening;
-    readonly Stack<string> _undo;
-    readonly Stack<string> _redo;
+    readonly Stack<string> _undo = new();
+    readonly Stack<string> _redo = new();
     const int HistoryLimit = 60;
     bool _restoring;
     bool _pinoutOpening;
@@ -47,24 +43,19 @@ public sealed partial class MainWindow : Window
     int _pasteCount;
     string? _wiringSelectedConnectorId;
     bool _wiringOnlyUsed;
-    TextBlock? _headerProject;
-    TextBlock? _headerRevision;
     TextBlock? _footerVersion;
-    readonly SolidColorBrush _fcOrange;
-    readonly SolidColorBrush _fcNavy;
-    readonly SolidColorBrush _fcMuted;
+    readonly SolidColorBrush _fcOrange = new(Color.Parse("#FF7900"));
+    readonly SolidColorBrush _fcNavy = new(Color.Parse("#1B222C"));
+    readonly SolidColorBrush _fcMuted = new(Color.Parse("#6B7785"));
     HarnessProject? _document;
-    readonly StackPanel _harnessTabs;
+    readonly StackPanel _harnessTabs = new() { Orientation = Orientation.Horizontal };
     string? _harnessTabsSignature;
     bool _exportingPdf;
-    readonly Dictionary<EditorTool, Button> _studioTools;
-    readonly Dictionary<string, bool> _studioPropertyGroups;
-    TextBlock? _studioHarness;
-    readonly Border _updateBanner;
+    readonly Border _updateBanner = new() { IsVisible = false };
     DownloadedUpdate? _readyUpdate;
     bool _checkingUpdate;
     bool _installingUpdate;
-    readonly CancellationTokenSource _updateCancellation;
+    readonly CancellationTokenSource _updateCancellation = new();
 
     void RefreshDocumentTab()
     {
@@ -87,6 +78,8 @@ public sealed partial class MainWindow : Window
     static Border SheetCell(Control child, IBrush? background, int column, int row) => new() { Child = child, Background = background, Padding = new(9, 8), BorderBrush = SheetLine, BorderThickness = new(0, 0, 1, 1), [Grid.ColumnProperty] = column, [Grid.RowProperty] = row };
     static StackPanel SheetField(string label, Control input) => new() { Spacing = 5, Margin = new(0, 0, 12, 8), Children = { new TextBlock { Text = label, FontSize = 12, Foreground = SheetMuted }, input } };
     static Button DocumentButton(string label, string name) => new() { Content = label, Name = name, Padding = new(12, 8), Foreground = SheetInk, Background = Brushes.White, BorderBrush = SheetLine, BorderThickness = new(1) };
+    /// <summary>The master connector sorts first.</summary>
+    int SectionRank(HarnessNode node) => node.Id == _project.MasterConnectorId ? 0 : 1;
     Control MakeWireList()
     {
         var page = new StackPanel { Margin = new(20), Spacing = 13, Name = "ConstructionSheets" };
@@ -133,7 +126,7 @@ public sealed partial class MainWindow : Window
         page.Children.Add(new TextBlock { Text = "Dati aggiornati dal pinout · tagli comprensivi della scorta, arrotondati ai 10 mm superiori · ≈ AWG stimato quando il pinout non lo specifica.", Foreground = SheetMuted, FontSize = 12, TextWrapping = TextWrapping.Wrap });
         // Cut lengths are computed once per build of the tab, so a change to the wires shows only
         // after the tab is built again.
-        var cuts = _project.Wires.ToDictionary(w => w, w => CableCalculator.Length(_project, w));
+        var cuts = _project.Wires.ToDictionary(w => w, w => HarnessDocuments.CutLength(_project, w));
         var visible = new List<HarnessSheetRow>();
         // Each handler stores its choice in a window field before rendering, so the choice
         // survives when the tab content is replaced.
@@ -143,12 +136,99 @@ public sealed partial class MainWindow : Window
         search.TextChanged += (_, _) => { _sheetSearch = search.Text; Render(); };
         // Storing the Id first makes the sheet reopen on the same connector after the pinout has
         // been edited.
-        editPinout.Click += (_, _) => { _wiringSelectedConnectorId = connectors[selector.SelectedIndex].Id; _tabs.SelectedIndex = 0; SelectOnly(connectors[selector.SelectedIndex]); FocusSelectedConnectorPinout(); };
-        allowance.Click += (_, _) => SetCableAllowance();
-        exportPdf.Click += async (_, _) => await ExportWiringPdfAsync();
+        editPinout.Click += (_, _) => { _wiringSelectedConnectorId = connectors[selector.SelectedIndex].Id; _tabs.SelectedIndex = 0; _canvas.SelectConnector(connectors[selector.SelectedIndex]); OpenPinout(connectors[selector.SelectedIndex]); };
+        allowance.Click += async (_, _) => await ShowDocumentAllowance();
+        exportPdf.Click += async (_, _) => await ExportHarnessPdf(connectors[selector.SelectedIndex].Id, false, false);
         // The CSV is built from the visible list captured here, not from every wire in the
         // project. A cancelled picker returns null, and then nothing is written.
-        export.Click += async (_, _) => { var file = await TopLevel.GetTopLevel(this)!.StorageProvider.SaveFilePickerAsync(new() { Title = "Esporta scheda di cablaggio", SuggestedFileName = "scheda-di-cablaggio-attuale.csv" }); if (file != null) { await using var writer = new StreamWriter(await file.OpenWriteAsync()); await writer.WriteAsync(HarnessDocuments.WireCsv(_project, connectors[selector.SelectedIndex].Id, visible)); } };
+        export.Click += async (_, _) => { var file = await TopLevel.GetTopLevel(this)!.StorageProvider.SaveFilePickerAsync(new() { Title = "Esporta scheda di cablaggio", SuggestedFileName = "scheda-di-cablaggio-attuale.csv" }); if (file != null) { await using var writer = new StreamWriter(await file.OpenWriteAsync()); await writer.WriteAsync(HarnessDocuments.WireCsv(_project, connectors[selector.SelectedIndex].Id, visible, _sheetCentimeters)); } };
+        HarnessNode SelectedWiringNode()=>connectors[Math.Clamp(selector.SelectedIndex,0,connectors.Count-1)];
+        void Render()
+        {
+            var node=SelectedWiringNode();
+            // The chosen id is kept, so a rebuilt page reopens the same connector.
+            _wiringSelectedConnectorId=node.Id;
+            // Mantiene l'intestazione coerente con il connettore scelto.
+            var sheetWindow=new Grid(){ColumnDefinitions=new ColumnDefinitions("2*,1*")};
+            var main=new StackPanel(){Spacing=4};main.Children.Add(new TextBlock{Text="SCHEDA DI CABLAGGIO · CONNETTORE",FontSize=11,Foreground=SheetMuted});
+            main.Children.Add(SheetText(node.Name,23,true));main.Children.Add(SheetText($"Codice: {(string.IsNullOrWhiteSpace(node.ConnectorPart)?"DA COMPILARE":node.ConnectorPart)} · {node.PinCount} vie",13));
+            sheetWindow.Children.Add(main);
+            var project=new StackPanel(){Spacing=3,Margin=new(14,0,0,0)};
+            project.Children.Add(SheetText("FC QUAMERIA",13,true));project.Children.Add(SheetText(_project.Name,12));
+            // Trim drops the separator left by an empty part, so an empty code with revision B
+            // gives " · B", which is shown as "B".
+            project.Children.Add(SheetText((_project.ProjectCode+" · "+_project.Revision).Trim(' ','·'),12));
+            Grid.SetColumn(project,1);sheetWindow.Children.Add(project);titleBox.Child=sheetWindow;
+            var rows=HarnessDocuments.Sheet(_project,node,_wiringOnlyUsed);
+            // The search is a case-insensitive substring match on SearchText over the whole
+            // typed text. A blank search keeps every row.
+            visible=rows.Where(r=>string.IsNullOrWhiteSpace(_sheetSearch)||r.SearchText.Contains(_sheetSearch,StringComparison.OrdinalIgnoreCase)).ToList();
+            // Both counts cover visible rows only. Branch rows are the rows with Depth above
+            // zero.
+            count.Text=visible.Count(r=>r.Wire!=null)+" collegamenti · "+visible.Count(r=>r.Depth>0)+" rami da giunzioni";
+            // Row 0 holds the header, so data rows start at index 1.
+            var grid=new Grid(){Name="SheetTable",ColumnDefinitions=new("52,125,2*,105,155,110,135,135"),MinWidth=1090};grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            var names=new[]{"PIN","FUNZIONE","NOTE","PIN DEST.","SPINA / GIUNZIONE",_sheetCentimeters?"Taglio cm":"Taglio mm","AWG / mm²","COLORE FILO"};
+            for(var i=0;i<names.Length;i++)grid.Children.Add(SheetCell(SheetText(names[i],11,true),SheetYellow,i,0));
+            void Route(HarnessWire w)
+            {
+                EditRoute(w);
+            }
+            var rowIndex=1;foreach(var row in visible)
+            {
+                grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+                var bg=SheetGroupBrush(row.Group);
+                // Apre il connettore della riga o del suo ramo.
+                var functionStack=new StackPanel{Spacing=2};
+                if(row.Wire!=null)
+                {
+                    var functionButton=new Button{Name="SheetFunction",DataContext=row,Content=row.Function,FontSize=12,FontWeight=FontWeight.SemiBold,Foreground=SheetInk,
+                        Background=Brushes.Transparent,BorderThickness=new(0),Padding=new(0),HorizontalAlignment=HorizontalAlignment.Left};
+                    // The pinout opens the row's metadata node when it is a connector, and
+                    // otherwise the connector shown on the sheet.
+                    var source=row.MetadataNode?.Kind==NodeKind.Connector?row.MetadataNode:node;
+                    ToolTip.SetTip(functionButton,$"{row.Wire.Id} · {row.Group} · Apri il pinout di {source.Name}");
+                    functionButton.Click+=(_,_)=>OpenPinout(source);
+                    functionStack.Children.Add(functionButton);
+                    functionStack.Children.Add(new TextBlock{Text=row.Depth>0?"↳ "+row.Via+" · "+row.Wire.Id:row.Wire.Id,FontSize=11,Foreground=SheetMuted,TextWrapping=TextWrapping.Wrap});
+                }
+                else functionStack.Children.Add(SheetText(row.Function,12));
+                Control cutControl=SheetText("—",12);
+                var w=row.Wire;if(w!=null)
+                {
+                    // The indexer requires every row wire to be one of the wires in
+                    // _project.Wires, because cuts is keyed on those instances.
+                    var cut=cuts[w];
+                    // Lengths are held in millimetres and divided by 10 for centimetres, so
+                    // 1250 mm shows as 125.
+                    var cutButton=new Button{Name="SheetWireLength",DataContext=row,
+                        Content=cut is double mm?HarnessDocuments.Number(mm/(_sheetCentimeters?10:1)):"DA DEFINIRE",
+                        Background=Brushes.Transparent,BorderThickness=new(0),Padding=new(0),FontSize=12,FontWeight=FontWeight.SemiBold,
+                        Foreground=cut is null?Brushes.DarkOrange:SheetInk,HorizontalAlignment=HorizontalAlignment.Right};
+                    ToolTip.SetTip(cutButton,w.Id+" · Scorta "+HarnessDocuments.Number(w.ExtraLengthMm)+" mm. Clicca per controllare il percorso fisico.");
+                    cutButton.Click+=(_,_)=>Route(w);cutControl=cutButton;
+                }
+                var gaugeWireColor=row.Wire==null?"—":HarnessDocuments.Awg(_project,row.Wire,row.MetadataPin)+" / "+HarnessDocuments.Number(row.Wire.SectionMm2);
+                // The destination column shows a pin number when there is one, GIUNZIONE when
+                // the destination is a splice, and otherwise MASSA / TERM.
+                Control[] cells={SheetText(row.Depth>0?"↳":row.Pin.ToString(),12,true),functionStack,
+                    SheetText(row.Notes,12),SheetText(row.Wire==null?"—":row.DestinationPin>0?$"PIN {row.DestinationPin}":_project.Nodes.Any(n=>IsDestinationSplice(row,n))?"GIUNZIONE":"MASSA / TERM.",12),
+                    SheetText(row.Destination,12),cutControl,SheetText(gaugeWireColor,12),row.Wire==null?SheetText("—",12):ColorCell(row.Wire.Color)};
+                for(var c=0;c<cells.Length;c++){var cell=SheetCell(cells[c],bg,c,rowIndex);cell.DataContext=row;grid.Children.Add(cell);}
+                rowIndex++;
+            }
+            // With no matching rows a message replaces the table instead of showing a header
+            // with no rows.
+            if(visible.Count==0)tableHost.Child=new Border{Padding=new(22),Background=Brushes.White,Child=SheetText("Nessun pin corrispondente. Cambia ricerca o disattiva Solo pin utilizzati.",12)};
+            else tableHost.Child=grid;
+            legend.Children.Clear();
+            // The legend is built from all rows, not only the visible ones, so searching does
+            // not change it. Distinct keeps the order in which groups first appear.
+            foreach(var group in rows.Where(r=>r.Wire!=null).Select(r=>r.Group).Distinct())
+                legend.Children.Add(new Border{Background=SheetGroupBrush(group),BorderBrush=SheetLine,BorderThickness=new(1),Padding=new(7,3),Margin=new(0,0,9,5),
+                    Child=SheetText(group,11)});
+            legend.Children.Add(new TextBlock{Text="↳ Ramo dalla giunzione indicata · colori delle righe per funzione",FontSize=11,Foreground=SheetMuted,Margin=new(0,3,0,0)});
+        }
         Render();
         // Avalonia's ScrollViewer disables horizontal scrolling by default. Without Auto, a wide
         // table would be squeezed to the window width.
@@ -185,10 +265,52 @@ public sealed partial class MainWindow : Window
         // A cleared selection falls back to the catch-all instead of storing null.
         category.SelectionChanged += (_, _) => { _materialCategory = (string?)category.SelectedItem ?? categories[0]; Render(); };
         missing.IsCheckedChanged += (_, _) => { _materialOnlyMissing = missing.IsChecked == true; Render(); };
-        exportPdf.Click += async (_, _) => await ExportMaterialsPdfAsync();
+        exportPdf.Click += async (_, _) => await ExportHarnessPdf(null, true, false);
         // The export writes the captured visible list, not the full materials set, matching the
         // tooltip on the button.
         export.Click += async (_, _) => { var file = await TopLevel.GetTopLevel(this)!.StorageProvider.SaveFilePickerAsync(new() { Title = "Esporta materiali", SuggestedFileName = "distinta-dei-materiali-attuale.csv" }); if (file != null) { await using var writer = new StreamWriter(await file.OpenWriteAsync()); await writer.WriteAsync(HarnessDocuments.MaterialCsv(_project, visible)); } };
+        void show(HarnessMaterialRow item)
+        {
+            var p = new StackPanel { Spacing=8 };
+            p.Children.Add(SheetText(string.IsNullOrWhiteSpace(item.Code)?item.Description:item.Code,16,true));
+            p.Children.Add(SheetText(item.Description,12)); p.Children.Add(SheetText("Usato in: "+item.References,12));
+            if(!string.IsNullOrWhiteSpace(item.Detail)) p.Children.Add(SheetText(item.Detail,12));
+            if(item.Missing) p.Children.Add(new TextBlock{Text="DA COMPLETARE prima dell'ordine",Foreground=Brushes.DarkOrange,FontWeight=FontWeight.SemiBold});
+            var close = DocumentButton("Chiudi dettaglio","CloseMaterialDetail"); close.HorizontalAlignment=HorizontalAlignment.Right; close.Click += (_,_) => details.IsVisible=false; p.Children.Add(close);
+            details.Child=p; details.IsVisible=true;
+        }
+        void Render()
+        {
+            // The sentinel "Tutte le categorie" disables the category filter. All three filters
+            // must pass, and the search ignores case.
+            visible = all.Where(m => (_materialCategory=="Tutte le categorie"||m.Category==_materialCategory) && (!_materialOnlyMissing||m.Missing) && (string.IsNullOrWhiteSpace(_materialSearch)||m.SearchText.Contains(_materialSearch, StringComparison.OrdinalIgnoreCase))).ToList();
+            count.Text = $"{visible.Count} voci · {visible.Count(m=>m.Missing)} da completare";
+            // The detail panel is hidden on every refresh, because its item may no longer be in
+            // the filtered list.
+            details.IsVisible=false;
+            var grid = new Grid { Name="MaterialTable", ColumnDefinitions=new("2*,185,2*,130"), MinWidth=950 };
+            grid.RowDefinitions.Add(new(GridLength.Auto));
+            string[] heads = { "ARTICOLO / SPECIFICA", "CATEGORIA", "DESCRIZIONE", "QUANTITÀ" };
+            for (int i=0;i<heads.Length;i++) grid.Children.Add(SheetCell(SheetText(heads[i],11,true),SheetPale,i,0));
+            for (int r=0;r<visible.Count;r++)
+            {
+                var item=visible[r]; grid.RowDefinitions.Add(new(GridLength.Auto));
+                var articlePanel=new StackPanel{Spacing=3};
+                var articleButton=new Button{Name="MaterialArticle",DataContext=item,Content=new TextBlock{Text=string.IsNullOrWhiteSpace(item.Code)?item.Description:item.Code,TextWrapping=TextWrapping.Wrap,FontWeight=FontWeight.SemiBold,FontSize=12},HorizontalAlignment=HorizontalAlignment.Left,Background=Brushes.Transparent,Foreground=SheetInk,BorderThickness=new(0),Padding=new(0)};
+                articleButton.Click += (_,_)=>show(item); articlePanel.Children.Add(articleButton);
+                if(item.Missing) articlePanel.Children.Add(new TextBlock{Text="Da completare",Foreground=Brushes.DarkOrange,FontSize=11});
+                var qty=SheetText(item.Quantity is { } qx ? HarnessDocuments.Number(qx) + " " + item.Unit : "DA DEFINIRE",12,true); qty.HorizontalAlignment=HorizontalAlignment.Right; if(item.Quantity==null)qty.Foreground=Brushes.DarkOrange;
+                // When there is no code, the first column already shows the description, so this
+                // column shows the detail instead.
+                var values=new Control[]{articlePanel,SheetText(item.Category),SheetText(string.IsNullOrWhiteSpace(item.Code)?item.Detail:item.Description),qty};
+                // The row index is offset by one to leave room for the header, and row colours
+                // alternate.
+                for(int c=0;c<values.Length;c++){var cell=SheetCell(values[c],r%2==0?Brushes.White:SheetPale,c,r+1);cell.DataContext=item;grid.Children.Add(cell);}
+            }
+            // The two messages tell apart a project with no materials and filters that match
+            // nothing.
+            body.Child=visible.Count==0?new Border{Padding=new(24),Background=Brushes.White,Child=SheetText(all.Count==0?"Nessun materiale: inserisci i componenti e i fili del progetto.":"Nessun materiale corrispondente ai filtri.",12)}:grid;
+        }
         Render();
         return StudioTheme.LightSurface(new ScrollViewer { Content = page, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto });
     }

@@ -24,6 +24,12 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class fl
     {
+        public ComboBox pathChoice = null!;
+        public ComboBox typeChoice = null!;
+        public SegmentClosure bcr = null!;
+        /// <summary>The segment being edited, its window and the panel rebuild posted after a change.</summary>
+        internal sealed class SegmentClosure { public WindowClosure bcm = null!; public HarnessSegment s = null!; public Action bcp = null!; }
+        internal sealed class WindowClosure { public MainWindow bbw = null!; }
         internal void OnPathStyleChanged(object a, Avalonia.Controls.SelectionChangedEventArgs b)
         {
             // Both checks stop the handler from writing back while the panel is being filled in

@@ -268,7 +268,7 @@ public sealed partial class HarnessCanvas : Control
       if (segment.CurvePoints.Any(p => Distance(where, ToScreen(p.X, p.Y)) < 10)) return;
       // The undo snapshot is taken only after all early returns, so a rejected insert leaves no
       // empty undo step.
-      var halves = path.Split(fraction); BeforeProjectChange?.Invoke(); ApplyPath(segment, halves.First.Concat(halves.Second).ToList());
+      var halves = path.Split(fraction); BeforeProjectChange?.Invoke(); ApplyPath(segment, halves.Head.Concat(halves.Tail).ToList());
       InvalidateVisual(); NotifyCurveChanged(); }
     public void AddSelectedCurvePoint()
     { if (Selected is not HarnessSegment segment || segment.PathStyle == "Lineare") return;

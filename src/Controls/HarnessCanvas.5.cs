@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using ValmeLix.Models;
-using ValmeLix.Services;
 using SkiaSharp;
 
 namespace ValmeLix.Controls;
@@ -40,7 +39,7 @@ public sealed partial class HarnessCanvas : Control
             }
 
             var contextNode = HitNode(point);
-            if (contextNode?.Kind is NodeKind.Connector or NodeKind.Component or NodeKind.Accessory)
+            if (contextNode?.Kind is NodeKind.Connector or NodeKind.Accessory)
             {
                 SetSelection(contextNode);
                 ConnectorContextRequested?.Invoke(contextNode);
@@ -267,7 +266,7 @@ public sealed partial class HarnessCanvas : Control
             // The first click just selects it.
             if (segment != null && Selected == segment && e.ClickCount == 1 && segment.PathStyle != "Lineare")
             {
-                InsertCurvePoint(segment, SegmentPath(segment).Nearest(point).fraction);
+                InsertCurvePoint(segment, SegmentPath(segment).Nearest(point).Fraction);
                 e.Handled = true;
                 return;
             }
@@ -361,7 +360,7 @@ public sealed partial class HarnessCanvas : Control
             // Position is a share of the real cable length. For example, a point 50 units along a
             // 200-unit path gives 0.25. The 1e-9 floor keeps a zero-length path from dividing by
             // zero.
-            var fraction = arc.DistanceAtFraction(path.Nearest(point).fraction) / Math.Max(.000000001, arc.Length);
+            var fraction = arc.DistanceAtFraction(path.Nearest(point).Fraction) / Math.Max(.000000001, arc.Length);
             // Moves below 0.0001 are ignored. BeforeProjectChange then runs only once the item
             // really moves, and only once per drag, guarded by _dragEdited.
             if (Math.Abs(fraction - surfaceItem.Position) < .0001) return;
@@ -416,8 +415,8 @@ public sealed partial class HarnessCanvas : Control
                 // On the first real move, the curve's current control points are written into the
                 // segment as controls 1 and 2. The handle is then moved from those values.
                 var oldControl = SegmentCurve(_curveDrag);
-                StoreControl(_curveDrag, 1, oldControl.first);
-                StoreControl(_curveDrag, 2, oldControl.second);
+                StoreControl(_curveDrag, 1, oldControl.C1);
+                StoreControl(_curveDrag, 2, oldControl.C2);
             }
             MoveCurveHandle(_curveDrag, _curveHandle, point, e.KeyModifiers.HasFlag(KeyModifiers.Alt));
             _lastPointer = point;
@@ -543,7 +542,7 @@ public sealed partial class HarnessCanvas : Control
             var changedSurfaceItem = _dragEdited;
             var segment = _surfaceDragSegment;
             var item = _surfaceDragItem;
-            CancelSurfaceDrag(keepState: false);
+            CancelSurfaceDrag(restore: false);
             e.Pointer.Capture(null);
             // A press and release on a surface item without dragging opens its context menu
             // instead.

@@ -118,6 +118,22 @@ public sealed partial class HarnessCanvas : Control
         }
     }
 
+    /// <summary>Puts a connector's name tag back in its place, as one undo step.</summary>
+    public void ResetConnectorLabel(HarnessNode node)
+    {
+        if (node.LabelOffsetX == 0 && node.LabelOffsetY == 0) return;
+        BeforeProjectChange?.Invoke();
+        ClearLabelOffset(node);
+        NotifyProjectChanged();
+    }
+
+    /// <summary>Zeroes the name tag offset; the caller has already recorded the undo step.</summary>
+    public void ClearLabelOffset(HarnessNode node)
+    {
+        node.LabelOffsetX = 0; node.LabelOffsetY = 0;
+        InvalidateVisual();
+    }
+
     private void NotifyProjectChanged()
     {
         // Posted so listeners run after the current pointer handling has finished clearing drag
@@ -152,7 +168,7 @@ public sealed partial class HarnessCanvas : Control
     private static double LengthLabelPosition(HarnessSegment segment) =>
         double.IsFinite(segment.LengthLabelPosition) ? Math.Clamp(segment.LengthLabelPosition, 0, 1) : 0.5;
 
-    private (Point Anchor, Vector Normal, Vector Along, FormattedText Text, double GapHalf) LengthLabelLayout(HarnessSegment segment) =>
+    private (Point Position, Vector Tangent, Vector Normal, FormattedText Text, double OffsetDistance) LengthLabelLayout(HarnessSegment segment) =>
         DimensionLayoutAt(SegmentPath(segment), segment.LengthMm, string.IsNullOrWhiteSpace(segment.Sleeve) ? 2.6 : SegmentThickness(segment), LengthLabelPosition(segment));
 
     private HarnessSegment HitLengthLabel(Point position)

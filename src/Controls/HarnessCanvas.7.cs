@@ -24,7 +24,6 @@ public sealed partial class HarnessCanvas : Control
         (-1, -1), (0, -1), (1, -1), (1, 0), (1, 1), (0, 1), (-1, 1), (-1, 0)
     ];
 
-    private sealed record CablePort(HarnessNode Node, HarnessCableAttachment Attachment, Point Position);
     private void DrawTextOnArc(DrawingContext ctx, HarnessArc arc, string text, double center, double font, Color color, double available, bool bold = false, bool sleevePrint = false, string? fontFamily = null, bool italic = false)
     {
         if (string.IsNullOrWhiteSpace(text) || available < 4 || arc.Length < 4) return;
@@ -163,7 +162,7 @@ public sealed partial class HarnessCanvas : Control
             string text = surface.Kind == "Heat Shrink" ? surface.Part : surface.Text;
             // Leaves 7*zoom padding inside the band. Bands too short for text end up under 4 and
             // draw nothing.
-            DrawTextOnArc(ctx, arc, text, (band.Start + band.End) / 2, band.Font, dark ? Colors.White : Color.Parse("#20221D"), Math.Max(0, band.End - band.Start - 7 * _zoom), surface.Kind == "Label" && surface.FontBold, false, surface.Kind == "Label" ? surface.FontFamily : null, surface.Kind == "Label" && surface.FontItalic);
+            DrawTextOnArc(ctx, arc, text, (band.Start + band.End) / 2, band.TextSize, dark ? Colors.White : Color.Parse("#20221D"), Math.Max(0, band.End - band.Start - 7 * _zoom), surface.Kind == "Label" && surface.FontBold, false, surface.Kind == "Label" ? surface.FontFamily : null, surface.Kind == "Label" && surface.FontItalic);
         }
     }
 

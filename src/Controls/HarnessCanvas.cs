@@ -227,7 +227,7 @@ public sealed partial class HarnessCanvas : Control
     private void UpdateCableHover(Point position)
     {
         var previous = _hoverPort;
-        _hoverPort = Tool is EditorTool.Select or EditorTool.Draw || _drawing ? HitCablePort(position) : null;
+        _hoverPort = Tool is EditorTool.Select or EditorTool.Harness || _drawing ? HitCablePort(position) : null;
         // In Select, curve and rotation handles take precedence over a port under the same
         // pointer.
         if (_hoverPort is not null && !_drawing && Tool == EditorTool.Select && (HitCurveHandle(position) != 0 || HitRotationHandle(position)))

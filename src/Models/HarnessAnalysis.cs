@@ -29,6 +29,15 @@ public static class HarnessAnalysis
         // The finite check rejects sums that overflow to infinity.
         return route.IsValid && double.IsFinite(route.LengthMm + wire.ExtraLengthMm) ? route.LengthMm + wire.ExtraLengthMm : null;
     }
+    /// <summary>The route and measured length of every wire.</summary>
+    public static HarnessAnalysisReport Analyze(HarnessProject project)
+    {
+        var report = new HarnessAnalysisReport();
+        foreach (var wire in project.Wires) report.Routes.Add(new(wire, HarnessRouting.Resolve(project, wire), Length(project, wire)));
+        return report;
+    }
+    /// <summary>Sum of the segments' real lengths, skipping invalid ones.</summary>
+    public static double TotalMeasuredLength(HarnessProject project) => project.Segments.Where(s => double.IsFinite(s.LengthMm) && s.LengthMm > 0).Sum(s => s.LengthMm);
     /// <summary>
     /// Returns one message per problem found, and a single wire can collect several.
     /// </summary>
@@ -58,6 +67,11 @@ public static class HarnessAnalysis
             if (project.Nodes.Count(x => x.IsElectrical && x.Name.Equals(node.Name, StringComparison.OrdinalIgnoreCase)) > 1) errors.Add("Nome punto elettrico duplicato: " + node.Name + ".");
         return errors.Distinct().ToList();
     }
+}
+public sealed record HarnessWireRoute(HarnessWire Wire, HarnessRoute Route, double? Length);
+public sealed class HarnessAnalysisReport
+{
+    public List<HarnessWireRoute> Routes { get; } = new();
 }
 public sealed record HarnessSheetRow(int Pin, int Depth, string Via, HarnessWire Wire, HarnessNode MetadataNode, ConnectorPin MetadataPin, string Destination, int DestinationPin)
 {

@@ -132,7 +132,7 @@ public static class HarnessDocuments
         { var i = g.First().Item; bool m = MissingCode(i.Part); rows.Add(new("Etichette", m ? "PERSONALIZZATA" : i.Part, $"Etichetta {i.Color} · altezza {Number(i.HeightMm)} mm", g.Count(), "pz", References(g.Select(x => x.Seg.Id + ": " + x.Item.Text)), m, m ? "Etichetta personalizzata: associare il materiale da acquistare." : "")); }
         foreach (var g in surface.Where(x => x.Item.Kind == "Heat Shrink").GroupBy(x => (Key(x.Item.Part), Key(x.Item.Color))))
         { var i = g.First().Item; bool valid = g.All(x => Valid(x.Item.LengthMm)); rows.Add(new("Guaine", MissingCode(i.Part) ? "DA DEFINIRE" : i.Part, "Spezzone termorestringente · " + i.Color, g.Count(), "pz", References(g.Select(x => x.Seg.Id)), !valid || MissingCode(i.Part), valid ? Number(g.Sum(x => x.Item.LengthMm)) + " mm complessivi." : "Lunghezza degli spezzoni da definire.")); }
-        foreach (var g in p.Nodes.Where(n => n.Kind is NodeKind.Splice or NodeKind.Ground).GroupBy(n => (n.Kind, Key(n.HardwareSpec), Key(n.ConnectorPart))))
+        foreach (var g in p.Nodes.Where(n => n.Kind is NodeKind.Splice or NodeKind.Terminal).GroupBy(n => (n.Kind, Key(n.HardwareSpec), Key(n.ConnectorPart))))
         { var n = g.First(); bool m = MissingCode(n.ConnectorPart); rows.Add(new("Giunzioni e terminali", m ? "DA DEFINIRE" : n.ConnectorPart, (n.Kind == NodeKind.Splice ? "Giunzione" : "Terminale") + " · " + n.HardwareSpec, g.Count(), "pz", References(g.Select(n => n.Name)), m, m ? "La specifica descrittiva non sostituisce un codice articolo verificato." : "")); }
         if (p.Nodes.Any(n => n.Kind == NodeKind.Connector))
         {
@@ -145,6 +145,43 @@ public static class HarnessDocuments
         // Sorted by position in the category list. Heat shrink shares the "Guaine" category with
         // sleeving.
         return rows.OrderBy(r => Array.IndexOf(order, r.Category)).ThenBy(r => r.Code).ThenBy(r => r.Description).ToList();
+    }
+    /// <summary>The construction sheet of one connector, with the given (visible) rows.</summary>
+    public static string WireCsv(HarnessProject p, string connectorId, List<HarnessSheetRow> rows, bool centimeters = false)
+    {
+        var n = p.Nodes.First(x => x.Id == connectorId);
+        var data = new List<IEnumerable<string>>
+        {
+            new[] { "FC QUAMERIA", p.Name, p.ProjectCode, p.Revision },
+            new[] { "CONNETTORE", n.Name, "CODICE", n.ConnectorPart, "VIE", n.PinCount.ToString() },
+            new[] { "PIN", "FUNZIONE", "NOTE", "PIN_DESTINAZIONE", "SPINA_GIUNZIONE", centimeters ? "TAGLIO_CM" : "TAGLIO_MM", "AWG", "SEZIONE_MM2", "COLORE", "ID_FILO", "GIUNZIONE_ORIGINE" }
+        };
+        // Branch rows (depth above 0) print RAMO instead of a pin number. A destination pin of 0
+        // or less prints empty.
+        data.AddRange(rows.Select(r => new[] {
+            r.Depth > 0 ? "RAMO" : r.Pin.ToString(), r.Function, r.Notes, r.DestinationPin > 0 ? r.DestinationPin.ToString() : "", r.Destination,
+            r.Wire != null && CutLength(p, r.Wire) is { } cut ? Number(cut / (centimeters ? 10 : 1)) : r.Wire == null ? "" : "DA DEFINIRE",
+            r.Wire == null ? "" : Awg(p, r.Wire, r.MetadataPin),
+            r.Wire == null ? "" : Number(r.Wire.SectionMm2),
+            r.Wire?.Color ?? "",
+            r.Wire?.Id ?? "",
+            r.Via
+        }));
+        return Csv(data);
+    }
+    /// <summary>The bill of materials with the given (visible) rows.</summary>
+    public static string MaterialCsv(HarnessProject p, List<HarnessMaterialRow> rows)
+    {
+        var data = new List<IEnumerable<string>>
+        {
+            new[] { "FC QUAMERIA", p.Name, p.ProjectCode, p.Revision },
+            new[] { "CATEGORIA", "CODICE", "DESCRIZIONE", "QUANTITA", "UNITA", "RIFERIMENTI", "STATO", "DETTAGLIO" }
+        };
+        data.AddRange(rows.Select(m => new[] {
+            m.Category,m.Code,m.Description,m.Quantity is { } q ? Number(q) : "DA DEFINIRE",m.Unit,m.References,
+            m.Missing?"DA COMPLETARE":"",m.Detail
+        }));
+        return Csv(data);
     }
     public static string Csv(IEnumerable<IEnumerable<string>> rows)
         => string.Join("\r\n", rows.Select(row => string.Join(";", row.Select(value => "\"" + SafeCell(value).Replace("\"", "\"\"") + "\""))))+"\r\n";
