@@ -26,4 +26,12 @@ public class StartTests
         Assert.DoesNotContain("NUOVO PROGETTO", TestApp.Texts(window));
         window.Close();
     }
+
+    [Fact]
+    public void AnUnhandledErrorIsAppendedToCrashLog()
+    {
+        TestApp.BuildAvaloniaApp();
+        Program.LogCrash("UnhandledException", new InvalidOperationException("prova crash"));
+        Assert.Contains("prova crash", File.ReadAllText(Path.Combine(TestApp.DataHome, "ValmeLix", "crash.log")));
+    }
 }

@@ -1,5 +1,8 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ValmeLix;
@@ -22,14 +25,33 @@ public static class TestApp
     }
 
     /// <summary>Runs queued UI work, including what awaited handlers posted.</summary>
-    public static void Pump(int rounds = 5)
+    public static void Pump(int rounds = 10)
     {
-        for (int i = 0; i < rounds; i++) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(20); }
+        for (int i = 0; i < rounds; i++) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(25); }
         Dispatcher.UIThread.RunJobs();
     }
 
     public static T Find<T>(Visual root, string name) where T : Visual
         => root.GetVisualDescendants().OfType<T>().First(c => (c as Avalonia.Controls.Control)?.Name == name);
+
+    public static void Click(Visual root, string content)
+    {
+        var button = root.GetVisualDescendants().OfType<Button>().First(b => b.Name == content || b.Content as string == content);
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); Pump();
+    }
+
+    /// <summary>Clicks a menu command by the start of its header, as the menu does.</summary>
+    public static void Menu(Window window, string header)
+    {
+        var item = window.GetLogicalDescendants().OfType<MenuItem>().First(m => (m.Header as string)?.StartsWith(header) == true);
+        item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent)); Pump();
+    }
+
+    /// <summary>The window's private field, for state the UI does not show.</summary>
+    public static T Field<T>(MainWindow window, string name)
+        => (T)typeof(MainWindow).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(window)!;
+
+    public static string Status(MainWindow window) => Field<TextBlock>(window, "_status").Text ?? "";
 
     public static IEnumerable<string> Texts(Visual root)
         => root.GetVisualDescendants().OfType<Avalonia.Controls.TextBlock>().Select(t => t.Text ?? "");
