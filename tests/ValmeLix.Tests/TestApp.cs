@@ -21,6 +21,9 @@ public static class TestApp
     public static AppBuilder BuildAvaloniaApp()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        Environment.SetEnvironmentVariable("NO_PROXY", "127.0.0.1,localhost");
+        // Window tests don't look for updates at start; the update tests turn it on.
+        new UpdatePreferences { Automatic = false }.Save();
         return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 
