@@ -1,0 +1,214 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using ValmeLix.Controls;
+using ValmeLix.Models;
+
+namespace ValmeLix.Tests;
+
+/// <summary>
+/// Tab 02 (wiring diagram) and the pinout editor, driven through the real main window. In the
+/// sample, A is the master box at (72,120) with pins on its right edge at y 180, 204…; B sits at
+/// (1056,120) and C at (1848,120), pins on their left edges; S is a splice.
+/// </summary>
+public class DiagramTests
+{
+    static MainWindow Open(HarnessProject? project = null, string? path = null)
+    {
+        var window = new MainWindow { Width = 1600, Height = 1000, StartupProjectPath = path ?? Sample.Save(project ?? Sample.Project()) };
+        window.Show();
+        // The project file is read asynchronously after the window opens.
+        for (int i = 0; i < 100 && !TestApp.Texts(window).Contains("Prova"); i++) TestApp.Pump(1);
+        Tabs(window).SelectedIndex = 1; TestApp.Pump();
+        return window;
+    }
+    static TabControl Tabs(Window w) => w.GetVisualDescendants().OfType<TabControl>().First();
+    static WiringDiagramCanvas Canvas(Window w) => w.GetVisualDescendants().OfType<WiringDiagramCanvas>().First();
+    // Read only for the assertions: the window keeps its project private.
+    static HarnessProject Project(MainWindow w) => (HarnessProject)typeof(MainWindow).GetField("_project", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(w)!;
+    static HarnessNode Node(MainWindow w, string name) => Project(w).Nodes.First(n => n.Name == name);
+    static IEnumerable<T> All<T>(ILogical root) => root.GetLogicalDescendants().OfType<T>();
+    static void Click(ILogical root, string text)
+    {
+        All<Button>(root).First(b => b.Content as string == text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); TestApp.Pump();
+    }
+    static void Menu(Window w, string header)
+    {
+        All<MenuItem>(w).First(m => m.Header as string == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent)); TestApp.Pump();
+    }
+    static string Texts(Window w) => string.Join("|", TestApp.Texts(w));
+    static ILogical Diagram(Window w) => (ILogical)((TabItem)Tabs(w).Items[1]!).Content!;
+    static Window Dialog(Window owner) => owner.OwnedWindows.Last();
+    static Point At(Window w, double x, double y) => Canvas(w).TranslatePoint(new Point(x, y), w)!.Value;
+    static void Drag(Window w, double x1, double y1, double x2, double y2)
+    {
+        w.MouseDown(At(w, x1, y1), MouseButton.Left);
+        w.MouseMove(At(w, (x1 + x2) / 2, (y1 + y2) / 2), RawInputModifiers.LeftMouseButton);
+        w.MouseMove(At(w, x2, y2), RawInputModifiers.LeftMouseButton);
+        w.MouseUp(At(w, x2, y2), MouseButton.Left); TestApp.Pump();
+    }
+    static void Tap(Window w, double x, double y) { w.MouseDown(At(w, x, y), MouseButton.Left); w.MouseUp(At(w, x, y), MouseButton.Left); TestApp.Pump(); }
+    static List<DiagramPoint> Route(MainWindow w, string id) => Project(w).DiagramRoutes![id];
+
+    [AvaloniaFact]
+    public void DiagramShowsBoxesTracesAndCountsAndZoomsAndPans() // D1, D2
+    {
+        var w = Open(); var c = Canvas(w);
+        Assert.Equal(["A", "B", "C", "S"], c.Scene.Boxes.Select(b => b.Node.Name).Order());
+        Assert.All(c.Scene.Traces, t => Assert.True(t.Points.Count > 1 && DiagramScene.Orthogonal(t.Points)));
+        Assert.Contains("3/3 fili tracciati · 0 non validi · 0 senza corsia", Texts(w));
+        Click(Diagram(w), "+"); Assert.Equal(0.96, c.Zoom, 3);
+        Click(Diagram(w), "−"); Click(Diagram(w), "−"); Assert.Equal(0.8 / 1.2, c.Zoom, 3);
+        Click(Diagram(w), "100%"); Assert.Equal(1, c.Zoom);
+        w.MouseWheel(At(w, 600, 400), new Vector(0, 1), RawInputModifiers.Control); TestApp.Pump();
+        Assert.Equal(1.15, c.Zoom, 3);
+        var viewport = c.FindAncestorOfType<ScrollViewer>()!;
+        var start = viewport.Offset;
+        w.MouseDown(At(w, 900, 500), MouseButton.Right);
+        w.MouseMove(At(w, 700, 400), RawInputModifiers.RightMouseButton);
+        w.MouseUp(At(w, 700, 400), MouseButton.Right); TestApp.Pump();
+        Assert.True(viewport.Offset.X > start.X && viewport.Offset.Y > start.Y);
+        Click(Diagram(w), "TUTTO"); Assert.True(c.Zoom < 0.7);
+        Assert.True(c.Scene.Width * c.Zoom <= viewport.Bounds.Width);
+        c.Select("W003"); Click(Diagram(w), "CENTRA FILO"); Assert.Equal(1.2, c.Zoom, 3);
+        Click(Diagram(w), "LARGHEZZA"); Assert.Equal(viewport.Bounds.Width - 18, c.Scene.Width * c.Zoom, 1);
+    }
+
+    [AvaloniaFact]
+    public void AWireIsSelectedByClickOrListAndAConnectorByClick() // D3
+    {
+        var w = Open(); var c = Canvas(w);
+        var picker = All<ComboBox>(w).First(b => b.Items.Contains("Tutti i fili"));
+        Tap(w, 700, 180);
+        Assert.Equal("W001", c.SelectedId); Assert.Equal("W001", picker.SelectedItem);
+        Assert.Contains("W001    A / 1   →   B / 1", Texts(w));
+        All<CheckBox>(w).First(b => b.Content as string == "Solo selezionato").IsChecked = true; TestApp.Pump();
+        Assert.True(c.OnlySelected);
+        Tap(w, 1200, 288); // W003 is hidden while only W001 shows, so the click selects nothing
+        Assert.Null(c.SelectedId);
+        picker.SelectedItem = "W003"; TestApp.Pump();
+        Assert.Equal("W003", c.SelectedId);
+        All<CheckBox>(w).First(b => b.Content as string == "Codici fili").IsChecked = false; TestApp.Pump();
+        Assert.False(c.ShowCodes);
+        Tap(w, 1150, 190);
+        Assert.Equal(Node(w, "B").Id, c.SelectedNodeId); Assert.Null(c.SelectedId);
+        Assert.Contains("B · P-B · 2 vie", Texts(w));
+    }
+
+    [AvaloniaFact]
+    public void MovedBoxesDraggedTracesAndLabelsAreSavedAndComeBack() // D4, D5, D6
+    {
+        var path = Sample.Save(Sample.Project());
+        var w = Open(path: path); var c = Canvas(w); var b = Node(w, "B");
+        Drag(w, 1100, 130, 1100, 500); // B's header strip
+        Assert.Equal(new Point(1056, 492), c.Scene.Boxes.First(x => x.Node == b).Bounds.Position);
+        Assert.Contains("B spostato", Texts(w));
+        Drag(w, 348, 240, 500, 240); // W002's middle (vertical) segment
+        Assert.Equal([324, 504, 504, 696], Route(w, "W002").Select(p => p.X));
+        var label = c.Scene.Traces.First(t => t.Wire.Id == "W003");
+        var before = WiringDiagramCanvas.LabelPoint(label.Points, WiringDiagramCanvas.DefaultFraction(label));
+        Drag(w, before.X, before.Y - 10, 900, before.Y - 10);
+        Assert.Equal(900, WiringDiagramCanvas.LabelPoint(label.Points, Project(w).DiagramLabels!["W003"].X).X, 0);
+
+        Click(w, "Salva"); Assert.Contains("Salvato: " + path, Texts(w)); w.Close();
+        var again = Open(path: path); var c2 = Canvas(again);
+        Assert.Equal(new Point(1056, 492), c2.Scene.Boxes.First(x => x.Node.Name == "B").Bounds.Position);
+        Assert.Equal([324, 504, 504, 696], c2.Scene.Traces.First(t => t.Wire.Id == "W002").Points.Select(p => p.X));
+        Assert.Equal(Project(w).DiagramLabels!["W003"].X, Project(again).DiagramLabels!["W003"].X);
+    }
+
+    [AvaloniaFact]
+    public void BoxMoveWithoutRoomIsRefusedAndTracesTakeDetoursAndLanesAreRecalculated() // D4, D5
+    {
+        var w = Open(); var c = Canvas(w);
+        Drag(w, 1100, 130, 150, 150); // onto A
+        Assert.Contains("Spostamento annullato: lascia spazio tra le spine.", Texts(w));
+        Assert.Equal(new Point(1056, 120), c.Scene.Boxes.First(x => x.Node.Name == "B").Bounds.Position);
+        Click(Diagram(w), "+ DEVIAZIONE 90°"); Assert.True(c.BendMode);
+        Tap(w, 700, 180);
+        Assert.Equal(6, Route(w, "W001").Count); Assert.False(c.BendMode);
+        Click(Diagram(w), "RICALCOLA CORSIE");
+        Assert.Equal(2, Route(w, "W001").Count);
+        Assert.Contains("Corsie ricalcolate", Texts(w));
+    }
+
+    [AvaloniaFact]
+    public void ConnectPinsShowsAllPinsAndFreePinsTogglesBack() // D7
+    {
+        var w = Open(); var c = Canvas(w);
+        Assert.Equal([1], c.Scene.Boxes.First(b => b.Node.Name == "B").Pins);
+        Click(Diagram(w), "COLLEGA PIN");
+        Assert.True(Project(w).DiagramShowAllPins);
+        Assert.Equal([1, 2], Canvas(w).Scene.Boxes.First(b => b.Node.Name == "B").Pins);
+        var free = All<CheckBox>(w).First(b => b.Content as string == "Pin liberi");
+        Assert.True(free.IsChecked);
+        free.IsChecked = false; TestApp.Pump();
+        Assert.False(Project(w).DiagramShowAllPins);
+        Assert.Equal([1], Canvas(w).Scene.Boxes.First(b => b.Node.Name == "B").Pins);
+    }
+
+    [AvaloniaFact]
+    public void AWireDrawnPinToPinIsCreatedAndEachConnectionCheckRefuses() // D8
+    {
+        var p = Sample.Project(); p.Nodes.First(n => n.Name == "A").PinCount = 4; p.Nodes.First(n => n.Name == "B").PinCount = 3; p.DiagramShowAllPins = true;
+        var w = Open(p); Click(Diagram(w), "TUTTO");
+        Drag(w, 1056, 204, 1848, 204); // B/2 → C/2
+        var dialog = Dialog(w); Assert.IsType<DiagramWireWindow>(dialog);
+        Click(dialog, "CREA FILO");
+        var wire = Project(w).Wires.Single(x => x.Id == "W004");
+        Assert.Equal(("B", 2, "C", 2), (wire.FromConnector, wire.FromPin, wire.ToConnector, wire.ToPin));
+        Assert.Equal("C", Node(w, "B").Pins.Single(x => x.Number == 2).Destination);
+        Assert.Equal(2, Node(w, "C").Pins.Single(x => x.Number == 2).DestinationPin);
+        Assert.Contains(Canvas(w).Scene.Traces, t => t.Wire == wire && t.Points.Count > 1);
+
+        Drag(w, 324, 228, 324, 252); // A/3 → A/4
+        Assert.Contains("Collega due spine diverse.", Texts(w));
+        Drag(w, 324, 228, 1056, 180); // A/3 → B/1, taken by W001
+        Assert.Contains("B/1 è già occupato dal filo W001. Scegli un pin libero.", Texts(w));
+        Click(Diagram(w), "+ FILO");
+        dialog = Dialog(w);
+        Click(dialog, "CREA FILO");
+        Assert.Contains("Scegli due spine del progetto.", Texts(dialog));
+        var combos = All<ComboBox>(dialog).ToList(); // from, from pin, to, to pin
+        combos[0].SelectedIndex = 0; combos[1].SelectedItem = 3; combos[2].SelectedIndex = 1; TestApp.Pump();
+        Assert.Equal([3], combos[3].Items.Cast<int>()); // B/1 and B/2 are taken, so not offered
+        combos[3].SelectedItem = 3;
+        All<NumericUpDown>(dialog).First().Value = null;
+        Click(dialog, "CREA FILO");
+        Assert.Contains("Imposta la sezione del filo.", Texts(dialog));
+        Assert.Equal(4, Project(w).Wires.Count);
+        dialog.Close(); TestApp.Pump();
+    }
+
+    [AvaloniaFact]
+    public void AddConnectorTakesTheConnectorChosenInTheCatalogue() // D9
+    {
+        var w = Open();
+        Click(Diagram(w), "+ SPINA");
+        Dialog(w).Close(new ComponentCatalogItem { Key = "TEST_KEY", Part = "P-NUOVA", Category = "Connector", Pins = 6 }); TestApp.Pump();
+        var node = Node(w, "CON1");
+        Assert.Equal((NodeKind.Connector, 6, "P-NUOVA"), (node.Kind, node.PinCount, node.ConnectorPart));
+        Assert.True(Project(w).DiagramShowAllPins);
+        Assert.Equal(6, Canvas(w).Scene.Boxes.First(b => b.Node == node).Pins.Count);
+        Click(Diagram(w), "+ SPINA");
+        Dialog(w).Close(new ComponentCatalogItem { Key = "TEST_KEY", Part = "P-X", Category = "Connector", Pins = 0 }); TestApp.Pump();
+        Assert.Contains("Inserimento spina: Numero di vie non definito per questa spina.", Texts(w));
+        Assert.DoesNotContain(Project(w).Nodes, n => n.ConnectorPart == "P-X");
+    }
+
+    [AvaloniaFact]
+    public void AddWireAddsABlankWireWithTheProjectAllowance() // D12
+    {
+        var p = Sample.Project(); p.WorkingAllowanceMm = 250;
+        var w = Open(p);
+        Menu(w, "Aggiungi filo");
+        var wire = Project(w).Wires.Last();
+        Assert.Equal(("W004", "", "", 250.0), (wire.Id, wire.FromConnector, wire.ToConnector, wire.ExtraLengthMm));
+        Assert.Equal(2, Tabs(w).SelectedIndex);
+    }
+}
