@@ -65,8 +65,10 @@ var buttons=new StackPanel{Orientation=Orientation.Horizontal,Spacing=8};var con
 var result=await dialog.ShowDialog<string?>(this);
 // An empty result, or the custom marker itself, falls back to the previous function.
 var final=string.IsNullOrWhiteSpace(result)||result=="PERSONALIZZA…"?previousFunction:result;
-// Aggiunge alla lista solo le etichette personalizzate, nell’ordine della combo.
-var items=(f.ItemsSource as IEnumerable<string>??funcs).ToList();if(!items.Contains(final))items.Add(final);f.ItemsSource=items;f.SelectedItem=final;};
+// Aggiunge alla lista solo le etichette personalizzate, nell’ordine della combo. The selection is
+// cleared first: a new list that still holds the selected "PERSONALIZZA…" selects it again and
+// opened this dialog a second time.
+var items=(f.ItemsSource as IEnumerable<string>??funcs).ToList();if(!items.Contains(final))items.Add(final);f.SelectedItem=null;f.ItemsSource=items;f.SelectedItem=final;};
 fields.Add((f,c,a,m,d,dp,note,spliceDistance));var line=new StackPanel{Orientation=Orientation.Horizontal,Spacing=6};line.Children.Add(new TextBlock{Text=i.ToString(),Width=38,VerticalAlignment=VerticalAlignment.Center,FontWeight=FontWeight.Bold});foreach(Control control in new Control[]{f,c,swatch,a,m,d,dp,spliceDistance,note})line.Children.Add(control);rows.Children.Add(new Border{Padding=new Thickness(5,3),Background=i%2==0?new SolidColorBrush(Color.Parse("#E9EEF3")):Brushes.White,Child=line});}message.Text=$"{pins} cavità. I pin non collegati possono restare vuoti.";}
 /// <summary>
 /// The suggested id is the first free prefix number, for example SPL002 when SPL001 exists. A

@@ -53,6 +53,10 @@ public class DiagramTests
         w.MouseUp(At(w, x2, y2), MouseButton.Left); TestApp.Pump();
     }
     static void Tap(Window w, double x, double y) { w.MouseDown(At(w, x, y), MouseButton.Left); w.MouseUp(At(w, x, y), MouseButton.Left); TestApp.Pump(); }
+    static PinoutWindow Pinout(MainWindow w, double x, double y) { Tap(w, x, y); Tap(w, x, y); return Assert.IsType<PinoutWindow>(Dialog(w)); }
+    /// <summary>A pinout row's combos (function, colour, AWG, material, destination, pin) and text boxes (splice distance, notes).</summary>
+    static (ComboBox[] Combos, TextBox[] Texts) Row(PinoutWindow pw, int pin) => (All<ComboBox>(pw).Skip((pin - 1) * 6).Take(6).ToArray(), All<TextBox>(pw).Skip(3 + (pin - 1) * 2).Take(2).ToArray());
+    static void Destination(ComboBox d, string name) => d.SelectedItem = d.Items.Cast<object>().First(o => o!.ToString()!.StartsWith(name + " "));
     static List<DiagramPoint> Route(MainWindow w, string id) => Project(w).DiagramRoutes![id];
 
     [AvaloniaFact]
@@ -210,5 +214,121 @@ public class DiagramTests
         var wire = Project(w).Wires.Last();
         Assert.Equal(("W004", "", "", 250.0), (wire.Id, wire.FromConnector, wire.ToConnector, wire.ExtraLengthMm));
         Assert.Equal(2, Tabs(w).SelectedIndex);
+    }
+
+    [AvaloniaFact]
+    public void PinoutEditorOpensFromEachEntry() // D10
+    {
+        var w = Open();
+        var pw = Pinout(w, 1150, 190); // double-click on B's box
+        Assert.EndsWith("PINOUT EDITOR - B", pw.Title); pw.Close(); TestApp.Pump();
+        Click(Diagram(w), "TUTTO"); Tap(w, 1900, 190); // C's box
+        Click(Diagram(w), "CONFIGURA SPINA");
+        Assert.EndsWith("PINOUT EDITOR - C", Dialog(w).Title); Dialog(w).Close(); TestApp.Pump();
+        Tabs(w).SelectedIndex = 0; TestApp.Pump();
+        var layout = w.GetVisualDescendants().OfType<HarnessCanvas>().First(); var a = Node(w, "A");
+        var view = layout.GetViewport();
+        var point = layout.TranslatePoint(new Point(a.X * view.Zoom + view.OffsetX, a.Y * view.Zoom + view.OffsetY), w)!.Value;
+        w.MouseDown(point, MouseButton.Left); w.MouseUp(point, MouseButton.Left); TestApp.Pump();
+        Click(w, "MODIFICA PINOUT (2 vie)");
+        Assert.EndsWith("PINOUT EDITOR - A", Dialog(w).Title); Dialog(w).Close(); TestApp.Pump();
+        w.MouseDown(point, MouseButton.Right); w.MouseUp(point, MouseButton.Right); TestApp.Pump();
+        layout.ContextMenu!.Items.OfType<MenuItem>().First(m => m.Header as string == "Modifica pinout").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent)); TestApp.Pump();
+        Assert.EndsWith("PINOUT EDITOR - A", Dialog(w).Title); Dialog(w).Close(); TestApp.Pump();
+    }
+
+    [AvaloniaFact]
+    public void PinoutSaveRebuildsTheWiresAndMirrorsThemOnTheFarConnector() // D10
+    {
+        var w = Open(); var pw = Pinout(w, 1150, 190);
+        All<TextBox>(pw).ElementAt(2).Text = "3"; Click(pw, "Aggiorna vie");
+        Assert.Equal(18, All<ComboBox>(pw).Count());
+        var (two, twoText) = Row(pw, 2);
+        two[0].SelectedItem = "PERSONALIZZA…"; TestApp.Pump();
+        var custom = Dialog(pw); All<TextBox>(custom).First().Text = "IGN1"; Click(custom, "Conferma");
+        Assert.Empty(pw.OwnedWindows); // one dialog only
+        Assert.Equal("IGN1", two[0].SelectedItem);
+        two[1].SelectedItem = "Verde"; two[2].SelectedItem = "18"; two[3].SelectedItem = "Rame nudo";
+        Destination(two[4], "C"); two[5].SelectedItem = 2; twoText[1].Text = "accensione";
+        var (three, threeText) = Row(pw, 3);
+        three[0].SelectedItem = "GND"; Destination(three[4], "S");
+        Assert.Equal(0, three[5].SelectedItem);
+        Click(pw, "SALVA PINOUT");
+        Assert.Contains("Pin 3: inserisci la DISTANZA SPLICE in mm (>= 0).", Texts(pw));
+        threeText[0].Text = "12,5"; Click(pw, "SALVA PINOUT");
+        Assert.DoesNotContain(pw, w.OwnedWindows);
+        var p = Project(w); var b = Node(w, "B");
+        Assert.Equal(3, b.PinCount);
+        var kept = p.Wires.Single(x => x.Id == "W001");
+        Assert.Equal(("A", 1, "B", 1, 150.0), (kept.FromConnector, kept.FromPin, kept.ToConnector, kept.ToPin, kept.ExtraLengthMm));
+        var toC = p.Wires.Single(x => x.FromConnector == "B" && x.FromPin == 2);
+        Assert.Equal(("C", 2, "Verde", "accensione"), (toC.ToConnector, toC.ToPin, toC.Color, toC.Notes));
+        Assert.Equal(0.8229, toC.SectionMm2, 3); // AWG 18
+        var mirrored = Node(w, "C").Pins.Single(x => x.Number == 2);
+        Assert.Equal(("B", 2, "IGN1", "Verde", "18", "Rame nudo"), (mirrored.Destination, mirrored.DestinationPin, mirrored.Function, mirrored.Color, mirrored.Awg, mirrored.Material));
+        var toS = p.Wires.Single(x => x.FromConnector == "B" && x.FromPin == 3);
+        Assert.Equal(("S", 0, 12.5), (toS.ToConnector, toS.ToPin, toS.SpliceDistanceMm));
+    }
+
+    [AvaloniaFact]
+    public void PinoutSaveRefusesEachFaultAndLeavesTheProjectAsItWas() // D10
+    {
+        var w = Open(); var pw = Pinout(w, 1150, 190);
+        var boxes = All<TextBox>(pw).ToArray();
+        boxes[2].Text = "0"; Click(pw, "Aggiorna vie");
+        Assert.Contains("Numero vie: da 1 a 256.", Texts(pw));
+        boxes[0].Text = "a"; Click(pw, "SALVA PINOUT");
+        Assert.Contains("Identificativo obbligatorio e univoco.", Texts(pw));
+        boxes[0].Text = "B";
+        var (two, _) = Row(pw, 2);
+        Destination(two[4], "C"); Click(pw, "SALVA PINOUT");
+        Assert.Contains("Pin 2: scegli una FUNZIONE prima di assegnare la destinazione.", Texts(pw));
+        two[0].SelectedItem = "GND"; Click(pw, "SALVA PINOUT");
+        Assert.Contains("Pin 2: scegli anche il pin di destinazione.", Texts(pw));
+        two[5].SelectedItem = 1; Click(pw, "SALVA PINOUT");
+        Assert.Contains("CONFLITTO: C/1 è già occupato dal filo W003.", Texts(pw));
+        Destination(two[4], "A"); two[5].SelectedItem = 1; Click(pw, "SALVA PINOUT");
+        Assert.Contains("Pin 2: la destinazione A/1 è già usata in questa spina.", Texts(pw));
+        Assert.Contains(pw, w.OwnedWindows);
+        Assert.Equal(3, Project(w).Wires.Count); Assert.Equal(2, Node(w, "B").PinCount);
+        pw.Close(); TestApp.Pump();
+    }
+
+    [AvaloniaFact]
+    public void TerminalsAndSplicesAreCreatedUsedAsDestinationsAndDeletedOnlyWhenFree() // D11
+    {
+        var p = Sample.Project(); var t9 = new HarnessNode { Name = "T9", Kind = NodeKind.Terminal, X = 50, Y = 300 }; p.Nodes.Add(t9);
+        p.Segments.Add(new HarnessSegment { FromId = p.Nodes[0].Id, ToId = t9.Id, LengthMm = 50 });
+        var w = Open(p);
+        Menu(w, "Nuova giunzione SPLICE"); Click(Dialog(w), "CREA PUNTO");
+        Assert.Equal(NodeKind.Splice, Node(w, "SPL001").Kind);
+        Menu(w, "Nuovo terminale esterno / massa");
+        All<TextBox>(Dialog(w)).First().Text = "spl001"; Click(Dialog(w), "CREA PUNTO");
+        Assert.Contains("Nome vuoto o gia' utilizzato: punto NON creato.", Texts(w));
+        Menu(w, "Nuovo terminale esterno / massa"); Click(Dialog(w), "CREA PUNTO");
+        Assert.Equal(NodeKind.Terminal, Node(w, "GND_ENGINE").Kind);
+
+        var pw = Pinout(w, 1150, 190);
+        Click(pw, "+ MASSA / TERMINALE"); All<TextBox>(Dialog(pw)).First().Text = " "; Click(Dialog(pw), "CREA");
+        Assert.Contains("Nome vuoto o gia' utilizzato: punto non creato.", Texts(pw));
+        Click(pw, "+ MASSA / TERMINALE"); Click(Dialog(pw), "CREA");
+        Assert.Equal(NodeKind.Terminal, Node(w, "TERM001").Kind);
+        var (two, _) = Row(pw, 2);
+        two[0].SelectedItem = "GND"; Destination(two[4], "TERM001");
+        Assert.Equal(0, two[5].SelectedItem);
+        Click(pw, "SALVA PINOUT");
+        Assert.Contains(Project(w).Wires, x => x.FromConnector == "B" && x.FromPin == 2 && x.ToConnector == "TERM001" && x.ToPin == 0);
+
+        Menu(w, "Gestisci terminali e splice");
+        var dialog = Dialog(w); var list = All<ListBox>(dialog).First();
+        foreach (var used in new[] { "S", "T9", "TERM001" })
+        {
+            list.SelectedItem = list.Items.Cast<string>().First(x => x.StartsWith(used + " ")); Click(dialog, "ELIMINA SELEZIONATO");
+            Assert.Contains("Punto collegato: elimina prima i fili e i tratti che lo usano.", Texts(w));
+            Assert.Contains(Project(w).Nodes, n => n.Name == used);
+        }
+        list.SelectedItem = list.Items.Cast<string>().First(x => x.StartsWith("SPL001 ")); Click(dialog, "ELIMINA SELEZIONATO");
+        Assert.DoesNotContain(Project(w).Nodes, n => n.Name == "SPL001");
+        Click(dialog, "CHIUDI");
     }
 }
