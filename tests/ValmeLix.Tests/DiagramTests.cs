@@ -241,13 +241,13 @@ public class DiagramTests
     public void PinoutSaveRebuildsTheWiresAndMirrorsThemOnTheFarConnector() // D10
     {
         var w = Open(); var pw = Pinout(w, 1150, 190);
+        Row(pw, 2).Combos[0].SelectedItem = "PERSONALIZZA…"; TestApp.Pump();
+        var custom = Dialog(pw); All<TextBox>(custom).First().Text = "IGN1"; Click(custom, "Conferma");
+        Assert.Empty(pw.OwnedWindows); // one dialog only
         All<TextBox>(pw).ElementAt(2).Text = "3"; Click(pw, "Aggiorna vie");
         Assert.Equal(18, All<ComboBox>(pw).Count());
         var (two, twoText) = Row(pw, 2);
-        two[0].SelectedItem = "PERSONALIZZA…"; TestApp.Pump();
-        var custom = Dialog(pw); All<TextBox>(custom).First().Text = "IGN1"; Click(custom, "Conferma");
-        Assert.Empty(pw.OwnedWindows); // one dialog only
-        Assert.Equal("IGN1", two[0].SelectedItem);
+        Assert.Equal("IGN1", two[0].SelectedItem); // kept through the rebuild of the rows
         two[1].SelectedItem = "Verde"; two[2].SelectedItem = "18"; two[3].SelectedItem = "Rame nudo";
         Destination(two[4], "C"); two[5].SelectedItem = 2; twoText[1].Text = "accensione";
         var (three, threeText) = Row(pw, 3);
