@@ -50,8 +50,9 @@ for(int i=1;i<=pins;i++){var pin=node.Pins.FirstOrDefault(x=>x.Number==i)??new C
 void SelectDestination(string destName,int destPinValue){var option=(d.ItemsSource as DestinationOption[])?.FirstOrDefault(x=>x.Node.Name.Equals(destName,StringComparison.OrdinalIgnoreCase));d.SelectedItem=option;dp.ItemsSource=option is null?Array.Empty<int>():option.Node.Kind==NodeKind.Connector?Enumerable.Range(1,Math.Clamp(option.Node.PinCount,1,256)).ToArray():[0];dp.SelectedItem=option is null?null:option.Node.Kind!=NodeKind.Connector?0:(destPinValue>=1&&destPinValue<=option.Node.PinCount?destPinValue:null);}
 // The handler is attached before SelectDestination runs. Setting d.SelectedItem first resets the
 // pin list through the handler, and SelectDestination then sets the pin choice itself. Rows that
-// existed before keep their unsaved edits by position. New rows load from the model.
-d.SelectionChanged+=(_,_)=>SetDestinationOptions();if(i<=old.Length){var o=old[i-1];f.SelectedItem=o.f.SelectedItem;c.SelectedItem=o.c.SelectedItem;a.SelectedItem=o.a.SelectedItem;m.SelectedItem=o.m.SelectedItem;SelectDestination((o.d.SelectedItem as DestinationOption)?.Node.Name??"",o.pin.SelectedItem is int destValue?destValue:0);note.Text=o.note.Text;spliceDistance.Text=o.spliceDistance.Text;}else{SelectDestination(dest,destPin);spliceDistance.Text=(wire?.SpliceDistanceMm??pin.SpliceDistanceMm)?.ToString("0.##",CultureInfo.InvariantCulture)??"";}
+// existed before keep their unsaved edits by position, custom functions included (so the old
+// function list is carried over). New rows load from the model.
+d.SelectionChanged+=(_,_)=>SetDestinationOptions();if(i<=old.Length){var o=old[i-1];f.ItemsSource=o.f.ItemsSource;f.SelectedItem=o.f.SelectedItem;c.SelectedItem=o.c.SelectedItem;a.SelectedItem=o.a.SelectedItem;m.SelectedItem=o.m.SelectedItem;SelectDestination((o.d.SelectedItem as DestinationOption)?.Node.Name??"",o.pin.SelectedItem is int destValue?destValue:0);note.Text=o.note.Text;spliceDistance.Text=o.spliceDistance.Text;}else{SelectDestination(dest,destPin);spliceDistance.Text=(wire?.SpliceDistanceMm??pin.SpliceDistanceMm)?.ToString("0.##",CultureInfo.InvariantCulture)??"";}
 void UpdateSpliceEnabled(){bool enabled=(d.SelectedItem as DestinationOption)?.Node.Kind==NodeKind.Splice;spliceDistance.IsEnabled=enabled;spliceDistance.Watermark=enabled?"mm obblig.":"solo SPLICE";}
 d.SelectionChanged+=(_,_)=>UpdateSpliceEnabled();UpdateSpliceEnabled();
 // Choosing NON ASSEGNATO clears colour, gauge, material, destination and notes for the row.
@@ -65,8 +66,10 @@ var buttons=new StackPanel{Orientation=Orientation.Horizontal,Spacing=8};var con
 var result=await dialog.ShowDialog<string?>(this);
 // An empty result, or the custom marker itself, falls back to the previous function.
 var final=string.IsNullOrWhiteSpace(result)||result=="PERSONALIZZA…"?previousFunction:result;
-// Aggiunge alla lista solo le etichette personalizzate, nell’ordine della combo.
-var items=(f.ItemsSource as IEnumerable<string>??funcs).ToList();if(!items.Contains(final))items.Add(final);f.ItemsSource=items;f.SelectedItem=final;};
+// Aggiunge alla lista solo le etichette personalizzate, nell’ordine della combo. The selection is
+// cleared first: a new list that still holds the selected "PERSONALIZZA…" selects it again and
+// opened this dialog a second time.
+var items=(f.ItemsSource as IEnumerable<string>??funcs).ToList();if(!items.Contains(final))items.Add(final);f.SelectedItem=null;f.ItemsSource=items;f.SelectedItem=final;};
 fields.Add((f,c,a,m,d,dp,note,spliceDistance));var line=new StackPanel{Orientation=Orientation.Horizontal,Spacing=6};line.Children.Add(new TextBlock{Text=i.ToString(),Width=38,VerticalAlignment=VerticalAlignment.Center,FontWeight=FontWeight.Bold});foreach(Control control in new Control[]{f,c,swatch,a,m,d,dp,spliceDistance,note})line.Children.Add(control);rows.Children.Add(new Border{Padding=new Thickness(5,3),Background=i%2==0?new SolidColorBrush(Color.Parse("#E9EEF3")):Brushes.White,Child=line});}message.Text=$"{pins} cavità. I pin non collegati possono restare vuoti.";}
 /// <summary>
 /// The suggested id is the first free prefix number, for example SPL002 when SPL001 exists. A
