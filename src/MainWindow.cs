@@ -182,9 +182,9 @@ public sealed partial class MainWindow : Window
                 var functionStack=new StackPanel{Spacing=2};
                 if(row.Wire!=null)
                 {
+                    // A TextBlock keeps an underscore (CAN_H): string content reads it as an access key.
                     var functionButton=new Button{Name="SheetFunction",DataContext=row,Content=new TextBlock{Text=row.Function},FontSize=12,FontWeight=FontWeight.SemiBold,Foreground=SheetInk,
                         Background=Brushes.Transparent,BorderThickness=new(0),Padding=new(0),HorizontalAlignment=HorizontalAlignment.Left};
-                    // A TextBlock keeps an underscore (CAN_H): string content reads it as an access key.
                     // The pinout opens the row's metadata node when it is a connector, and
                     // otherwise the connector shown on the sheet.
                     var source=row.MetadataNode?.Kind==NodeKind.Connector?row.MetadataNode:node;

@@ -259,8 +259,8 @@ public sealed class PrintComposerWindow : Window
             units.SelectedIndex = page.Centimeters ? 0 : 1;
             foreach (var node in OrderedConnectors())
             {
-                var check = new CheckBox { Name = "PrintConnector_" + node.Id, Content = new TextBlock { Text = $"{node.Name} · {node.PinCount} vie" }, IsChecked = page.ConnectorIds.Contains(node.Id) };
                 // The name goes in a TextBlock so an underscore is not taken as an access key.
+                var check = new CheckBox { Name = "PrintConnector_" + node.Id, Content = new TextBlock { Text = $"{node.Name} · {node.PinCount} vie" }, IsChecked = page.ConnectorIds.Contains(node.Id) };
                 // The handler captures this page and node. The Contains test keeps IDs unique.
                 // Only the preview refreshes, since the list text does not depend on connectors.
                 check.IsCheckedChanged += (_, _) => { if (loading) return; if (check.IsChecked == true) { if (!page.ConnectorIds.Contains(node.Id)) page.ConnectorIds.Add(node.Id); } else page.ConnectorIds.Remove(node.Id); SchedulePreview(); };
