@@ -38,7 +38,7 @@ public sealed partial class HarnessCanvas : Control {
             else if (node.Kind != NodeKind.Splice) DrawJunction(ctx, node, p);
         }
 
-        if (Tool == EditorTool.Harness && Selected is HarnessSegment selected &&
+        if (Tool == EditorTool.Select && Selected is HarnessSegment selected &&
             selected.PathStyle != "Lineare" &&
             Project.Nodes.Any(n => n.Id == selected.FromId) &&
             Project.Nodes.Any(n => n.Id == selected.ToId)) {
@@ -258,8 +258,8 @@ public sealed partial class HarnessCanvas : Control {
         var tag = LabelRect(n);
         DrawTag(ctx, n.Name.ToUpperInvariant(), tag.Position, selected);
         DrawLabel(ctx, n.Kind == NodeKind.Accessory ? ComponentCatalogItem.CategoryName(n.PartCategory) + " · " + n.ConnectorPart : $"{n.PinCount} WAY  ·  {n.ConnectorPart}", new Point(tag.X, tag.Bottom + 5), Color.Parse("#576B78"), 10);
-        if (selected && Tool == EditorTool.Harness) DrawRotationHandle(ctx, n);
-        if (selected && Tool == EditorTool.Harness) DrawResizeFrame(ctx, n);
+        if (selected && Tool == EditorTool.Select) DrawRotationHandle(ctx, n);
+        if (selected && Tool == EditorTool.Select) DrawResizeFrame(ctx, n);
     }
 
     private Point RotationHandle(HarnessNode node)
@@ -274,7 +274,7 @@ public sealed partial class HarnessCanvas : Control {
 
     private bool HitRotationHandle(Point position)
     {
-        if (Tool != EditorTool.Harness) return false;
+        if (Tool != EditorTool.Select) return false;
         // The hit radius of 14 is larger than the drawn radius of 10.
         return Selected is HarnessNode n && IsGraphic(n) && Distance(RotationHandle(n), position) <= 14;
     }
