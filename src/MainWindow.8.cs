@@ -388,7 +388,8 @@ public sealed partial class MainWindow : Window
                 wireVoltage.SelectionChanged += (_, _) => commit();
                 gauge.LostFocus += (_, _) => commit();
                 gauge.SelectionChanged += (_, _) => commit();
-                reserve.ValueChanged += (_, _) => { if (IsLoaded && IsPointerOver) commit(); };
+                // The user is at work in this table window (not the main window behind it).
+                reserve.ValueChanged += (_, _) => { if (window.IsLoaded && window.IsPointerOver) commit(); };
                 body.Children.Add(row);
             }
         }

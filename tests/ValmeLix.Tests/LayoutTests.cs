@@ -280,7 +280,7 @@ public class LayoutTests
         var table = s.Dialog();
         Assert.Equal("SOLTABEX | Fili nel tratto", table.Title);
         Assert.Single(table.GetVisualDescendants().OfType<Button>(), b => b.Name == "EditPhysicalWireRoute");
-        table.MouseMove(new Point(300, 300));
+        s.Window.MouseMove(new Point(-50, -50)); table.MouseMove(new Point(300, 300));   // the pointer is on the table, off the main window
         table.GetVisualDescendants().OfType<NumericUpDown>().First().Value = 275; TestApp.Pump();
         Assert.Equal(275, w.ExtraLengthMm);
         Studio.Press(table.GetVisualDescendants().OfType<Button>().First(b => b.Name == "EditPhysicalWireRoute"));
