@@ -281,8 +281,8 @@ public sealed partial class HarnessCanvas : Control
         }
         else if (Tool == EditorTool.Connector)
         {
-            // Only a connector with at most one attached segment, a free end, is converted.
-            if (node != null && node.Kind == NodeKind.Connector && Project.Segments.Count(s => s.FromId == node.Id || s.ToId == node.Id) <= 1)
+            // Only a junction with at most one attached segment, a free end, is converted.
+            if (node != null && node.Kind == NodeKind.Junction && Project.Segments.Count(s => s.FromId == node.Id || s.ToId == node.Id) <= 1)
             {
                 BeforeProjectChange?.Invoke();
                 ConvertFreeEndToConnector(node);

@@ -99,6 +99,23 @@ public class LayoutTests
     }
 
     [AvaloniaFact]
+    public void L4_QuickConnectorConvertsAFreeEndAndIsPlacedOnEmptyGround()
+    {
+        var project = Sample.Project();
+        var end = new HarnessNode { Name = "END9", Kind = NodeKind.Junction, X = 600, Y = 300 };
+        project.Nodes.Add(end); project.Segments.Add(new HarnessSegment { Id = "BE", FromId = project.Nodes[2].Id, ToId = end.Id, LengthMm = 90 });
+        var s = new Studio(project); end = s.P.Nodes.First(n => n.Id == end.Id);
+        s.Window.GetLogicalDescendants().OfType<MenuItem>().First(m => (m.Header as string)?.StartsWith("Connettore rapido") == true).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        s.Click(600, 300);                                 // right on the free end
+        Assert.Equal((NodeKind.Connector, "CON4", 2), (end.Kind, end.Name, end.PinCount));
+        s.Click(100, 200);                                 // an existing connector stays as it is
+        Assert.Equal(("A", "P-A"), (s.Node("A").Name, s.Node("A").ConnectorPart));
+        s.Click(703, 97);
+        Assert.Equal((700.0, 100.0, "CON5"), (s.P.Nodes.Last().X, s.P.Nodes.Last().Y, s.P.Nodes.Last().Name));
+        s.Window.Close();
+    }
+
+    [AvaloniaFact]
     public void L6_RotateResizeAndFlipWithHandlesKeysAndFields()
     {
         var s = new Studio(); var a = s.Node("A");
