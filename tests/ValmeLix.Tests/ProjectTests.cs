@@ -11,11 +11,7 @@ namespace ValmeLix.Tests;
 
 public class ProjectTests
 {
-    static MainWindow Open(string? path = null)
-    {
-        var window = new MainWindow { StartupProjectPath = path }; window.Show(); TestApp.Pump();
-        return window;
-    }
+    static MainWindow Open(string? path = null) => TestApp.Open(path);
 
     static TextBox Box(Visual root, int index) => root.GetVisualDescendants().OfType<TextBox>().ElementAt(index);
 

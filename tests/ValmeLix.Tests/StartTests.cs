@@ -21,7 +21,7 @@ public class StartTests
     public void AProjectPathOpensThatProject()
     {
         var path = Sample.Save(Sample.Project());
-        var window = new MainWindow { StartupProjectPath = ProjectFiles.FromArguments([path]) }; window.Show(); TestApp.Pump();
+        var window = TestApp.Open(ProjectFiles.FromArguments([path]));
         Assert.Contains("Prova", TestApp.Texts(window));
         Assert.DoesNotContain("NUOVO PROGETTO", TestApp.Texts(window));
         window.Close();

@@ -34,6 +34,14 @@ public static class TestApp
         Dispatcher.UIThread.RunJobs();
     }
 
+    /// <summary>Shows the main window and waits until the start project, if any, is loaded.</summary>
+    public static MainWindow Open(string? path = null)
+    {
+        var window = new MainWindow { StartupProjectPath = path }; window.Show(); Pump();
+        for (int i = 0; i < 200 && path != null && Field<string?>(window, "_filePath") == null; i++) Pump(1);
+        return window;
+    }
+
     public static T Find<T>(Visual root, string name) where T : Visual
         => root.GetVisualDescendants().OfType<T>().First(c => (c as Avalonia.Controls.Control)?.Name == name);
 
