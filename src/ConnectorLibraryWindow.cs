@@ -116,7 +116,9 @@ public sealed class ConnectorLibraryWindow : Window
 		main.Children.Add(_dimensions);
 
 		var layoutRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-		layoutRow.Children.Add(new TextBlock { Text = "Vista cablaggio", VerticalAlignment = VerticalAlignment.Center }); layoutRow.Children.Add(_layout);_layout.SelectionChanged+=(_,_)=>{Preview();if(!_loadingSaved&&_selectedKey!=null)_apply.IsEnabled=true;};_pinout.SelectionChanged+=(_,_)=>{if(!_loadingSaved&&_selectedKey!=null)_apply.IsEnabled=true;}; main.Children.Add(layoutRow);
+		layoutRow.Children.Add(new TextBlock { Text = "Vista cablaggio", VerticalAlignment = VerticalAlignment.Center }); layoutRow.Children.Add(_layout);_layout.SelectionChanged+=(_,_)=>{Preview();if(!_loadingSaved&&_selectedKey!=null)_apply.IsEnabled=true;};_pinout.SelectionChanged+=(_,_)=>{Preview(true);if(!_loadingSaved&&_selectedKey!=null)_apply.IsEnabled=true;}; main.Children.Add(layoutRow);
+		// The pinout view sits beside the wiring view; choosing it previews the pinout, whose orientation the buttons then edit.
+		layoutRow.Children.Add(new TextBlock { Text = "Vista pinout", VerticalAlignment = VerticalAlignment.Center }); layoutRow.Children.Add(_pinout);
 		var orientationRow=new StackPanel{Orientation=Orientation.Horizontal,Spacing=7};
 		orientationRow.Children.Add(_orientationInfo);orientationRow.Children.Add(_turnLeft);orientationRow.Children.Add(_turnRight);orientationRow.Children.Add(_flipHorizontal);orientationRow.Children.Add(_flipVertical);
 		_turnLeft.Click+=(_,_)=>ChangeOrientation(-1,null);_turnRight.Click+=(_,_)=>ChangeOrientation(1,null);_flipHorizontal.Click+=(_,_)=>ChangeOrientation(0,true);_flipVertical.Click+=(_,_)=>ChangeOrientation(0,false);
@@ -217,7 +219,7 @@ public sealed class ConnectorLibraryWindow : Window
 		var key=selected.Key;
 		var image=AssetPath(key);if(!File.Exists(image))return;
 		var imported=key.StartsWith("IMG_",StringComparison.Ordinal);
-		_layout.IsEnabled=!imported;_turnLeft.IsEnabled=_turnRight.IsEnabled=_flipHorizontal.IsEnabled=_flipVertical.IsEnabled=!imported;_unitFactor.IsEnabled=!imported;
+		_layout.IsEnabled=_pinout.IsEnabled=!imported;_turnLeft.IsEnabled=_turnRight.IsEnabled=_flipHorizontal.IsEnabled=_flipVertical.IsEnabled=!imported;_unitFactor.IsEnabled=!imported;
 		// IMG_ connectors have no 3D source. The orientation, view and unit controls stay
 		// disabled, and the method returns before _loadingSaved is set.
 		if(imported)
@@ -431,7 +433,7 @@ catch (Exception ex) { _info.Text = "Errore applicazione viste: " + ex.Message; 
 		if (files.Count == 0) return;
 		// Everything left from a previous selection or import is cleared, so Save and Preview see
 		// only the new model.
-		_layout.IsEnabled = _unitFactor.IsEnabled = _turnLeft.IsEnabled = _turnRight.IsEnabled = _flipHorizontal.IsEnabled = _flipVertical.IsEnabled = true; _import.IsEnabled = false; _store.IsEnabled = false; _insert.IsEnabled = false; _selectedKey = null; _renders = null;_technical=null;_step=false; _preview.Source = null;_apply.IsEnabled=false;_layoutQuarterTurns=_pinQuarterTurns=0;_layoutFlipH=_layoutFlipV=_pinFlipH=_pinFlipV=false;_previewingPinout=false;_refreshStyle.IsEnabled=false;_materials.IsEnabled=false; _info.Text = "Rendering in corso (potrebbe richiedere qualche secondo)...";
+		_layout.IsEnabled = _pinout.IsEnabled = _unitFactor.IsEnabled = _turnLeft.IsEnabled = _turnRight.IsEnabled = _flipHorizontal.IsEnabled = _flipVertical.IsEnabled = true; _import.IsEnabled = false; _store.IsEnabled = false; _insert.IsEnabled = false; _selectedKey = null; _renders = null;_technical=null;_step=false; _preview.Source = null;_apply.IsEnabled=false;_layoutQuarterTurns=_pinQuarterTurns=0;_layoutFlipH=_layoutFlipV=_pinFlipH=_pinFlipV=false;_previewingPinout=false;_refreshStyle.IsEnabled=false;_materials.IsEnabled=false; _info.Text = "Rendering in corso (potrebbe richiedere qualche secondo)...";
 		try
 		{
 			_temp = Path.Combine(Path.GetTempPath(), "FCMH_STL_" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(_temp);

@@ -155,13 +155,13 @@ internal static class Stl2DRenderer
         {
             int idx=y*W+x;if(float.IsNegativeInfinity(depth[idx])){logical.SetPixel(x,y,SKColors.Transparent);continue;}
             bool edge=false;
-            // Checking only the right and lower neighbours marks each pixel boundary once, on the
-            // left or upper pixel.
-            foreach(var(dx,dy)in new[]{(1,0),(0,1)})
+            // All four neighbours are checked, so the silhouette is marked on every side of the
+            // shape, the top and left included.
+            foreach(var(dx,dy)in new[]{(1,0),(0,1),(-1,0),(0,-1)})
             {
                 int nx=x+dx,ny=y+dy;
                 // Treat holes and the image boundary as background for the contour mask.
-                if(nx>=W||ny>=H||float.IsNegativeInfinity(depth[ny*W+nx])){edge=true;break;}
+                if(nx<0||ny<0||nx>=W||ny>=H||float.IsNegativeInfinity(depth[ny*W+nx])){edge=true;break;}
                 // |dot| below 0.78 means a crease of more than about 39°. The absolute value
                 // ignores normals flipped by winding.
                 int ni=ny*W+nx;if(MathF.Abs(depth[idx]-depth[ni])>depthTolerance||MathF.Abs(Vector3.Dot(normal[idx],normal[ni]))<.78f){edge=true;break;}
