@@ -431,6 +431,9 @@ catch (Exception ex) { _info.Text = "Errore applicazione viste: " + ex.Message; 
 	{
 		var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions { Title = "Seleziona STEP oppure STL", AllowMultiple = false, FileTypeFilter = new[] { new Avalonia.Platform.Storage.FilePickerFileType("Modelli 3D") { Patterns = new[] { "*.step", "*.stp", "*.stl", "*.zip" } } }});
 		if (files.Count == 0) return;
+		// The saved list drops its selection too: left selected, the refresh after SALVA would
+		// reload that connector in place of the new model.
+		_saved.SelectedIndex = -1;
 		// Everything left from a previous selection or import is cleared, so Save and Preview see
 		// only the new model.
 		_layout.IsEnabled = _pinout.IsEnabled = _unitFactor.IsEnabled = _turnLeft.IsEnabled = _turnRight.IsEnabled = _flipHorizontal.IsEnabled = _flipVertical.IsEnabled = true; _import.IsEnabled = false; _store.IsEnabled = false; _insert.IsEnabled = false; _selectedKey = null; _renders = null;_technical=null;_step=false; _preview.Source = null;_apply.IsEnabled=false;_layoutQuarterTurns=_pinQuarterTurns=0;_layoutFlipH=_layoutFlipV=_pinFlipH=_pinFlipV=false;_previewingPinout=false;_refreshStyle.IsEnabled=false;_materials.IsEnabled=false; _info.Text = "Rendering in corso (potrebbe richiedere qualche secondo)...";

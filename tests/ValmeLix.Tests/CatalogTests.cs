@@ -168,6 +168,9 @@ public class CatalogTests
         var temp = Temp(); var zip = Path.Combine(temp, "modello.zip"); var stl = MakeStl(temp);
         using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create)) archive.CreateEntryFromFile(stl, "cad/VLX-STL.stl");
         var window = OpenSample(); var library = LibraryWindow(window);
+        // A connector chosen from the saved list beforehand must not come back in place of the new model.
+        var saved = library.GetVisualDescendants().OfType<ComboBox>().First();
+        saved.SelectedItem = saved.ItemsSource!.Cast<object>().First(i => i.ToString()!.Contains("VLX-CN2-F")); TestApp.Pump();
         FakePicker.Queue(zip); TestApp.Click(library, "IMPORTA STEP / STL");
         Until(() => Shows(library, "STL elaborato."));
         Assert.Equal("VLX-STL", Box(library, "Codice prodotto").Text);
