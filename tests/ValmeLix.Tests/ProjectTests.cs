@@ -64,6 +64,7 @@ public class ProjectTests
         TestApp.Pump();
         Assert.StartsWith("Errore apertura: ", TestApp.Status(window));
         Assert.Equal("Prova", TestApp.Field<HarnessProject>(window, "_project").Name);
+        File.Delete(bad);
     }
 
     [AvaloniaFact]
