@@ -124,9 +124,8 @@ public sealed partial class MainWindow : Window
         if (!string.IsNullOrWhiteSpace(segment.Sleeve))
             menu.Items.Add(CableMenuItem("Rimuovi copertura", () => RemoveCovering(segment)));
         menu.Items.Add(CableMenuItem("Elimina tratto", DeleteSelected));
-        // Each right-click builds a new menu and replaces the previous one. The sleeve-dependent
-        // entries therefore follow the segment's current state.
-        _canvas.ContextMenu = menu;
+        // Each right-click builds and opens a new menu, so the sleeve-dependent entries follow the
+        // segment's current state; it is not left on the canvas for later right-clicks.
         menu.Open(_canvas);
     }
 
@@ -140,7 +139,6 @@ public sealed partial class MainWindow : Window
         menu.Items.Add(CableMenuItem("Seleziona copertura / guaina", async () => await ChooseCovering(segment)));
         if (!string.IsNullOrWhiteSpace(segment.Sleeve))
             menu.Items.Add(SleevePrintMenu(segment));
-        _canvas.ContextMenu = menu;
         menu.Open(_canvas);
     }
 

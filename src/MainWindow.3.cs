@@ -75,7 +75,9 @@ public sealed partial class MainWindow : Window
                     1.0,
                     1000.0)
             };
-            repeat.ValueChanged += (_, _) =>
+            // A typed value is committed when the field is left: a commit rebuilds the panel,
+            // which would drop the rest of the typing. The spinner arrows commit at once.
+            void CommitRepeat()
             {
                 if (!_updatingProperties && _canvas.Selected == segment &&
                     repeat.Value.HasValue)
@@ -83,7 +85,9 @@ public sealed partial class MainWindow : Window
                         segment,
                         (double)repeat.Value.Value,
                         segment.SleevePrintMultiplier);
-            };
+            }
+            repeat.ValueChanged += (_, _) => { if (!repeat.IsKeyboardFocusWithin) CommitRepeat(); };
+            repeat.LostFocus += (_, _) => CommitRepeat();
             _props.Children.Add(repeat);
 
             _props.Children.Add(new TextBlock { Text = "Moltiplicatore ripetizioni" });
@@ -100,7 +104,7 @@ public sealed partial class MainWindow : Window
                     0.25,
                     10.0)
             };
-            multiplier.ValueChanged += (_, _) =>
+            void CommitMultiplier()
             {
                 if (!_updatingProperties && _canvas.Selected == segment &&
                     multiplier.Value.HasValue)
@@ -108,7 +112,9 @@ public sealed partial class MainWindow : Window
                         segment,
                         segment.SleevePrintRepeatCm,
                         (double)multiplier.Value.Value);
-            };
+            }
+            multiplier.ValueChanged += (_, _) => { if (!multiplier.IsKeyboardFocusWithin) CommitMultiplier(); };
+            multiplier.LostFocus += (_, _) => CommitMultiplier();
             _props.Children.Add(multiplier);
             _props.Children.Add(new TextBlock
             {
@@ -393,7 +399,6 @@ public sealed partial class MainWindow : Window
         {
             menu.Items.Add(Item("Applica soffietto / giunto", async () =>
                 await ChooseAccessory(node)));
-            _canvas.ContextMenu = menu;
             menu.Open(_canvas);
             return;
         }
@@ -403,7 +408,6 @@ public sealed partial class MainWindow : Window
             menu.Items.Add(Item("Ribalta orizzontale", () => FlipSelected(true)));
             menu.Items.Add(Item("Ribalta verticale", () => FlipSelected(false)));
             menu.Items.Add(Item("Elimina", DeleteSelected));
-            _canvas.ContextMenu = menu;
             menu.Open(_canvas);
             return;
         }
@@ -419,7 +423,6 @@ public sealed partial class MainWindow : Window
         menu.Items.Add(Item("Ribalta orizzontale", () => FlipSelected(true)));
         menu.Items.Add(Item("Ribalta verticale", () => FlipSelected(false)));
         menu.Items.Add(Item("Elimina", DeleteSelected));
-        _canvas.ContextMenu = menu;
         menu.Open(_canvas);
     }
 

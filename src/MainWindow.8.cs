@@ -298,7 +298,7 @@ public sealed partial class MainWindow : Window
         var window = new Window
         {
             Title = segment is null ? "SOLTABEX | Percorsi dei fili" : "SOLTABEX | Fili nel tratto",
-            Width = 860,
+            Width = 1100,
             Height = 610,
             MinWidth = 680,
             MinHeight = 400,
@@ -329,11 +329,11 @@ public sealed partial class MainWindow : Window
                 // the full list but never in a segment view.
                 var ids = route?.Route.SegmentIds.ToList() ?? new List<string>();
                 if (segment is not null && !ids.Contains(segment.Id)) continue;
-                var row = new Grid { ColumnDefinitions = new ColumnDefinitions("120,190,100,150,110,*,130") };
+                var row = new Grid { ColumnDefinitions = new ColumnDefinitions("120,190,100,150,110,*,130,Auto") };
                 row.Children.Add(new TextBlock { Text = string.IsNullOrWhiteSpace(connection.Description) ? connection.Id : connection.Description, Margin = new Thickness(4), TextWrapping = TextWrapping.Wrap });
                 var from = new TextBox { Text = connection.FromConnector, Margin = new Thickness(4), MinWidth = 120 };
                 var to = new TextBox { Text = connection.ToConnector, Margin = new Thickness(4), MinWidth = 120 };
-                var wireVoltage = new ComboBox { Items = { "12VDC", "GND", "SENSE", "CAN L", "CAN H", "LIN", "PWM", "SCREEN" }, Text = connection.WireVoltageClass, IsEditable = true, Margin = new Thickness(4), MinWidth = 110 };
+                var wireVoltage = new ComboBox { Items = { "12VDC", "GND", "SENSE", "CAN L", "CAN H", "LIN", "PWM", "SCREEN" }, IsEditable = true, Text = connection.WireVoltageClass, Margin = new Thickness(4), MinWidth = 110 };
                 DockPanel.SetDock(from, Dock.Left);
                 DockPanel.SetDock(to, Dock.Right);
                 var connectorPanel = new DockPanel { Margin = new Thickness(4) };
@@ -348,7 +348,7 @@ public sealed partial class MainWindow : Window
                 terminals.Children.Add(new TextBlock { Text = "⇄", Margin = new Thickness(0, 8, 6, 0) });
                 terminals.Children.Add(new TextBlock { Text = connection.ToPin.ToString(), Margin = new Thickness(0, 8, 0, 0) });
                 row.Children.Add(terminals);
-                var gauge = new ComboBox { Items = { "AWG 16", "AWG 14", "AWG 12", "AWG 10", "AWG 8" }, Text = "AWG " + connection.WireGauge, IsEditable = true, Margin = new Thickness(4) };
+                var gauge = new ComboBox { Items = { "AWG 16", "AWG 14", "AWG 12", "AWG 10", "AWG 8" }, IsEditable = true, Text = "AWG " + connection.WireGauge, Margin = new Thickness(4) };
                 row.Children.Add(gauge);
                 var reserve = new NumericUpDown { Minimum = 0, Maximum = 10000, Increment = 25, Value = (decimal)connection.ExtraLengthMm, FormatString = "0 mm", Height = 32, Margin = new Thickness(4) };
                 row.Children.Add(reserve);
@@ -360,10 +360,11 @@ public sealed partial class MainWindow : Window
                 Grid.SetColumn(terminals, 2);
                 Grid.SetColumn(gauge, 3);
                 Grid.SetColumn(reserve, 4);
-                // Children[5] and Children[6] are the colour box and the voltage combo only
-                // because of the order of the Add calls above.
+                // Children[5], [6] and [7] are the colour box, the voltage combo and the route
+                // button only because of the order of the Add calls above.
                 Grid.SetColumn(row.Children[5], 5);
                 Grid.SetColumn(row.Children[6], 6);
+                Grid.SetColumn(row.Children[7], 7);
                 void commit()
                 {
                     // While either connector is blank, no field of the row is written, including

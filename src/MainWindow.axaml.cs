@@ -163,6 +163,8 @@ public sealed partial class MainWindow : Window
         int i = 1; while (_project.Wires.Any(w => w.Id.Equals($"W{i:000}", StringComparison.OrdinalIgnoreCase))) i++;
         // New wires start with the project's working allowance as their extra length.
         BeforeEdit();_project.Wires.Add(new HarnessWire { Id = $"W{i:000}", ExtraLengthMm = _project.WorkingAllowanceMm });_tabs.SelectedIndex = 2; RefreshViews();
+        // A wire with no ends has no row in tab 03; the full wire list gives it its ends.
+        _ = ShowPhysicalWires();
     }
     private void RefreshViews()
     {

@@ -141,7 +141,7 @@ public sealed partial class MainWindow : Window
         exportPdf.Click += async (_, _) => await ExportHarnessPdf(connectors[selector.SelectedIndex].Id, false, false);
         // The CSV is built from the visible list captured here, not from every wire in the
         // project. A cancelled picker returns null, and then nothing is written.
-        export.Click += async (_, _) => { var file = await TopLevel.GetTopLevel(this)!.StorageProvider.SaveFilePickerAsync(new() { Title = "Esporta scheda di cablaggio", SuggestedFileName = "scheda-di-cablaggio-attuale.csv" }); if (file != null) { await using var writer = new StreamWriter(await file.OpenWriteAsync()); await writer.WriteAsync(HarnessDocuments.WireCsv(_project, connectors[selector.SelectedIndex].Id, visible, _sheetCentimeters)); } };
+        export.Click += async (_, _) => await ExportDocumentCsv("scheda-di-cablaggio-attuale.csv", HarnessDocuments.WireRows(_project, connectors[selector.SelectedIndex].Id, visible, _sheetCentimeters));
         HarnessNode SelectedWiringNode()=>connectors[Math.Clamp(selector.SelectedIndex,0,connectors.Count-1)];
         void Render()
         {
@@ -269,7 +269,7 @@ public sealed partial class MainWindow : Window
         exportPdf.Click += async (_, _) => await ExportHarnessPdf(null, true, false);
         // The export writes the captured visible list, not the full materials set, matching the
         // tooltip on the button.
-        export.Click += async (_, _) => { var file = await TopLevel.GetTopLevel(this)!.StorageProvider.SaveFilePickerAsync(new() { Title = "Esporta materiali", SuggestedFileName = "distinta-dei-materiali-attuale.csv" }); if (file != null) { await using var writer = new StreamWriter(await file.OpenWriteAsync()); await writer.WriteAsync(HarnessDocuments.MaterialCsv(_project, visible)); } };
+        export.Click += async (_, _) => await ExportDocumentCsv("distinta-dei-materiali-attuale.csv", HarnessDocuments.MaterialRows(_project, visible));
         void show(HarnessMaterialRow item)
         {
             var p = new StackPanel { Spacing=8 };

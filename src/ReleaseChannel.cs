@@ -44,7 +44,7 @@ public sealed class ReleaseChannel
 public static class AppPaths
 {
     public static string DataRoot => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         ReleaseChannel.Current.ProfileName);
     public static string CurrentVersion
     {

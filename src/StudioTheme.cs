@@ -16,7 +16,7 @@ internal static class StudioTheme
 {
     public static event Action? Changed;
     private static string SettingsPath => Path.Combine(AppPaths.DataRoot, "studio-appearance.json");
-    public static string Finish { get; private set; } = "Antracite WELNEVIK";
+    public static string Finish { get; private set; } = "Antracite FCM";
     public static int GridSize { get; private set; } = 14;
     /// <summary>
     /// These brushes are shared instances. Palette changes their Color in place, so controls
@@ -62,7 +62,7 @@ internal static class StudioTheme
     public static void Set(string finish, int gridSize)
     {
         // Changed fires only after the brushes are updated, so handlers see the new colours.
-        Finish = finish == "Grigio titanio" ? finish : "Antracite WELNEVIK"; GridSize = Math.Clamp(gridSize, 8, 28); Palette(); Changed?.Invoke();
+        Finish = finish == "Grigio titanio" ? finish : "Antracite FCM"; GridSize = Math.Clamp(gridSize, 8, 28); Palette(); Changed?.Invoke();
     }
 
     public static void Save()

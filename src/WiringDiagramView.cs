@@ -190,7 +190,8 @@ internal static class WiringDiagramView
             // Fits the wire's bounding box with a 50 px margin per side, capped at 120%. The 100
             // px floor on width and height avoids dividing by zero for straight wires.
             ApplyZoom(Math.Min(1.2, Math.Min((viewport.Bounds.Width - 100) / Math.Max(100, width), (viewport.Bounds.Height - 100) / Math.Max(100, height))));
-            // Runs after ApplyZoom, so scale is already the new value.
+            // Laid out first, so the scroll extent has the new size; scale is already the new value.
+            viewport.UpdateLayout();
             viewport.Offset = new Vector(Math.Max(0, minX * scale - 50), Math.Max(0, minY * scale - 50));
         });
         var freePins = new CheckBox { Content = "Pin liberi", IsChecked = project.DiagramShowAllPins, VerticalAlignment = VerticalAlignment.Center };

@@ -10,11 +10,17 @@ namespace ValmeLix.Controls;
 
 public sealed partial class HarnessCanvas : Control
 {
-    public void AddCatalogConnector(string key, string part, int pinCount)
+    /// <summary>The first CONn that no point uses, ignoring case.</summary>
+    string FreeConnectorName()
     {
         var number = 1;
         while (Project.Nodes.Any(n => string.Equals(n.Name, $"CON{number}", StringComparison.OrdinalIgnoreCase))) number++;
-        var node = new HarnessNode { Name = $"CON{number}", Kind = NodeKind.Connector, ConnectorVisualKey = key, ConnectorPart = part, PinCount = pinCount, X = 260, Y = 230 };
+        return $"CON{number}";
+    }
+
+    public void AddCatalogConnector(string key, string part, int pinCount)
+    {
+        var node = new HarnessNode { Name = FreeConnectorName(), Kind = NodeKind.Connector, ConnectorVisualKey = key, ConnectorPart = part, PinCount = pinCount, X = 260, Y = 230 };
         var defaults = ConnectorLibraryWindow.GetAnchorDefaults(key);
         node.CableExitX = defaults.X;
         node.CableExitY = defaults.Y;
@@ -102,7 +108,7 @@ public sealed partial class HarnessCanvas : Control
         // through to the 90 mm fit below. If a color image exists without colorRenderVersion 1,
         // imageWidthMm wins and height follows the pixel aspect. For example, 40 mm on an 800x400
         // image gives 40x20 mm.
-        try { var infoPath = Path.Combine(ConnectorLibraryWindow.Root, n.ConnectorVisualKey, "info.json"); if (File.Exists(infoPath)) { using var doc = JsonDocument.Parse(File.ReadAllText(infoPath)); var root = doc.RootElement; if (root.TryGetProperty("modelWidthMm", out var w) && root.TryGetProperty("modelHeightMm", out var h) && root.TryGetProperty("modelDepthMm", out var depth)) { var model = (Width: w.GetDouble(), Height: h.GetDouble(), Depth: depth.GetDouble()); var view = root.TryGetProperty("view", out var viewProperty) ? viewProperty.GetInt32() : 2; (width, height) = Stl2DRenderer.ViewDimensions(model, view); } var colorRendered = root.TryGetProperty("colorRenderVersion", out var version) && version.GetInt32() == 1; if (File.Exists(ConnectorLibraryWindow.ColorAssetPath(n.ConnectorVisualKey)) && !colorRendered) { var imageWidth = root.TryGetProperty("imageWidthMm", out var imageWidthValue) ? imageWidthValue.GetDouble() : 0; if (imageWidth > 0) { width = imageWidth; height = imageWidth * pixelH / pixelW; } else if (width > 0 && height > 0) { var pixelScale = Math.Max(width, height) / Math.Max(pixelW, pixelH); width = pixelW * pixelScale; height = pixelH * pixelScale; } } } } catch { }
+        try { var infoPath = Path.Combine(ConnectorLibraryWindow.Root, n.ConnectorVisualKey, "info.json"); if (File.Exists(infoPath)) { using var doc = JsonDocument.Parse(File.ReadAllText(infoPath)); var root = doc.RootElement; if (root.TryGetProperty("modelWidthMm", out var w) && root.TryGetProperty("modelHeightMm", out var h) && root.TryGetProperty("modelDepthMm", out var depth)) { var model = (Width: w.GetDouble(), Height: h.GetDouble(), Depth: depth.GetDouble()); var view = root.TryGetProperty("view", out var viewProperty) ? viewProperty.GetInt32() : 2; (width, height) = Stl2DRenderer.ViewDimensions(model, view); if (root.TryGetProperty("layoutTurns", out var turns) && turns.GetInt32() % 2 != 0) (width, height) = (height, width); } var colorRendered = root.TryGetProperty("colorRenderVersion", out var version) && version.GetInt32() == 1; if (File.Exists(ConnectorLibraryWindow.ColorAssetPath(n.ConnectorVisualKey)) && !colorRendered) { var imageWidth = root.TryGetProperty("imageWidthMm", out var imageWidthValue) ? imageWidthValue.GetDouble() : 0; if (imageWidth > 0) { width = imageWidth; height = imageWidth * pixelH / pixelW; } else if (width > 0 && height > 0) { var pixelScale = Math.Max(width, height) / Math.Max(pixelW, pixelH); width = pixelW * pixelScale; height = pixelH * pixelScale; } } } } catch { }
         var legacyScale = 1.0; try { var infoPath = Path.Combine(ConnectorLibraryWindow.Root, n.ConnectorVisualKey, "info.json"); if (File.Exists(infoPath)) { using var doc = JsonDocument.Parse(File.ReadAllText(infoPath)); if (doc.RootElement.TryGetProperty("modelUnitScale", out var s)) legacyScale = Math.Clamp(s.GetDouble(), .001, 1000); } } catch { }
         // imageWidthMm is already in millimetres, so the model unit scale must not apply to it. A
         // missing file just throws here and is ignored.

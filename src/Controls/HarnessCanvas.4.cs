@@ -47,8 +47,7 @@ public sealed partial class HarnessCanvas : Control
     /// A free end is a junction with at most one segment, within 30 px; the nearest one is taken.
     /// </summary>
     HarnessNode? NearbyFreeEnd(Point screen,HarnessNode?except=null)=>Project.Nodes.Where(n=>n.Kind==NodeKind.Junction&&n!=except&&Project.Segments.Count(seg=>seg.FromId==n.Id||seg.ToId==n.Id)<=1).Select(n=>new{n,Gap=Distance(ToScreen(n.X,n.Y),screen)}).Where(x=>x.Gap<=30).OrderBy(x=>x.Gap).Select(x=>x.n).FirstOrDefault();
-    // Named before its kind changes, so it is not counted twice (as a new quick connector is not).
-    void ConvertFreeEndToConnector(HarnessNode node) {node.Name=$"CON{Project.Nodes.Count(n=>n.Kind==NodeKind.Connector)+1}";node.Kind=NodeKind.Connector;node.ConnectorPart="Modello da definire";node.PinCount=2;}
+    void ConvertFreeEndToConnector(HarnessNode node) {node.Name=FreeConnectorName();node.Kind=NodeKind.Connector;node.ConnectorPart="Modello da definire";node.PinCount=2;}
     /// <summary>
     /// After rewiring, segments with both ends on the connector are dropped.
     /// </summary>

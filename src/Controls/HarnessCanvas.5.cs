@@ -39,7 +39,7 @@ public sealed partial class HarnessCanvas : Control
             }
 
             var contextNode = HitNode(point);
-            if (contextNode?.Kind is NodeKind.Connector or NodeKind.Accessory)
+            if (contextNode?.Kind is NodeKind.Connector or NodeKind.Junction or NodeKind.Accessory)
             {
                 SetSelection(contextNode);
                 ConnectorContextRequested?.Invoke(contextNode);
@@ -301,9 +301,8 @@ public sealed partial class HarnessCanvas : Control
                     return;
                 }
                 var world = ToWorld(point);
-                // The name number is one more than the current connector count, and the position
-                // is snapped to the grid.
-                var n = new HarnessNode { Name = $"CON{Project.Nodes.Count(x => x.Kind == NodeKind.Connector) + 1}", Kind = NodeKind.Connector, X = Snap(world.X), Y = Snap(world.Y), PinCount = 2, ConnectorPart = "Modello da definire" };
+                // The name is the first free CONn, and the position is snapped to the grid.
+                var n = new HarnessNode { Name = FreeConnectorName(), Kind = NodeKind.Connector, X = Snap(world.X), Y = Snap(world.Y), PinCount = 2, ConnectorPart = "Modello da definire" };
                 BeforeProjectChange?.Invoke();
                 Project.Nodes.Add(n);
                 SetSelection(n);

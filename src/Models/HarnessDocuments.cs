@@ -146,8 +146,8 @@ public static class HarnessDocuments
         // sleeving.
         return rows.OrderBy(r => Array.IndexOf(order, r.Category)).ThenBy(r => r.Code).ThenBy(r => r.Description).ToList();
     }
-    /// <summary>The construction sheet of one connector, with the given (visible) rows.</summary>
-    public static string WireCsv(HarnessProject p, string connectorId, List<HarnessSheetRow> rows, bool centimeters = false)
+    /// <summary>The CSV rows of one connector's construction sheet, with the given (visible) rows.</summary>
+    public static List<IEnumerable<string>> WireRows(HarnessProject p, string connectorId, List<HarnessSheetRow> rows, bool centimeters = false)
     {
         var n = p.Nodes.First(x => x.Id == connectorId);
         var data = new List<IEnumerable<string>>
@@ -167,10 +167,10 @@ public static class HarnessDocuments
             r.Wire?.Id ?? "",
             r.Via
         }));
-        return Csv(data);
+        return data;
     }
-    /// <summary>The bill of materials with the given (visible) rows.</summary>
-    public static string MaterialCsv(HarnessProject p, List<HarnessMaterialRow> rows)
+    /// <summary>The CSV rows of the bill of materials, with the given (visible) rows.</summary>
+    public static List<IEnumerable<string>> MaterialRows(HarnessProject p, List<HarnessMaterialRow> rows)
     {
         var data = new List<IEnumerable<string>>
         {
@@ -181,7 +181,7 @@ public static class HarnessDocuments
             m.Category,m.Code,m.Description,m.Quantity is { } q ? Number(q) : "DA DEFINIRE",m.Unit,m.References,
             m.Missing?"DA COMPLETARE":"",m.Detail
         }));
-        return Csv(data);
+        return data;
     }
     public static string Csv(IEnumerable<IEnumerable<string>> rows)
         => string.Join("\r\n", rows.Select(row => string.Join(";", row.Select(value => "\"" + SafeCell(value).Replace("\"", "\"\"") + "\""))))+"\r\n";

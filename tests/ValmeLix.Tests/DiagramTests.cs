@@ -213,7 +213,12 @@ public class DiagramTests
         Menu(w, "Aggiungi filo");
         var wire = Project(w).Wires.Last();
         Assert.Equal(("W004", "", "", 250.0), (wire.Id, wire.FromConnector, wire.ToConnector, wire.ExtraLengthMm));
-        Assert.Equal(2, Tabs(w).SelectedIndex);
+        var list = Dialog(w);                              // the wire list opens to give the new wire its ends
+        Assert.Equal("SOLTABEX | Percorsi dei fili", list.Title);
+        var ends = list.GetVisualDescendants().OfType<DockPanel>().Last(d => d.Children.OfType<TextBox>().Count() == 2).Children.OfType<TextBox>().ToList();
+        ends[0].Text = "A"; ends[1].Text = "C"; ends[1].RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent)); TestApp.Pump();
+        Assert.Equal(("A", "C"), (wire.FromConnector, wire.ToConnector));
+        list.Close();
     }
 
     [AvaloniaFact]
@@ -233,7 +238,7 @@ public class DiagramTests
         Click(w, "MODIFICA PINOUT (2 vie)");
         Assert.EndsWith("PINOUT EDITOR - A", Dialog(w).Title); Dialog(w).Close(); TestApp.Pump();
         w.MouseDown(point, MouseButton.Right); w.MouseUp(point, MouseButton.Right); TestApp.Pump();
-        layout.ContextMenu!.Items.OfType<MenuItem>().First(m => m.Header as string == "Modifica pinout").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent)); TestApp.Pump();
+        TestApp.Shown!.Items.OfType<MenuItem>().First(m => m.Header as string == "Modifica pinout").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent)); TestApp.Pump();
         Assert.EndsWith("PINOUT EDITOR - A", Dialog(w).Title); Dialog(w).Close(); TestApp.Pump();
     }
 

@@ -107,6 +107,8 @@ public class DocumentJobTests
         Assert.Equal("\"CONNETTORE\";\"A\";\"CODICE\";\"P-A\";\"VIE\";\"2\"", lines[1]);
         Assert.StartsWith("\"2\";\"GND\";\"\";\"\";\"s\";\"220\";", lines[3]);
         Assert.Contains("\"W002\"", lines[3]);
+        Picker.Next = "/proc/version"; Click(Named(window, "SheetExport"));   // a place that can't be written
+        Until(() => TestApp.Status(window).StartsWith("Errore esportazione: "));
         window.Close();
     }
 
@@ -279,7 +281,7 @@ public class DocumentJobTests
             if (method!.Name != nameof(IStorageProvider.SaveFilePickerAsync)) return method.Invoke(Files, args);
             var path = Next; Next = null;
             if (path == null) return Task.FromResult<IStorageFile?>(null);
-            File.WriteAllBytes(path, []);
+            if (!File.Exists(path)) File.WriteAllBytes(path, []);
             return Files.TryGetFileFromPathAsync(new Uri(path));
         }
     }

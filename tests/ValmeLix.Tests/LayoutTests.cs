@@ -39,13 +39,13 @@ public class LayoutTests
             for (int i = 1; i <= 4; i++) Window.MouseMove(At(x0 + (x1 - x0) * i / 4, y0 + (y1 - y0) * i / 4));
             Window.MouseUp(At(x1, y1), button); TestApp.Pump();
         }
-        public void RightClick(double x, double y) { Window.MouseDown(At(x, y), MouseButton.Right); Window.MouseUp(At(x, y), MouseButton.Right); TestApp.Pump(); }
+        public void RightClick(double x, double y) { TestApp.Shown = null; Window.MouseDown(At(x, y), MouseButton.Right); Window.MouseUp(At(x, y), MouseButton.Right); TestApp.Pump(); }
         public HarnessNode Node(string name) => P.Nodes.First(n => n.Name == name);
         public HarnessSegment Seg(string id) => P.Segments.First(s => s.Id == id);
         public bool Says(string text) => TestApp.Texts(Window).Any(t => t.Contains(text));
         public static void Press(Avalonia.Controls.Button b) { b.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent)); TestApp.Pump(); }
         public Avalonia.Controls.Button Button(string startsWith) => Window.GetLogicalDescendants().OfType<Avalonia.Controls.Button>().First(b => b.Content?.ToString()?.StartsWith(startsWith) == true);
-        public void Menu(string header) { var item = ((ContextMenu)Canvas.ContextMenu!).Items.OfType<MenuItem>().First(m => (string?)m.Header == header); item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent)); ((ContextMenu)Canvas.ContextMenu!).Close(); TestApp.Pump(); }
+        public void Menu(string header) { var item = TestApp.Shown!.Items.OfType<MenuItem>().First(m => (string?)m.Header == header); item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent)); TestApp.Shown.Close(); TestApp.Pump(); }
         public TextBox FieldAfter(string label)
         {
             var all = Window.GetLogicalDescendants().OfType<Control>().Where(c => c is TextBlock or TextBox).ToList();
@@ -107,11 +107,14 @@ public class LayoutTests
         var s = new Studio(project); end = s.P.Nodes.First(n => n.Id == end.Id);
         s.Window.GetLogicalDescendants().OfType<MenuItem>().First(m => (m.Header as string)?.StartsWith("Connettore rapido") == true).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         s.Click(600, 300);                                 // right on the free end
-        Assert.Equal((NodeKind.Connector, "CON4", 2), (end.Kind, end.Name, end.PinCount));
+        Assert.Equal((NodeKind.Connector, "CON1", 2), (end.Kind, end.Name, end.PinCount));
         s.Click(100, 200);                                 // an existing connector stays as it is
         Assert.Equal(("A", "P-A"), (s.Node("A").Name, s.Node("A").ConnectorPart));
         s.Click(703, 97);
-        Assert.Equal((700.0, 100.0, "CON5"), (s.P.Nodes.Last().X, s.P.Nodes.Last().Y, s.P.Nodes.Last().Name));
+        Assert.Equal((700.0, 100.0, "CON2"), (s.P.Nodes.Last().X, s.P.Nodes.Last().Y, s.P.Nodes.Last().Name));
+        s.Window.KeyPress(Key.Delete, RawInputModifiers.None); TestApp.Pump();
+        s.Click(703, 297);                                 // the deleted CON2's name is free again
+        Assert.Equal(["CON1", "CON2"], s.P.Nodes.Where(n => n.Name.StartsWith("CON")).Select(n => n.Name));
         s.Window.Close();
     }
 
@@ -264,7 +267,9 @@ public class LayoutTests
         Assert.Same(boot, s.Canvas.Selected);
         s.P.Segments.Single(x => x.Id == "JC").ToId = boot.Id;  // a segment ending on the boot reaches C
         Assert.True(HarnessRouting.Resolve(s.P, s.P.Wires[2]).IsValid);
-        s.Window.Close();
+        s.RightClick(300, 200);                            // a branch point offers a boot
+        Assert.Contains(TestApp.Shown!.Items.OfType<MenuItem>(), m => (string?)m.Header == "Applica soffietto / giunto");
+        TestApp.Shown.Close(); s.Window.Close();
     }
 
     [AvaloniaFact]
@@ -291,7 +296,8 @@ public class LayoutTests
     [AvaloniaFact]
     public void L16_WiresThroughASegment_ReserveEdited_ManualRouteChosenAndItsLengthShown()
     {
-        var s = new Studio(); var w = s.P.Wires[0];
+        var p = Sample.Project(); p.Wires[0].WireGauge = 22; p.Wires[0].WireVoltageClass = "SENSE";
+        var s = new Studio(p); var w = s.P.Wires[0];
         s.Click(440, 200);
         Studio.Press(TestApp.Find<Button>(s.Window, "SegmentPhysicalWires"));
         var table = s.Dialog();
@@ -299,7 +305,7 @@ public class LayoutTests
         Assert.Single(table.GetVisualDescendants().OfType<Button>(), b => b.Name == "EditPhysicalWireRoute");
         s.Window.MouseMove(new Point(-50, -50)); table.MouseMove(new Point(300, 300));   // the pointer is on the table, off the main window
         table.GetVisualDescendants().OfType<NumericUpDown>().First().Value = 275; TestApp.Pump();
-        Assert.Equal(275, w.ExtraLengthMm);
+        Assert.Equal((275.0, 22, "SENSE"), (w.ExtraLengthMm, w.WireGauge, w.WireVoltageClass));   // the row's combos show and keep them
         Studio.Press(table.GetVisualDescendants().OfType<Button>().First(b => b.Name == "EditPhysicalWireRoute"));
         var route = s.Dialog();
         TestApp.Find<ComboBox>(route, "WireRouteMode").SelectedItem = "Manuale";

@@ -90,15 +90,15 @@ public class DocumentTests
     }
 
     [Fact]
-    public void SheetWalksThroughASpliceAndWireCsvWritesTheRows()
+    public void SheetWalksThroughASpliceAndItsCsvRowsHoldIt()
     {
         var p = Sample.Project(); var a = p.Nodes[0];
         var rows = HarnessDocuments.Sheet(p, a, true);
         Assert.Contains(rows, r => r.Depth == 1 && r.Via == "S" && r.Destination == "C" && r.DestinationPin == 1);
-        var csv = HarnessDocuments.WireCsv(p, a.Id, rows);
+        var csv = HarnessDocuments.Csv(HarnessDocuments.WireRows(p, a.Id, rows));
         Assert.Contains("\"RAMO\"", csv);
         Assert.Contains("\"1\";\"DA COMPILARE\";\"\";\"1\";\"B\";\"450\"", csv);
-        Assert.Contains("\"TAGLIO_CM\"", HarnessDocuments.WireCsv(p, a.Id, rows, true));
+        Assert.Contains("\"TAGLIO_CM\"", HarnessDocuments.Csv(HarnessDocuments.WireRows(p, a.Id, rows, true)));
     }
 
     [Fact]
@@ -110,7 +110,7 @@ public class DocumentTests
         Assert.Contains(rows, r => r.Category == "Spine" && r.Code == "DA DEFINIRE" && r.Missing && r.References == "B");
         Assert.Contains(rows, r => r.Category == "Fili" && r.Description.StartsWith("Nero") && r.References == "W002, W003" && r.Quantity == 0.4);
         Assert.Contains(rows, r => r.Category == "Giunzioni e terminali" && r.Description == "Terminale · M6");
-        var csv = HarnessDocuments.MaterialCsv(p, rows.Where(r => r.Category == "Spine").ToList());
+        var csv = HarnessDocuments.Csv(HarnessDocuments.MaterialRows(p, rows.Where(r => r.Category == "Spine").ToList()));
         Assert.Contains("\"Spine\";\"DA DEFINIRE\"", csv);
         Assert.DoesNotContain("\"Fili\"", csv);
     }

@@ -145,6 +145,12 @@ public class ProjectTests
         var file = Path.Combine(TestApp.DataHome, "ValmeLix", "studio-appearance.json");
         Assert.Contains("Grigio titanio", File.ReadAllText(file));
         Assert.Equal(("Grigio titanio", 20), (StudioTheme.Finish, StudioTheme.GridSize));
+        ComboBox Finish() { TestApp.Menu(window, "Aspetto dello studio"); return TestApp.Find<ComboBox>(window.OwnedWindows.Last(), "StudioFinish"); }
+        Finish().SelectedItem = "Antracite FCM";
+        TestApp.Click(window.OwnedWindows.Last(), "ApplyStudioAppearance");
+        typeof(StudioTheme).TypeInitializer!.Invoke(null, null);   // a restart reads the settings file again
+        Assert.Equal("Antracite FCM", Finish().SelectedItem);
+        window.OwnedWindows.Last().Close();
         StudioTheme.Set("Antracite FCM", 14); StudioTheme.Save();
     }
 

@@ -24,8 +24,12 @@ public static class TestApp
         Environment.SetEnvironmentVariable("NO_PROXY", "127.0.0.1,localhost");
         // Window tests don't look for updates at start; the update tests turn it on.
         new UpdatePreferences { Automatic = false }.Save();
+        MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((menu, _) => Shown = menu);
         return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
+
+    /// <summary>The context menu opened last (the canvas opens its menus without keeping them).</summary>
+    public static ContextMenu? Shown;
 
     /// <summary>Runs queued UI work, including what awaited handlers posted.</summary>
     public static void Pump(int rounds = 10)
