@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
                     1000.0)
             };
             // A typed value is committed when the field is left: a commit rebuilds the panel,
-            // which would drop the rest of the typing. The spinner arrows commit at once.
+            // which would drop the rest of the typing. A spin commits once its step is applied.
             void CommitRepeat()
             {
                 if (!_updatingProperties && _canvas.Selected == segment &&
@@ -88,6 +88,7 @@ public sealed partial class MainWindow : Window
             }
             repeat.ValueChanged += (_, _) => { if (!repeat.IsKeyboardFocusWithin) CommitRepeat(); };
             repeat.LostFocus += (_, _) => CommitRepeat();
+            repeat.Spinned += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(CommitRepeat);
             _props.Children.Add(repeat);
 
             _props.Children.Add(new TextBlock { Text = "Moltiplicatore ripetizioni" });
@@ -115,6 +116,7 @@ public sealed partial class MainWindow : Window
             }
             multiplier.ValueChanged += (_, _) => { if (!multiplier.IsKeyboardFocusWithin) CommitMultiplier(); };
             multiplier.LostFocus += (_, _) => CommitMultiplier();
+            multiplier.Spinned += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(CommitMultiplier);
             _props.Children.Add(multiplier);
             _props.Children.Add(new TextBlock
             {
