@@ -86,7 +86,6 @@ public sealed partial class MainWindow : Window
                         (double)repeat.Value.Value,
                         segment.SleevePrintMultiplier);
             }
-            repeat.ValueChanged += (_, _) => { if (!repeat.IsKeyboardFocusWithin) CommitRepeat(); };
             repeat.LostFocus += (_, _) => CommitRepeat();
             repeat.Spinned += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(CommitRepeat);
             _props.Children.Add(repeat);
@@ -114,7 +113,6 @@ public sealed partial class MainWindow : Window
                         segment.SleevePrintRepeatCm,
                         (double)multiplier.Value.Value);
             }
-            multiplier.ValueChanged += (_, _) => { if (!multiplier.IsKeyboardFocusWithin) CommitMultiplier(); };
             multiplier.LostFocus += (_, _) => CommitMultiplier();
             multiplier.Spinned += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(CommitMultiplier);
             _props.Children.Add(multiplier);

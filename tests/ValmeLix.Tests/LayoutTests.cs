@@ -202,8 +202,10 @@ public class LayoutTests
         s.Click(440, 200);
         s.Call("ApplyCovering", jb, new ComponentCatalogItem { Key = "COV1", Part = "DR-25 1/2", Manufacturer = "TE", Category = "Covering" });
         Assert.Equal(("DR-25 1/2", "COV1"), (jb.Sleeve, jb.SleeveCatalogKey));
-        s.Logical<NumericUpDown>("SleevePrintRepeatCm").Value = 10; TestApp.Pump();
-        s.Logical<NumericUpDown>("SleevePrintMultiplier").Value = 0.5m; TestApp.Pump();
+        foreach (var (name, value) in new[] { ("SleevePrintRepeatCm", 10m), ("SleevePrintMultiplier", 0.5m) })
+        {   // a typed value lands when the field is left
+            var field = s.Logical<NumericUpDown>(name); field.Value = value; field.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent)); TestApp.Pump();
+        }
         Assert.Equal(200, SleevePrinting.PitchMm(jb));
         var arc = new HarnessArc(s.Canvas.SurfacePath(jb));
         var marks = (System.Collections.IList)typeof(HarnessCanvas).GetMethod("SleeveMarkingPositions", BindingFlags.Instance | BindingFlags.NonPublic)!
