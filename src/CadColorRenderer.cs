@@ -95,8 +95,8 @@ internal static class CadColorRenderer
     {
         0 => new(p.Y, -p.Z, p.X),
         1 => new(-p.Y, -p.Z, -p.X),
-        2 => new(p.X, -p.Z, p.Y),
-        3 => new(-p.X, -p.Z, -p.Y),
+        2 => new(-p.X, -p.Z, p.Y),
+        3 => new(p.X, -p.Z, -p.Y),
         4 => new(p.X, -p.Y, p.Z),
         _ => new(-p.X, -p.Y, -p.Z)
     };

@@ -156,7 +156,8 @@ public sealed class CadMaterialsWindow : Window
         _parts.SelectedIndex = 0;
         Opened += async (_, _) => await RefreshPreview();
         // _closed stops a preview still rendering from touching the detached image or status text.
-        Closed += (_, _) => { _closed = true; _preview.Source = null; _bitmap?.Dispose(); };
+        // The scratch folder goes with the window.
+        Closed += (_, _) => { _closed = true; _preview.Source = null; _bitmap?.Dispose(); try { if (_scratch != null) Directory.Delete(_scratch, true); } catch { } };
     }
 
     /// <summary>
@@ -202,6 +203,7 @@ public sealed class CadMaterialsWindow : Window
             // Reading the file into memory leaves preview.png free to be overwritten by the next
             // preview.
             using var stream = new MemoryStream(await File.ReadAllBytesAsync(image));
+            if (_closed) return;
             var next = new Bitmap(stream);
             // The new bitmap is shown before the old one is disposed, so the image never holds a
             // disposed bitmap.

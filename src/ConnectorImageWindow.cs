@@ -164,9 +164,9 @@ public sealed class ConnectorImageWindow : Window
             // closes.
             _tempFolder ??= Path.Combine(Path.GetTempPath(), "FCMH_IMAGE_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_tempFolder);
-            // Every import writes to this same name, replacing the previous file when the
-            // extension matches.
-            string file = Path.Combine(_tempFolder, "source" + Path.GetExtension(files[0].Name));
+            // Every import writes a file of its own, so a failed import leaves the current source
+            // intact.
+            string file = Path.Combine(_tempFolder, "source_" + Guid.NewGuid().ToString("N") + Path.GetExtension(files[0].Name));
             await using (var input = await files[0].OpenReadAsync())
             {
                 // The length is only known for seekable streams, so this early check can be

@@ -390,7 +390,7 @@ if(_selectedKey!=key)return;
 _renders=renders;_apply.IsEnabled=true;Preview();_info.Text="Viste nere rigenerate. Scegli la vista e premi APPLICA VISTE ALLA SPINA.";
 }
 catch(Exception ex){_info.Text="Errore rigenerazione: "+ex.Message;Program.LogCrash("STL regenerate",ex);}
-finally{_refreshStyle.IsEnabled=true;}
+finally{if(_selectedKey==key)_refreshStyle.IsEnabled=true;}
 }
 private void ApplyViews()
 {
@@ -419,7 +419,7 @@ File.WriteAllText(infoPath, root.ToJsonString(new JsonSerializerOptions { WriteI
 // Drops the canvas copy of the old image. Drawings already placed show the new view only after
 // reinsertion.
 ValmeLix.Controls.HarnessCanvas.InvalidateConnectorImage(_selectedKey);
-_apply.IsEnabled = false; RefreshSaved();
+_apply.IsEnabled = false; RefreshSaved(); _saved.SelectedItem = _saved.Items.OfType<SavedConnector>().FirstOrDefault(x => x.Key == _selectedKey);
 _info.Text = "Viste aggiornate nella libreria. Reinserisci la spina o riapri il progetto per vedere la nuova vista nel Layout Drawing.";
 // APPLICA is now disabled, so the colour-render branch of Preview can match again.
 Preview();
@@ -439,6 +439,8 @@ catch (Exception ex) { _info.Text = "Errore applicazione viste: " + ex.Message; 
 		_layout.IsEnabled = _pinout.IsEnabled = _unitFactor.IsEnabled = _turnLeft.IsEnabled = _turnRight.IsEnabled = _flipHorizontal.IsEnabled = _flipVertical.IsEnabled = true; _import.IsEnabled = false; _store.IsEnabled = false; _insert.IsEnabled = false; _selectedKey = null; _renders = null;_technical=null;_step=false; _preview.Source = null;_apply.IsEnabled=false;_layoutQuarterTurns=_pinQuarterTurns=0;_layoutFlipH=_layoutFlipV=_pinFlipH=_pinFlipV=false;_previewingPinout=false;_refreshStyle.IsEnabled=false;_materials.IsEnabled=false; _info.Text = "Rendering in corso (potrebbe richiedere qualche secondo)...";
 		try
 		{
+			// The previous import's folder is no longer used once a new import starts.
+			try { if (_temp != null) Directory.Delete(_temp, true); } catch { }
 			_temp = Path.Combine(Path.GetTempPath(), "FCMH_STL_" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(_temp);
 			var path = Path.Combine(_temp, "input" + Path.GetExtension(files[0].Name));
 			await using (var input = await files[0].OpenReadAsync()) await using (var output = File.Create(path)) await input.CopyToAsync(output);
@@ -493,6 +495,8 @@ catch (Exception ex) { _info.Text = "Errore applicazione viste: " + ex.Message; 
 			// This is read before info.json is rewritten below, because the new JSON has no
 			// colorRenderVersion and the earlier value would be lost.
 			if(File.Exists(infoPath0))updatingColorRender=System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(infoPath0))?["colorRenderVersion"]?.GetValue<int>() is 1 or 2;
+			// The cable exit stored for this key is written back after the rewrite.
+			var anchors=File.Exists(infoPath0)?GetAnchorDefaults(key):((double X,double Y)?)null;
 			for (var i = 0; i < _renders.Length; i++) File.Copy(_renders[i], Path.Combine(folder, $"VIEW_{i}.png"), true);
 			File.WriteAllBytes(AssetPath(key),TransformPng(_renders[view],_layoutQuarterTurns,_layoutFlipH,_layoutFlipV));
 			var transformedPinout=TransformPng(_technical!=null?_technical[pinview]:_renders[pinview],_pinQuarterTurns,_pinFlipH,_pinFlipV);
@@ -510,7 +514,7 @@ catch (Exception ex) { _info.Text = "Errore applicazione viste: " + ex.Message; 
 			// The colour render runs for STL, or for STEP only when ColorMesh.stl exists. It runs
 			// only when there is no COLOR.png yet or when the earlier one was made here (version 1
 			// or 2). The second write replaces the info.json written just before it.
-			File.WriteAllText(Path.Combine(folder, "info.json"), json); if((!_step||File.Exists(Path.Combine(folder,"ColorMesh.stl")))&&(!File.Exists(ColorAssetPath(key))||updatingColorRender)){RenderColor(folder,view);var colorInfo=System.Text.Json.Nodes.JsonNode.Parse(json)!.AsObject();colorInfo["colorRenderVersion"]=_step&&File.Exists(Path.Combine(folder,"ColorMesh.fcm"))?2:1;if(_step&&File.Exists(Path.Combine(folder,"cad_materials.json")))colorInfo["colorSource"]=CadMaterials.Load(folder).Description;File.WriteAllText(Path.Combine(folder,"info.json"),colorInfo.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));} _selectedKey = key; _store.IsEnabled = false; _insert.IsEnabled=true;_materials.IsEnabled=File.Exists(Path.Combine(folder,"ColorMesh.fcm")); RefreshSaved(); _info.Text = "Salvato con tutte e sei le viste. Premi INSERISCI NEL DISEGNO.";
+			File.WriteAllText(Path.Combine(folder, "info.json"), json); if((!_step||File.Exists(Path.Combine(folder,"ColorMesh.stl")))&&(!File.Exists(ColorAssetPath(key))||updatingColorRender)){RenderColor(folder,view);var colorInfo=System.Text.Json.Nodes.JsonNode.Parse(json)!.AsObject();colorInfo["colorRenderVersion"]=_step&&File.Exists(Path.Combine(folder,"ColorMesh.fcm"))?2:1;if(_step&&File.Exists(Path.Combine(folder,"cad_materials.json")))colorInfo["colorSource"]=CadMaterials.Load(folder).Description;File.WriteAllText(Path.Combine(folder,"info.json"),colorInfo.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));} if(anchors is { } a)SaveAnchorDefaults(key,a.X,a.Y); _selectedKey = key; _store.IsEnabled = false; _insert.IsEnabled=true;_materials.IsEnabled=File.Exists(Path.Combine(folder,"ColorMesh.fcm")); RefreshSaved(); _info.Text = "Salvato con tutte e sei le viste. Premi INSERISCI NEL DISEGNO.";
 		}
 		catch (Exception ex) { _info.Text = "Errore salvataggio: " + ex.Message; Program.LogCrash("STL save",ex); }
 	}
@@ -563,7 +567,7 @@ catch (Exception ex) { _info.Text = "Errore applicazione viste: " + ex.Message; 
 			Preview();
 			_info.Text=result.Description+" Premi "+(_selectedKey==null?"SALVA IN LIBRERIA.":"APPLICA VISTE ALLA SPINA.");
 		}
-		catch(Exception ex){_info.Text="Aggiornamento colori non riuscito: "+ex.Message;Program.LogCrash("CAD materials",ex);}
+		catch(Exception ex){_info.Text="Aggiornamento colori non riuscito: "+ex.Message;Program.LogCrash("CAD materials",ex);_store.IsEnabled=_selectedKey==null;}
 		finally{_materials.IsEnabled=true;_import.IsEnabled=true;}
 	}
 	/// <summary>

@@ -58,8 +58,9 @@ internal sealed class HarnessLayoutPdf : IDisposable
         // position, then by name. A connector missing from the snapshot sorts as Y = 0.
         connectors = [.. p.Nodes.Where(n => n.Kind == NodeKind.Connector && (o.ConnectorId == null || n.Id == o.ConnectorId)).OrderBy(n => n.Id == p.MasterConnectorId ? 0 : 1).ThenBy(n => s.Nodes.TryGetValue(n.Id, out var pn) ? pn.Y : 0).ThenBy(n => n.Name)];
         // A connector that was asked for but not found is an error, not an empty document.
-        if (o.ConnectorId != null && connectors.Count == 0) throw new InvalidOperationException("La spina selezionata non è presente nel progetto.");
-        Plan();
+        // On failure the image, paint and typefaces are released here, as no caller can dispose.
+        if (o.ConnectorId != null && connectors.Count == 0) { Dispose(); throw new InvalidOperationException("La spina selezionata non è presente nel progetto."); }
+        try { Plan(); } catch { Dispose(); throw; }
     }
     private string Number(double n) => HarnessDocuments.Number(n);
 

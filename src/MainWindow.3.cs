@@ -433,9 +433,18 @@ public sealed partial class MainWindow : Window
             BeforeEdit();
             _project.Segments.RemoveAll(s => s.Id == segment.Id);
             // Removing a segment creates a free endpoint.  Never leave that
-            // free extremity behind.
-            _project.Nodes.RemoveAll(n => n.Kind == NodeKind.Junction &&
-                !_project.Segments.Any(s => s.FromId == n.Id || s.ToId == n.Id));
+            // free extremity behind; its accessories are detached where they are drawn.
+            foreach (var free in _project.Nodes.Where(n => n.Kind == NodeKind.Junction &&
+                !_project.Segments.Any(s => s.FromId == n.Id || s.ToId == n.Id)).ToList())
+            {
+                _project.Nodes.Remove(free);
+                foreach (var accessory in _project.Nodes.Where(n => n.Kind == NodeKind.Accessory && n.AttachedNodeId == free.Id))
+                {
+                    accessory.X = free.X + accessory.AccessoryOffsetX;
+                    accessory.Y = free.Y + accessory.AccessoryOffsetY;
+                    accessory.AttachedNodeId = "";
+                }
+            }
             _canvas.ClearSelection();
             RefreshViews();
             _status.Text =

@@ -211,6 +211,20 @@ public sealed partial class MainWindow : Window
         _props.Children.Add(group);
     }
 
+    /// <summary>Opens the group as _studioPropertyGroups says and stores the user's later choice.</summary>
+    private Expander RememberExpanded(Expander group)
+    {
+        group.IsExpanded = _studioPropertyGroups.GetValueOrDefault(group.Name!);
+        group.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == Expander.IsExpandedProperty)
+            {
+                _studioPropertyGroups[group.Name!] = group.IsExpanded;
+            }
+        };
+        return group;
+    }
+
     private void RestyleStudioProperties(object? selected)
     {
         // Snapshot taken before any change, because the loop below removes children from _props
@@ -306,25 +320,25 @@ public sealed partial class MainWindow : Window
         }
         if (transform.Children.Count > 0)
         {
-            _props.Children.Add(new Expander
+            _props.Children.Add(RememberExpanded(new Expander
             {
                 Name = "StudioTransform",
                 Header = "Trasforma spina",
                 Content = transform,
                 Background = StudioTheme.Panel,
                 HorizontalAlignment = HorizontalAlignment.Stretch
-            });
+            }));
         }
         if (extra.Children.Count > 0)
         {
-            _props.Children.Add(new Expander
+            _props.Children.Add(RememberExpanded(new Expander
             {
                 Name = "StudioComponentOptions",
                 Header = "Altre proprietà e uscita cavi",
                 Content = extra,
                 Background = StudioTheme.Panel,
                 HorizontalAlignment = HorizontalAlignment.Stretch
-            });
+            }));
         }
     }
 }

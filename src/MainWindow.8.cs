@@ -352,7 +352,8 @@ public sealed partial class MainWindow : Window
                 row.Children.Add(gauge);
                 var reserve = new NumericUpDown { Minimum = 0, Maximum = 10000, Increment = 25, Value = (decimal)connection.ExtraLengthMm, FormatString = "0 mm", Height = 32, Margin = new Thickness(4) };
                 row.Children.Add(reserve);
-                row.Children.Add(new TextBox { Text = connection.Color, Margin = new Thickness(4) });
+                var color = new TextBox { Text = connection.Color, Margin = new Thickness(4) };
+                row.Children.Add(color);
                 row.Children.Add(wireVoltage);
                 row.Children.Add(WireRouteButton(connection));
                 Grid.SetColumn(row.Children[0], 0);
@@ -374,10 +375,12 @@ public sealed partial class MainWindow : Window
                     connection.FromConnector = from.Text.Trim();
                     connection.ToConnector = to.Text.Trim();
                     connection.WireVoltageClass = wireVoltage.Text?.Trim() ?? "";
+                    connection.Color = color.Text?.Trim() ?? "";
                     connection.ExtraLengthMm = (double)(reserve.Value ?? 0);
                     var wireSize = (gauge.Text ?? "").Replace("AWG", "").Trim();
-                    // "AWG 12" → 12; a blank field or "DA DEFINIRE" stores 0.
-                    connection.WireGauge = wireSize.Length == 0 || wireSize == "DA DEFINIRE" ? 0 : int.Parse(wireSize);
+                    // "AWG 12" → 12; a blank field or "DA DEFINIRE" stores 0; any other text keeps the
+                    // stored gauge.
+                    connection.WireGauge = wireSize.Length == 0 || wireSize == "DA DEFINIRE" ? 0 : int.TryParse(wireSize, out var awg) ? awg : connection.WireGauge;
                     RefreshViews();
                     // Refresh rebuilds every row, discarding the controls that just fired. A wire
                     // whose route no longer crosses the segment drops out of the view.
@@ -385,6 +388,7 @@ public sealed partial class MainWindow : Window
                 }
                 from.LostFocus += (_, _) => commit();
                 to.LostFocus += (_, _) => commit();
+                color.LostFocus += (_, _) => commit();
                 wireVoltage.LostFocus += (_, _) => commit();
                 wireVoltage.SelectionChanged += (_, _) => commit();
                 gauge.LostFocus += (_, _) => commit();

@@ -71,9 +71,8 @@ public sealed class PrintComposerWindow : Window
             : connectorId != null || materialsOnly || source.PrintPages.Count == 0
                 ? HarnessWorkbook.DefaultPrintPages(project, connectorId, materialsOnly)
                 : Copy(source.PrintPages);
-        // The unit choice applies only when the project has no saved pages; saved pages keep their
-        // own unit.
-        if (source.PrintPages.Count == 0)
+        // The unit choice applies to freshly generated pages; saved pages keep their own unit.
+        if (wiringOnly || connectorId != null || materialsOnly || source.PrintPages.Count == 0)
             foreach (var page in pages)
                 page.Centimeters = centimeters;
         Title = "FC QUAMERIA | Componi stampe - " + source.HarnessName;

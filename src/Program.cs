@@ -219,7 +219,9 @@ public sealed class ComponentCatalogWindow : Window
             _insert.IsEnabled = false;
             _part.Text = "Nessun risultato";
             _preview.Source = null;
-            _details.Text = "Prova un altro codice o modifica i filtri.";
+            _materialPreview.IsVisible = false;
+            // An empty catalogue keeps its load error in the details.
+            if (_items.Count > 0) _details.Text = "Prova un altro codice o modifica i filtri.";
         }
     }
 

@@ -56,7 +56,7 @@ internal static class Stl2DRenderer
     /// 0/1 look along X, 2/3 along Y, and 4/5 along Z, each pair mirrored. A larger depth is nearer
     /// the viewer.
     /// </summary>
-    private static Vector3 Project(Vector3 v,int view)=>view switch{0=>new(v.Y,-v.Z,v.X),1=>new(-v.Y,-v.Z,-v.X),2=>new(v.X,-v.Z,v.Y),3=>new(-v.X,-v.Z,-v.Y),4=>new(v.X,-v.Y,v.Z),_=>new(-v.X,-v.Y,-v.Z)};
+    private static Vector3 Project(Vector3 v,int view)=>view switch{0=>new(v.Y,-v.Z,v.X),1=>new(-v.Y,-v.Z,-v.X),2=>new(-v.X,-v.Z,v.Y),3=>new(v.X,-v.Z,-v.Y),4=>new(v.X,-v.Y,v.Z),_=>new(-v.X,-v.Y,-v.Z)};
     public static (double X,double Y,double Z) GetDimensions(string input)
     {
         var v=Load(input).SelectMany(t=>new[]{t.A,t.B,t.C}).ToArray();

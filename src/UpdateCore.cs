@@ -107,8 +107,9 @@ get
    using var buffer=new MemoryStream();var chunk=new byte[8192];int read;
    while((read=await input.ReadAsync(chunk,cancellation))>0){if(buffer.Length+read>65536)throw new InvalidDataException("Manifest troppo grande.");buffer.Write(chunk,0,read);}
    var manifest=Encoding.UTF8.GetString(buffer.ToArray());var release=VerifyManifest(manifest,channel);
-   // Returns null when the installed version is equal or newer, so nothing is downloaded.
-   if(Version.Parse(release.Version)<=Version.Parse(installedVersion))return null;
+   // Returns null when the installed version is equal or newer, so nothing is downloaded. A zero
+   // fourth part is dropped, so 1.2.0.0 equals 1.2.0.
+   if(Version.Parse(Version.Parse(release.Version).ToString(3))<=Version.Parse(installedVersion))return null;
    var uri=InstallerUri(feed,release);Directory.CreateDirectory(cache);
    var target=Path.Combine(cache,"FCM-Update-"+release.Version+".exe");var manifestPath=Path.Combine(cache,"FCM-Update-"+release.Version+".json");
    // A cached installer is reused only if it still matches the size and hash. The manifest is
@@ -160,8 +161,7 @@ get
   private static string InstalledVersion(string executable)
   {
 #pragma warning disable CA1416
-   // Three parts, the same form as release versions, so the string comparison after installing can
-   // match.
+   // Three parts, the form the release version is reduced to for the comparison after installing.
    var version=FileVersionInfo.GetVersionInfo(executable);return new Version(version.FileMajorPart,version.FileMinorPart,version.FileBuildPart).ToString();
 #pragma warning restore CA1416
   }
@@ -200,7 +200,7 @@ get
     if(!File.Exists(target)||job.Channel is not("stable"or"local-demo"))throw new InvalidDataException("Installazione non trovata.");
     var manifest=await File.ReadAllTextAsync(job.ManifestPath);var release=UpdateService.VerifyManifest(manifest,job.Channel);
     if(!await UpdateService.VerifyInstaller(job.InstallerPath,release))throw new InvalidDataException("Installer non integro.");
-    var current=InstalledVersion(target);if(Version.Parse(release.Version)<=Version.Parse(current))throw new InvalidDataException("La versione non è più recente.");
+    var current=InstalledVersion(target);if(Version.Parse(Version.Parse(release.Version).ToString(3))<=Version.Parse(current))throw new InvalidDataException("La versione non è più recente.");
     try
     {
      // GetProcessById throws ArgumentException when the parent has already exited, and that case
@@ -217,8 +217,8 @@ get
     using var setup=Process.Start(setupInfo)??throw new IOException("Installer non avviato.");
     await setup.WaitForExitAsync();if(setup.ExitCode!=0)throw new IOException("Installer terminato con codice "+setup.ExitCode);
     // The file version of the installed executable is checked after setup, not just the
-    // installer's exit code.
-    if(InstalledVersion(target)!=release.Version)throw new IOException("Versione installata inattesa.");
+    // installer's exit code. Both sides are compared in three parts.
+    if(InstalledVersion(target)!=Version.Parse(release.Version).ToString(3))throw new IOException("Versione installata inattesa.");
     await File.WriteAllTextAsync(Path.Combine(job.DataRoot,"update-result.json"),JsonSerializer.Serialize(new{success=true,version=release.Version,completedAt=DateTimeOffset.UtcNow}));
     Process.Start(new ProcessStartInfo(target){UseShellExecute=true,WorkingDirectory=job.InstallDirectory});
     return 0;

@@ -155,9 +155,9 @@ def main():
         raise SystemExit("installer not found: " + args.installer)
     if not os.path.isfile(args.key):
         raise SystemExit("private key not found: " + args.key)
-    # Three parts: the worker compares the installed N.N.N as a string.
-    if not re.fullmatch(r"\d+\.\d+\.\d+", args.version):
-        raise SystemExit("version must be N.N.N")
+    # Three parts, or four when the fourth is 0, as the program's manifest check accepts.
+    if not re.fullmatch(r"\d+\.\d+\.\d+(\.0)?", args.version):
+        raise SystemExit("version must be N.N.N or N.N.N.0")
     if args.installer_name is not None and not re.fullmatch(r"[A-Za-z0-9._-]+\.exe", args.installer_name, re.IGNORECASE):
         raise SystemExit("--installer-name must be a plain file name ending in .exe")
 

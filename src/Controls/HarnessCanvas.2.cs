@@ -10,12 +10,12 @@ namespace ValmeLix.Controls;
 
 public sealed partial class HarnessCanvas : Control
 {
-    /// <summary>The first CONn that no point uses, ignoring case.</summary>
-    string FreeConnectorName()
+    /// <summary>The first CONn (or other prefix) that no point uses, ignoring case.</summary>
+    string FreeConnectorName(string prefix = "CON")
     {
         var number = 1;
-        while (Project.Nodes.Any(n => string.Equals(n.Name, $"CON{number}", StringComparison.OrdinalIgnoreCase))) number++;
-        return $"CON{number}";
+        while (Project.Nodes.Any(n => string.Equals(n.Name, $"{prefix}{number}", StringComparison.OrdinalIgnoreCase))) number++;
+        return $"{prefix}{number}";
     }
 
     public void AddCatalogConnector(string key, string part, int pinCount)
@@ -51,12 +51,12 @@ public sealed partial class HarnessCanvas : Control
     public void AddCatalogAccessory(string key, string part, string category)
     {
         var selected = Selected as HarnessNode;
-        var node = new HarnessNode { Name = $"ACC{Project.Nodes.Count(n => n.Kind == NodeKind.Accessory) + 1}", Kind = NodeKind.Accessory,
+        var node = new HarnessNode { Name = FreeConnectorName("ACC"), Kind = NodeKind.Accessory,
             ConnectorVisualKey = key, ConnectorPart = part, PartCategory = category, PinCount = 0,
             FrontVisible = false, X = (selected?.X ?? 260) - 70, Y = selected?.Y ?? 230 };
-        // An accessory attached to a connector or accessory takes its position and rotation with
-        // zero offset. Otherwise it sits 70 left of the selection or at the default spot.
-        if (selected != null && selected.Kind is NodeKind.Connector or NodeKind.Accessory)
+        // An accessory attached to a connector, accessory or branch point takes its position and
+        // rotation with zero offset. Otherwise it sits 70 left of the selection or at the default spot.
+        if (selected != null && selected.Kind is NodeKind.Connector or NodeKind.Accessory or NodeKind.Junction)
         {
             node.AttachedNodeId = selected.Id;
             node.AccessoryOffsetX = 0;
@@ -111,8 +111,9 @@ public sealed partial class HarnessCanvas : Control
         try { var infoPath = Path.Combine(ConnectorLibraryWindow.Root, n.ConnectorVisualKey, "info.json"); if (File.Exists(infoPath)) { using var doc = JsonDocument.Parse(File.ReadAllText(infoPath)); var root = doc.RootElement; if (root.TryGetProperty("modelWidthMm", out var w) && root.TryGetProperty("modelHeightMm", out var h) && root.TryGetProperty("modelDepthMm", out var depth)) { var model = (Width: w.GetDouble(), Height: h.GetDouble(), Depth: depth.GetDouble()); var view = root.TryGetProperty("view", out var viewProperty) ? viewProperty.GetInt32() : 2; (width, height) = Stl2DRenderer.ViewDimensions(model, view); if (root.TryGetProperty("layoutTurns", out var turns) && turns.GetInt32() % 2 != 0) (width, height) = (height, width); } var colorRendered = root.TryGetProperty("colorRenderVersion", out var version) && version.GetInt32() == 1; if (File.Exists(ConnectorLibraryWindow.ColorAssetPath(n.ConnectorVisualKey)) && !colorRendered) { var imageWidth = root.TryGetProperty("imageWidthMm", out var imageWidthValue) ? imageWidthValue.GetDouble() : 0; if (imageWidth > 0) { width = imageWidth; height = imageWidth * pixelH / pixelW; } else if (width > 0 && height > 0) { var pixelScale = Math.Max(width, height) / Math.Max(pixelW, pixelH); width = pixelW * pixelScale; height = pixelH * pixelScale; } } } } catch { }
         var legacyScale = 1.0; try { var infoPath = Path.Combine(ConnectorLibraryWindow.Root, n.ConnectorVisualKey, "info.json"); if (File.Exists(infoPath)) { using var doc = JsonDocument.Parse(File.ReadAllText(infoPath)); if (doc.RootElement.TryGetProperty("modelUnitScale", out var s)) legacyScale = Math.Clamp(s.GetDouble(), .001, 1000); } } catch { }
         // imageWidthMm is already in millimetres, so the model unit scale must not apply to it. A
-        // missing file just throws here and is ignored.
-        try { using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(ConnectorLibraryWindow.Root, n.ConnectorVisualKey, "info.json"))); if (File.Exists(ConnectorLibraryWindow.ColorAssetPath(n.ConnectorVisualKey)) && doc.RootElement.TryGetProperty("imageWidthMm", out var iw) && iw.GetDouble() > 0) legacyScale = 1.0; } catch { }
+        // colour render (version 1) is sized from the model, so it keeps the scale. A missing file
+        // just throws here and is ignored.
+        try { using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(ConnectorLibraryWindow.Root, n.ConnectorVisualKey, "info.json"))); if (File.Exists(ConnectorLibraryWindow.ColorAssetPath(n.ConnectorVisualKey)) && doc.RootElement.TryGetProperty("imageWidthMm", out var iw) && iw.GetDouble() > 0 && !(doc.RootElement.TryGetProperty("colorRenderVersion", out var rv) && rv.GetInt32() == 1)) legacyScale = 1.0; } catch { }
         width *= legacyScale;
         height *= legacyScale;
         var absoluteScale = Math.Clamp(n.ConnectorScale, .25, 6);

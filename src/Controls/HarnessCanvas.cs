@@ -303,6 +303,12 @@ public sealed partial class HarnessCanvas : Control
         if (_drawOrigin is not null && target is not null && Project.Segments.Any(s =>
             (s.FromId == _drawOrigin.Id && s.ToId == target.Id) || (s.ToId == _drawOrigin.Id && s.FromId == target.Id))) return false;
         if (_drawOrigin is null && _branchSource is null) return false;
+        // A segment hit within 3.5% of an end reuses that end's node, so it gets the same
+        // self-loop and duplicate checks as a node hit.
+        string? hitEndId = hit.Item1 is null ? null : hit.Item3 <= 0.035 ? hit.Item1.FromId : hit.Item3 >= 0.965 ? hit.Item1.ToId : null;
+        string? startId = _drawOrigin?.Id ?? (_branchFraction <= 0.035 ? _branchSource!.FromId : _branchFraction >= 0.965 ? _branchSource!.ToId : null);
+        if (hitEndId is not null && (hitEndId == startId || Project.Segments.Any(s =>
+            (s.FromId == startId && s.ToId == hitEndId) || (s.ToId == startId && s.FromId == hitEndId)))) return false;
         if (_branchSource is not null && target is not null)
         {
             // A branch within 3.5% of either end reuses that end's node. These thresholds must

@@ -60,7 +60,7 @@ public static class HarnessAnalysis
         }
         // Only origin cavities are checked, grouped by trimmed upper-case connector name and pin.
         // Pin 0 is never flagged.
-        foreach (var entry in project.Wires.Where(w => project.Nodes.Any(n => n.Kind == NodeKind.Connector && n.Name.Equals(w.FromConnector, StringComparison.OrdinalIgnoreCase))).GroupBy(w => ((w.FromConnector ?? "").Trim().ToUpperInvariant(), w.FromPin)))
+        foreach (var entry in project.Wires.Where(w => project.Nodes.Any(n => n.Kind == NodeKind.Connector && n.Name.Equals((w.FromConnector ?? "").Trim(), StringComparison.OrdinalIgnoreCase))).GroupBy(w => ((w.FromConnector ?? "").Trim().ToUpperInvariant(), w.FromPin)))
             if (entry.Key.Item2 > 0 && entry.Count() > 1) errors.Add($"Cavità {entry.Key.Item1}/{entry.Key.Item2}: {entry.Count()} fili in partenza; verificare eventuale giunta.");
         // Every copy of a duplicated name adds the same message, and the Distinct below keeps one.
         foreach (var node in project.Nodes.Where(n => n.IsElectrical))

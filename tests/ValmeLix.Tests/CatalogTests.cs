@@ -217,7 +217,7 @@ public class CatalogTests
         // Technical views outline the part on every side, the top and left edges included.
         using var tech = SKBitmap.Decode(Path.Combine(folder, "TECH_VIEW_2.png"));
         bool Dark(int x, int y) { var c = tech.GetPixel(x, y); return c.Alpha > 127 && c.Red < 64; }
-        Assert.Contains(Enumerable.Range(0, 20), y => Dark(tech.Width / 4, y));
+        Assert.Contains(Enumerable.Range(0, 20), y => Dark(tech.Width * 3 / 4, y));
         Assert.Contains(Enumerable.Range(0, 20), x => Dark(x, tech.Height * 3 / 4));
         window.Close();
     }
@@ -249,10 +249,12 @@ public class CatalogTests
         var saved = CadMaterials.Load(folder);
         Assert.Equal([[200, 45, 39], [50, 109, 171]], saved.Parts.Select(p => p.Rgb));
         Assert.True(saved.UserVerified);
-        // The +Y wiring view now shows the body in red.
+        // The +Y wiring view now shows the body in red, and the blue +X cylinder on its left.
         using var color = SKBitmap.Decode(Path.Combine(folder, "COLOR.png"));
-        var middle = color.GetPixel(color.Width / 4, color.Height / 2);
+        var middle = color.GetPixel(color.Width * 3 / 4, color.Height / 2);
         Assert.True(middle.Red > 2 * middle.Green && middle.Red > 2 * middle.Blue, middle.ToString());
+        var left = color.GetPixel(color.Width / 16, color.Height / 2);
+        Assert.True(left.Blue > 2 * left.Red, left.ToString());
         window.Close();
     }
 

@@ -273,6 +273,10 @@ public class DiagramTests
         Assert.Equal(("B", 2, "IGN1", "Verde", "18", "Rame nudo"), (mirrored.Destination, mirrored.DestinationPin, mirrored.Function, mirrored.Color, mirrored.Awg, mirrored.Material));
         var toS = p.Wires.Single(x => x.FromConnector == "B" && x.FromPin == 3);
         Assert.Equal(("S", 0, 12.5), (toS.ToConnector, toS.ToPin, toS.SpliceDistanceMm));
+        mirrored.Function = "CAN H";                    // C/2 gets a function of its own
+        var again = Pinout(w, 1150, 190); Click(again, "SALVA PINOUT");
+        Assert.DoesNotContain(again, w.OwnedWindows);
+        Assert.Equal("CAN H", Node(w, "C").Pins.Single(x => x.Number == 2).Function);
     }
 
     [AvaloniaFact]

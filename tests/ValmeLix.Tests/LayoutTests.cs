@@ -76,6 +76,9 @@ public class LayoutTests
         s.Drag(527.5, 200, 300, 400);                     // B's right port → C
         var port = s.P.Segments.Last();
         Assert.Equal((s.Node("B").Id, s.Node("C").Id, 0.5), (port.FromId, port.ToId, port.FromAttachment!.X));
+        s.Node("B").X = 800; s.Tool(EditorTool.Harness); count = s.P.Segments.Count;
+        s.Drag(300, 400, 762, 200);                       // C → the B end of J1–B: C–B already joined
+        Assert.Equal(count, s.P.Segments.Count);
         s.Window.Close();
     }
 
@@ -271,7 +274,15 @@ public class LayoutTests
         Assert.True(HarnessRouting.Resolve(s.P, s.P.Wires[2]).IsValid);
         s.RightClick(300, 200);                            // a branch point offers a boot
         Assert.Contains(TestApp.Shown!.Items.OfType<MenuItem>(), m => (string?)m.Header == "Applica soffietto / giunto");
-        TestApp.Shown.Close(); s.Window.Close();
+        TestApp.Shown.Close();
+        s.P.Segments.RemoveAll(x => x.Id != "AJ");          // J1 is left with AJ alone
+        s.Click(300, 200); s.Canvas.AddCatalogAccessory("BOOT2", "202K121", "Boot");
+        var joint = s.P.Nodes.Last();
+        Assert.Equal(s.Node("J1").Id, joint.AttachedNodeId);
+        s.Click(200, 200); s.Window.KeyPress(Key.Delete, RawInputModifiers.None); TestApp.Pump();   // AJ goes, and J1 with it
+        Assert.DoesNotContain(s.P.Nodes, n => n.Name == "J1");
+        Assert.Equal(("", 300.0, 200.0), (joint.AttachedNodeId, joint.X, joint.Y));
+        s.Window.Close();
     }
 
     [AvaloniaFact]
@@ -308,6 +319,11 @@ public class LayoutTests
         s.Window.MouseMove(new Point(-50, -50)); table.MouseMove(new Point(300, 300));   // the pointer is on the table, off the main window
         table.GetVisualDescendants().OfType<NumericUpDown>().First().Value = 275; TestApp.Pump();
         Assert.Equal((275.0, 22, "SENSE"), (w.ExtraLengthMm, w.WireGauge, w.WireVoltageClass));   // the row's combos show and keep them
+        var colour = table.GetVisualDescendants().OfType<TextBox>().First(t => t.Text == "Rosso");
+        Studio.Commit(colour, "Blu");
+        var gauge = table.GetVisualDescendants().OfType<ComboBox>().First(c => c.Text == "AWG 22");
+        gauge.Text = "AWG x"; gauge.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent)); TestApp.Pump();   // not a number: the gauge stays
+        Assert.Equal(("Blu", 22), (w.Color, w.WireGauge));
         Studio.Press(table.GetVisualDescendants().OfType<Button>().First(b => b.Name == "EditPhysicalWireRoute"));
         var route = s.Dialog();
         TestApp.Find<ComboBox>(route, "WireRouteMode").SelectedItem = "Manuale";

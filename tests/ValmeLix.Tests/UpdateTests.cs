@@ -64,6 +64,7 @@ public class UpdateTests
     {
         var window = new MainWindow(); window.Show(); TestApp.Pump();
         using (new Server("1.0.0")) Assert.Equal("Hai già la versione più recente (1.0.0).", Check(window));
+        using (new Server("1.0.0.0")) Assert.Equal("Hai già la versione più recente (1.0.0).", Check(window));
         var otherKey = Path.Combine(Directory.CreateTempSubdirectory("valmelix-key").FullName, "other.pem");
         Process.Start("openssl", ["genrsa", "-out", otherKey, "2048"])!.WaitForExit();
         using (new Server("1.3.0", otherKey)) Assert.EndsWith("Firma aggiornamento non valida.", Check(window));
