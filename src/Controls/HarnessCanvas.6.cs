@@ -584,7 +584,8 @@ public sealed partial class HarnessCanvas : Control
         // Heat shrink length is its share of the segment's millimetres (0.5–100%). Other items fit
         // their text plus 10 of padding.
         double length = ((item.Kind == "Heat Shrink") ? (arc.Length * Math.Clamp(item.LengthMm / Math.Max(1.0, segment.LengthMm), 0.005, 1.0)) : (SurfaceText(item.Text, textSize, Avalonia.Media.Brushes.Black, item.FontBold, sleevePrint: false, item.FontFamily, item.FontItalic).Width + 10.0 * _zoom));
-        length = Math.Clamp(length, Math.Min(12.0 * _zoom, arc.Length), Math.Max(1.0, arc.Length - 8.0 * _zoom));
+        // On an arc shorter than about 20 zoomed units the upper bound wins over the lower one.
+        length = Math.Min(Math.Max(length, Math.Min(12.0 * _zoom, arc.Length)), Math.Max(1.0, arc.Length - 8.0 * _zoom));
         // The band is centred at Position, then shifted to stay on the arc. Example: arc 200,
         // length 40, position 0.95 gives 170, clamped to 160, so the band runs 160–200.
         double start = Math.Clamp(Math.Clamp(item.Position, 0.0, 1.0) * arc.Length - length / 2.0, 0.0, Math.Max(0.0, arc.Length - length));

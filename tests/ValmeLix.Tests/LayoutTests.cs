@@ -251,6 +251,7 @@ public class LayoutTests
         s.RightClick(at, 200);
         s.Menu("Rimuovi etichetta");
         Assert.Equal([shrink.Id], jb.SurfaceItems.Select(i => i.Id));
+        s.Node("B").X = 340; s.Click(700, 50);              // J1–B is now about 12 px long on screen
         s.Window.Close();
     }
 
