@@ -67,7 +67,7 @@ public sealed partial class HarnessCanvas : Control
                 NotifyProjectChanged();
             }
         }
-        if (_drawing && (object)_drawPointer != null)
+        if (_drawing && _drawPointer != null)
         {
             CancelCableDrawing();
         }
@@ -351,8 +351,8 @@ public sealed partial class HarnessCanvas : Control
         Point center = NodeScreenPosition(node);
         var (width, height) = ConnectorSize(node);
         var (dirX, dirY) = ResizeDirections[index];
-        double localX = (double)dirX * (width / 2.0 + ResizeFramePadding);
-        double localY = (double)dirY * (height / 2.0 + ResizeFramePadding);
+        double localX = dirX * (width / 2.0 + ResizeFramePadding);
+        double localY = dirY * (height / 2.0 + ResizeFramePadding);
         double angle = node.RotationDeg * Math.PI / 180.0;
         return center + new Vector(localX * Math.Cos(angle) - localY * Math.Sin(angle), localX * Math.Sin(angle) + localY * Math.Cos(angle));
     }
@@ -430,7 +430,7 @@ public sealed partial class HarnessCanvas : Control
         _dragEdited = false;
         var (width, height) = ConnectorSize(node);
         var (dirX, dirY) = ResizeDirections[handle];
-        _resizeHalf = new Vector((double)dirX * width / 2.0, (double)dirY * height / 2.0);
+        _resizeHalf = new Vector(dirX * width / 2.0, dirY * height / 2.0);
         double angle = node.RotationDeg * Math.PI / 180.0;
         _resizeCos = Math.Cos(angle);
         _resizeSin = Math.Sin(angle);
