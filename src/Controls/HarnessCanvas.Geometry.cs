@@ -176,13 +176,13 @@ public sealed partial class HarnessCanvas : Control
 
     private Point Anchor(HarnessNode n)
     { if (!IsGraphic(n)) return NodeScreenPosition(n);
-      var (cw, ch) = ConnectorSize(n); var connectorH = ch;
+      var (cw, ch) = ConnectorSize(n);
       // Built-in connectors use the device axis; complete photos expose an
       // adjustable anchor because their barrel may not lie on either axis.
       double localX, localY;
       // Without an image, the cable leaves 10 px (scaled) beyond the left edge on the local axis.
       if (LoadConnectorImage(n.ConnectorVisualKey) == null) { localX = -cw / 2 - 10 * _zoom; localY = 0; }
-      else { localX = Math.Clamp(n.CableExitX, -.5, .5) * cw; localY = Math.Clamp(n.CableExitY, -.5, .5) * connectorH; }
+      else { localX = Math.Clamp(n.CableExitX, -.5, .5) * cw; localY = Math.Clamp(n.CableExitY, -.5, .5) * ch; }
       return NodeScreenPosition(n) + LocalVectorToScreen(n, new Vector(localX, localY)); }
     private (Point A, Point C1, Point C2, Point B) Curve(HarnessNode a, HarnessNode b, string style = "Curvo")
     { var pa = Anchor(a);
@@ -244,10 +244,8 @@ public sealed partial class HarnessCanvas : Control
       for (var i = 0; i < segment.CurvePoints.Count; i++)
           if (Distance(position, ToScreen(segment.CurvePoints[i].X, segment.CurvePoints[i].Y)) <= 10) return 3 + i * 3;
       var curve = SegmentCurve(segment);
-      var endpointDistance = Distance(position, curve.C1);
-      if (endpointDistance <= 13) return 1;
-      endpointDistance = Distance(position, curve.C2);
-      if (endpointDistance <= 13) return 2;
+      if (Distance(position, curve.C1) <= 13) return 1;
+      if (Distance(position, curve.C2) <= 13) return 2;
       for (var i = 0; i < segment.CurvePoints.Count; i++)
       { var p = segment.CurvePoints[i];
         if (Distance(position, ToScreen(p.X + p.InX, p.Y + p.InY)) <= ResizeFramePadding) return 4 + i * 3;
