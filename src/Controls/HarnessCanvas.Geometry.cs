@@ -240,7 +240,7 @@ public sealed partial class HarnessCanvas : Control
     { if (Tool != EditorTool.Select || Selected is not HarnessSegment segment || segment.PathStyle == "Lineare" ||
           !Project.Nodes.Any(n => n.Id == segment.FromId) || !Project.Nodes.Any(n => n.Id == segment.ToId)) return 0;
       // Bend points are tested before the end controls, so a point lying over a control wins the
-      // hit. The point's own handles are tested last with the larger ResizeFramePadding radius.
+      // hit. The point's own handles are tested last with the larger 11 px radius.
       for (var i = 0; i < segment.CurvePoints.Count; i++)
           if (Distance(position, ToScreen(segment.CurvePoints[i].X, segment.CurvePoints[i].Y)) <= 10) return 3 + i * 3;
       var curve = SegmentCurve(segment);
@@ -248,8 +248,8 @@ public sealed partial class HarnessCanvas : Control
       if (Distance(position, curve.C2) <= 13) return 2;
       for (var i = 0; i < segment.CurvePoints.Count; i++)
       { var p = segment.CurvePoints[i];
-        if (Distance(position, ToScreen(p.X + p.InX, p.Y + p.InY)) <= ResizeFramePadding) return 4 + i * 3;
-        if (Distance(position, ToScreen(p.X + p.OutX, p.Y + p.OutY)) <= ResizeFramePadding) return 5 + i * 3; }
+        if (Distance(position, ToScreen(p.X + p.InX, p.Y + p.InY)) <= 11) return 4 + i * 3;
+        if (Distance(position, ToScreen(p.X + p.OutX, p.Y + p.OutY)) <= 11) return 5 + i * 3; }
       return 0; }
     private HarnessPath SegmentPath(HarnessSegment segment)
     { var curve = SegmentCurve(segment);

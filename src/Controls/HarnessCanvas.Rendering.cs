@@ -96,7 +96,7 @@ public sealed partial class HarnessCanvas : Control {
     }
 
     private double EstimateDisplayDiameter(HarnessSegment segment) {
-        if (segment.SegmentType == "Tronco principale") return ResizeFramePadding;
+        if (segment.SegmentType == "Tronco principale") return 11;
         if (segment.SegmentType == "Tronco secondario") return 7;
         if (segment.SegmentType == "Diramazione") return 3.2;
         if (segment.SegmentType == "Filo singolo") return 1.5;
@@ -107,7 +107,7 @@ public sealed partial class HarnessCanvas : Control {
             || (to?.Kind == NodeKind.Connector && Project.Segments.Count(x => x.FromId == to.Id || x.ToId == to.Id) == 1);
         // A branch end reaching a connector with 16 or more pins is drawn as thick as a main
         // trunk.
-        if ((branchEnd && (from?.PinCount ?? 0) >= 16) || (branchEnd && (to?.PinCount ?? 0) >= 16)) return ResizeFramePadding;
+        if ((branchEnd && (from?.PinCount ?? 0) >= 16) || (branchEnd && (to?.PinCount ?? 0) >= 16)) return 11;
         if (!branchEnd) return 8;
         return 3.2;
     }
