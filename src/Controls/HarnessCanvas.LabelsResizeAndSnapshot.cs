@@ -207,7 +207,7 @@ public sealed partial class HarnessCanvas : Control
         HarnessArc harnessArc = new HarnessArc(harnessPath);
         // Nearest point converted to a fraction of arc length. Example: 30 along a 120 arc gives
         // 0.25. The 1E-09 floor covers a zero-length path.
-        double fraction = harnessArc.DistanceAtFraction(harnessPath.Nearest(position).Item2) / Math.Max(1E-09, harnessArc.Length);
+        double fraction = harnessArc.DistanceAtFraction(harnessPath.Nearest(position).Fraction) / Math.Max(1E-09, harnessArc.Length);
         fraction = Math.Clamp(fraction, 0.0, 1.0);
         // Moves under 0.0001 are ignored, so jitter neither edits nor opens an undo step.
         if (Math.Abs(fraction - LengthLabelPosition(lengthDragSegment)) >= 0.0001)

@@ -27,7 +27,7 @@ public sealed partial class HarnessCanvas : Control
     /// margin.
     /// </summary>
     HarnessNode? HitNode(Point p)=>Project.Nodes.LastOrDefault(n=>{var c=NodeScreenPosition(n);if(n.Kind==NodeKind.Splice)return false;if(!IsGraphic(n))return Distance(c,p)<14;var(w,h)=ConnectorSize(n);var a=n.RotationDeg*Math.PI/180;var dx=p.X-c.X;var dy=p.Y-c.Y;var lx=dx*Math.Cos(a)+dy*Math.Sin(a);var ly=-dx*Math.Sin(a)+dy*Math.Cos(a);return Math.Abs(lx)<=w/2+5&&Math.Abs(ly)<=h/2+5;});
-    HarnessSegment? HitSegment(Point p)=>Project.Segments.LastOrDefault(s=>{var f=Project.Nodes.FirstOrDefault(n=>n.Id==s.FromId);var t=Project.Nodes.FirstOrDefault(n=>n.Id==s.ToId);return f is not null&&t is not null&&SegmentPath(s).Nearest(p).Item3<12;});
+    HarnessSegment? HitSegment(Point p)=>Project.Segments.LastOrDefault(s=>{var f=Project.Nodes.FirstOrDefault(n=>n.Id==s.FromId);var t=Project.Nodes.FirstOrDefault(n=>n.Id==s.ToId);return f is not null&&t is not null&&SegmentPath(s).Nearest(p).Distance<12;});
     (HarnessSegment? Segment,Point Point,double Fraction) NearestSegment(Point mouse)
     {HarnessSegment?best=null;Point bestPoint=default;double bestFraction=0;double bestGap=16;foreach(var segment in Project.Segments){var from=Project.Nodes.FirstOrDefault(n=>n.Id==segment.FromId);var to=Project.Nodes.FirstOrDefault(n=>n.Id==segment.ToId);if(from is null||to is null)continue;var(screenPoint,fraction,gap)=SegmentPath(segment).Nearest(mouse);if(gap<bestGap){bestGap=gap;best=segment;bestPoint=ToWorld(screenPoint);bestFraction=fraction;}}return(best,bestPoint,bestFraction);}
     /// <summary>

@@ -266,7 +266,7 @@ public sealed partial class HarnessCanvas : Control {
     {
         var center = NodeScreenPosition(node);
         double a = node.RotationDeg * Math.PI / 180;
-        double r = ConnectorSize(node).Item2 / 2 + 32;
+        double r = ConnectorSize(node).Height / 2 + 32;
         // At 0° the handle sits straight above the centre. Angles turn clockwise because screen Y
         // points down.
         return new Point(center.X + Math.Sin(a) * r, center.Y - Math.Cos(a) * r);

@@ -262,7 +262,7 @@ public sealed partial class HarnessCanvas : Control
         else
         {
             var hit = NearestSegment(position);
-            _previewPosition = hit.Item1 is not null && hit.Item1 != _branchSource ? hit.Item2 : ToWorld(position);
+            _previewPosition = hit.Segment is not null && hit.Segment != _branchSource ? hit.Point : ToWorld(position);
         }
         Cursor = new Cursor(StandardCursorType.Cross);
         InvalidateVisual();
@@ -292,9 +292,9 @@ public sealed partial class HarnessCanvas : Control
         // A segment is only searched when no node or free end was hit. The branch source itself is
         // excluded, so a cable cannot end on the segment it starts from.
         var hit = target is not null ? default : NearestSegment(release);
-        if (hit.Item1 == _branchSource) hit = default;
+        if (hit.Segment == _branchSource) hit = default;
         if (target == _drawOrigin && target is not null) return false;
-        var point = target is not null ? ToWorld(endPort?.Position ?? Anchor(target)) : hit.Item1 is not null ? hit.Item2 : ToWorld(release);
+        var point = target is not null ? ToWorld(endPort?.Position ?? Anchor(target)) : hit.Segment is not null ? hit.Point : ToWorld(release);
         double length = Distance(_branchAttach, point);
         // The distance is in world units, and anything up to 18 counts as a click rather than a
         // cable. Such short releases return false and leave the project unchanged.
@@ -305,7 +305,7 @@ public sealed partial class HarnessCanvas : Control
         if (_drawOrigin is null && _branchSource is null) return false;
         // A segment hit within 3.5% of an end reuses that end's node, so it gets the same
         // self-loop and duplicate checks as a node hit.
-        string? hitEndId = hit.Item1 is null ? null : hit.Item3 <= 0.035 ? hit.Item1.FromId : hit.Item3 >= 0.965 ? hit.Item1.ToId : null;
+        string? hitEndId = hit.Segment is null ? null : hit.Fraction <= 0.035 ? hit.Segment.FromId : hit.Fraction >= 0.965 ? hit.Segment.ToId : null;
         string? startId = _drawOrigin?.Id ?? (_branchFraction <= 0.035 ? _branchSource!.FromId : _branchFraction >= 0.965 ? _branchSource!.ToId : null);
         if (hitEndId is not null && (hitEndId == startId || Project.Segments.Any(s =>
             (s.FromId == startId && s.ToId == hitEndId) || (s.ToId == startId && s.FromId == hitEndId)))) return false;
@@ -325,11 +325,11 @@ public sealed partial class HarnessCanvas : Control
         if (_branchSource is not null) { startNode = BranchNode(_branchSource, _branchFraction); if (_branchFraction <= 0.035) start = _branchSource.FromAttachment?.Copy(); else if (_branchFraction >= 0.965) start = _branchSource.ToAttachment?.Copy(); }
         if (startNode is null) return false;
         var end = endPort?.Attachment.Copy();
-        if (hit.Item1 is not null)
+        if (hit.Segment is not null)
         {
-            target = BranchNode(hit.Item1, hit.Item3);
-            if (hit.Item3 <= 0.035) end = hit.Item1.FromAttachment?.Copy();
-            else if (hit.Item3 >= 0.965) end = hit.Item1.ToAttachment?.Copy();
+            target = BranchNode(hit.Segment, hit.Fraction);
+            if (hit.Fraction <= 0.035) end = hit.Segment.FromAttachment?.Copy();
+            else if (hit.Fraction >= 0.965) end = hit.Segment.ToAttachment?.Copy();
         }
         var endNode = target ?? new HarnessNode { Name = $"END{Project.Nodes.Count + 1}", Kind = NodeKind.Junction, X = point.X, Y = point.Y };
         if (target is null) Project.Nodes.Add(endNode);
@@ -340,7 +340,7 @@ public sealed partial class HarnessCanvas : Control
             FromAttachment = start,
             ToAttachment = end,
             LengthMm = Math.Max(1, Math.Round(length)),
-            SegmentType = _branchSource is not null || hit.Item1 is not null ? "Diramazione" : "Automatico",
+            SegmentType = _branchSource is not null || hit.Segment is not null ? "Diramazione" : "Automatico",
             PathStyle = "Curvo"
         };
         Project.Segments.Add(segment);
