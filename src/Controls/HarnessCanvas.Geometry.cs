@@ -132,7 +132,7 @@ public sealed partial class HarnessCanvas : Control
     public HarnessProject Project { get; set; } = HarnessProject.Demo();
     private double _zoom = 1;
     private Vector _offset = new(40, 40);
-    private readonly Dictionary<HarnessSegment, (Point Point, Vector Axis, Vector Normal, FormattedText Text, double Angle)> _lengthLabelLayouts = new();
+    private readonly Dictionary<HarnessSegment, (Point Point, Vector Axis, Vector Normal, FormattedText Text, double OffsetDistance)> _lengthLabelLayouts = new();
 
     public HarnessCanvas() { ClipToBounds = true; Focusable = true; }
 
