@@ -12,7 +12,7 @@ namespace ValmeLix.Controls;
 
 public sealed partial class HarnessCanvas : Control
 {
-    private static readonly Cursor RotationCursor = new(StandardCursorType.Hand);
+    private static readonly Cursor HandCursor = new(StandardCursorType.Hand);
     private static readonly Cursor DefaultCursor = new(StandardCursorType.Arrow);
     private static readonly Dictionary<string, Bitmap> ConnectorImages = new();
     private static readonly IBrush Paper = new SolidColorBrush(Color.Parse("#FEFEFD"));

@@ -97,7 +97,7 @@ public sealed partial class HarnessCanvas : Control
                 _dragEdited = false;
                 SetSelection(labelSegment);
                 e.Pointer.Capture(this);
-                Cursor = RotationCursor;
+                Cursor = HandCursor;
                 e.Handled = true;
                 return;
             }
@@ -167,7 +167,7 @@ public sealed partial class HarnessCanvas : Control
             _exitDragFrom = _exitDragSegment?.FromId == exitNode.Id;
             _exitAttachmentOriginal = _exitDragFrom ? _exitDragSegment?.FromAttachment?.Copy() : _exitDragSegment?.ToAttachment?.Copy();
             if (_exitDragSegment == null) SetSelection(exitNode);
-            Cursor = RotationCursor;
+            Cursor = HandCursor;
             e.Pointer.Capture(this);
             e.Handled = true;
             return;
@@ -198,7 +198,7 @@ public sealed partial class HarnessCanvas : Control
             _curvePointsOriginal = curveSegment.CurvePoints.Select(p => p.Copy()).ToList();
             _dragEdited = false;
             _lastPointer = point;
-            Cursor = RotationCursor;
+            Cursor = HandCursor;
             e.Pointer.Capture(this);
             e.Handled = true;
             return;
@@ -212,7 +212,7 @@ public sealed partial class HarnessCanvas : Control
             _rotationStartAngle = Math.Atan2(point.Y - center.Y, point.X - center.X) * 180 / Math.PI;
             _rotationStartValue = rotationNode.RotationDeg;
             _dragEdited = false;
-            Cursor = RotationCursor;
+            Cursor = HandCursor;
             e.Pointer.Capture(this);
             e.Handled = true;
             return;
@@ -514,7 +514,7 @@ public sealed partial class HarnessCanvas : Control
             Cursor = _hoverPort != null
                     ? new Cursor(StandardCursorType.Cross)
                     : ((Tool == EditorTool.Select && HitLengthLabel(point) != null) || HitCableExit(point) != null || HitRotationHandle(point) || HitCurveHandle(point) != 0)
-                        ? RotationCursor
+                        ? HandCursor
                         : DefaultCursor;
         }
     }
@@ -608,7 +608,7 @@ public sealed partial class HarnessCanvas : Control
             _curvePointsOriginal = null;
             _dragEdited = false;
             e.Pointer.Capture(null);
-            Cursor = HitCurveHandle(e.GetPosition(this)) != 0 ? RotationCursor : DefaultCursor;
+            Cursor = HitCurveHandle(e.GetPosition(this)) != 0 ? HandCursor : DefaultCursor;
             if (wasEdited) NotifyCurveChanged();
             InvalidateVisual();
             e.Handled = true;
@@ -624,7 +624,7 @@ public sealed partial class HarnessCanvas : Control
             RotationChanged?.Invoke(rotated);
             _dragEdited = false;
             e.Pointer.Capture(null);
-            Cursor = HitRotationHandle(e.GetPosition(this)) ? RotationCursor : DefaultCursor;
+            Cursor = HitRotationHandle(e.GetPosition(this)) ? HandCursor : DefaultCursor;
             InvalidateVisual();
             e.Handled = true;
         }
