@@ -189,11 +189,11 @@ public sealed partial class HarnessCanvas : Control
             double connectorThreshold = Math.Min(8.0, Math.Min(size.Width, size.Height) * 0.2);
             if (LoadConnectorImage(node.ConnectorVisualKey) is not null)
             {
-                string historicalSide = ConnectorLibraryWindow.ColorAssetPath(node.ConnectorVisualKey);
-                if (!File.Exists(historicalSide)) historicalSide = ConnectorLibraryWindow.AssetPath(node.ConnectorVisualKey);
-                if (!File.Exists(historicalSide) && node.ConnectorVisualKey == "TE_1-2303812-1")
-                    historicalSide = Path.Combine(AppContext.BaseDirectory, "ConnectorAssets", "1-2303812-1", "SIDE.png");
-                foreach (var attachment in ConnectorPortGeometry.Read(historicalSide))
+                string imagePath = ConnectorLibraryWindow.ColorAssetPath(node.ConnectorVisualKey);
+                if (!File.Exists(imagePath)) imagePath = ConnectorLibraryWindow.AssetPath(node.ConnectorVisualKey);
+                if (!File.Exists(imagePath) && node.ConnectorVisualKey == "TE_1-2303812-1")
+                    imagePath = Path.Combine(AppContext.BaseDirectory, "ConnectorAssets", "1-2303812-1", "SIDE.png");
+                foreach (var attachment in ConnectorPortGeometry.Read(imagePath))
                 {
                     var pos = Map(attachment);
                     double distance = Distance(pos, position);
