@@ -48,16 +48,16 @@ public static class ConcentricLayupCalculator{
         double outerDiameter=coreDiameter+2*s.Awg20DiameterMm;
         double outerPitch=outerDiameter*s.LayRatio;
         // This holds the diameter of the circle through the outer wire centres (core plus one
-        // wire), so Math.PI*radius is that circle's circumference. With the defaults it is 10.48
+        // wire), so Math.PI*centerDiameter is that circle's circumference. With the defaults it is 10.48
         // mm, giving about 32.9 mm.
-        double radius=coreDiameter+s.Awg20DiameterMm;
-        double angle=Math.Atan(Math.PI*radius/outerPitch);
+        double centerDiameter=coreDiameter+s.Awg20DiameterMm;
+        double angle=Math.Atan(Math.PI*centerDiameter/outerPitch);
         // Slots are counted perpendicular to the laid wire. With the defaults, 32.9 × cos(15.5°) /
         // 1.4 ≈ 22.7, floored to 22. The result is never below 1.
-        int positions=Math.Max(1,(int)Math.Floor(Math.PI*radius*Math.Cos(angle)/s.Awg20DiameterMm));
+        int positions=Math.Max(1,(int)Math.Floor(Math.PI*centerDiameter*Math.Cos(angle)/s.Awg20DiameterMm));
         // This equals 1/cos of the lay angle. With the defaults it is about 1.038, so the cut is
         // 2000 × 1.038 + 100 ≈ 2175 mm.
-        double outerHelix=Math.Sqrt(1+Math.Pow(Math.PI*radius/outerPitch,2));
+        double outerHelix=Math.Sqrt(1+Math.Pow(Math.PI*centerDiameter/outerPitch,2));
         double corePitch=Math.Max(coreDiameter*s.LayRatio,.01);
         // Core wires are taken to lie at half the core diameter, so their factor is an average
         // (about 1.012 with the defaults).
