@@ -69,14 +69,14 @@ public static class HarnessDocuments
         var rows = new List<HarnessSheetRow>();
         foreach (var pinNo in pins)
         {
-            var x = connector.Pins.FirstOrDefault(x => x.Number == pinNo);
+            var metadataPin = connector.Pins.FirstOrDefault(x => x.Number == pinNo);
             var origins = wires.Where(w => (Same(w.FromConnector, connector.Name) ? w.FromPin : w.ToPin) == pinNo).OrderBy(w => w.Id).ToList();
             // An unused position still yields a row when every position is wanted.
-            if (origins.Count == 0) { if (!onlyUsed) rows.Add(new(pinNo, 0, "", null, connector, x, "", 0)); continue; }
+            if (origins.Count == 0) { if (!onlyUsed) rows.Add(new(pinNo, 0, "", null, connector, metadataPin, "", 0)); continue; }
             foreach (var origin in origins)
             {
                 var local = Same(origin.FromConnector, connector.Name); var other = local ? origin.ToConnector : origin.FromConnector; var otherPinNo = local ? origin.ToPin : origin.FromPin;
-                rows.Add(new(pinNo, 0, "", origin, connector, x, other, otherPinNo));
+                rows.Add(new(pinNo, 0, "", origin, connector, metadataPin, other, otherPinNo));
                 // The visited set starts fresh for each origin wire, so a splice branch is
                 // repeated under every pin that reaches it. The origin is marked visited so the
                 // walk does not return along it.
