@@ -210,7 +210,7 @@ public sealed class LabelFontPicker : UserControl
         {
             // The highlighted entry, else the typed installed font, else the single visible match.
             if (_options.SelectedItem is string highlighted) Choose(highlighted);
-            else if (SelectedFont is { } site) Choose(site);
+            else if (SelectedFont is { } typed) Choose(typed);
             else if (_options.ItemCount == 1 && _options.Items[0] is string only) Choose(only);
             e.Handled = true;
         }
