@@ -129,7 +129,7 @@ public sealed partial class HarnessCanvas : Control
 
     public void ClearSelection() { SetSelection(null); }
     public void SelectConnector(HarnessNode n) { SetTool(EditorTool.Select); SetSelection(n); }
-    public HarnessProject Project { get; set; } = HarnessProject.Demo();
+    public HarnessProject Project { get; set; } = HarnessProject.Empty();
     private double _zoom = 1;
     private Vector _offset = new(40, 40);
     private readonly Dictionary<HarnessSegment, (Point Point, Vector Axis, Vector Normal, FormattedText Text, double OffsetDistance)> _lengthLabelLayouts = new();

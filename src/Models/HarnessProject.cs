@@ -33,7 +33,7 @@ public sealed class HarnessProject
     public List<HarnessProject> Harnesses { get; set; } = new();
 
     /// <summary>An empty project, shown before one is loaded.</summary>
-    public static HarnessProject Demo() => new();
+    public static HarnessProject Empty() => new();
 }
 
 public sealed class DiagramPoint
