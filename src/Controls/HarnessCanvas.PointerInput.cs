@@ -29,8 +29,7 @@ public sealed partial class HarnessCanvas : Control
                 return;
             }
 
-            var hitSurfaceItem = HitSurfaceItem(point);
-            if (hitSurfaceItem is { } hitItem)
+            if (HitSurfaceItem(point) is { } hitItem)
             {
                 SetSelection(hitItem.Segment);
                 SurfaceContextRequested?.Invoke(hitItem.Segment, hitItem.Item, point);
