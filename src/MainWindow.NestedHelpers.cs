@@ -22,35 +22,35 @@ namespace ValmeLix;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class fl
+    private sealed partial class SegmentStyleHandlers
     {
         public ComboBox pathChoice = null!;
         public ComboBox typeChoice = null!;
-        public SegmentClosure bcr = null!;
+        public SegmentTarget target = null!;
         /// <summary>The segment being edited, its window and the panel rebuild posted after a change.</summary>
-        internal sealed class SegmentClosure { public WindowClosure bcm = null!; public HarnessSegment s = null!; public Action bcp = null!; }
-        internal sealed class WindowClosure { public MainWindow bbw = null!; }
+        internal sealed class SegmentTarget { public OwnerWindow owner = null!; public HarnessSegment s = null!; public Action rebuildPanel = null!; }
+        internal sealed class OwnerWindow { public MainWindow window = null!; }
         internal void OnPathStyleChanged(object a, Avalonia.Controls.SelectionChangedEventArgs b)
         {
             // Both checks stop the handler from writing back while the panel is being filled in
             // code, or when the selection has already moved off this segment; the comparison is by
             // reference.
-            if (bcr.bcm.bbw._updatingProperties || bcr.bcm.bbw._canvas.Selected != (object)bcr.s) return;
+            if (target.owner.window._updatingProperties || target.owner.window._canvas.Selected != (object)target.s) return;
             string path = pathChoice.SelectedItem?.ToString() ?? "Curvo";
             // An unchanged choice returns before BeforeEdit, so selecting the same item again
             // records no edit.
-            if (path == bcr.s.PathStyle) return;
-            bcr.bcm.bbw.BeforeEdit(); bcr.s.PathStyle = path; bcr.bcm.bbw.RefreshViews();
-            // Posted to the UI queue so bcp runs after the current selection-changed handling has
+            if (path == target.s.PathStyle) return;
+            target.owner.window.BeforeEdit(); target.s.PathStyle = path; target.owner.window.RefreshViews();
+            // Posted to the UI queue so rebuildPanel runs after the current selection-changed handling has
             // finished.
-            Avalonia.Threading.Dispatcher.UIThread.Post(bcr.bcp);
+            Avalonia.Threading.Dispatcher.UIThread.Post(target.rebuildPanel);
         }
         internal void OnSegmentTypeChanged(object a, Avalonia.Controls.SelectionChangedEventArgs b)
         {
-            if (bcr.bcm.bbw._updatingProperties || bcr.bcm.bbw._canvas.Selected != (object)bcr.s) return;
+            if (target.owner.window._updatingProperties || target.owner.window._canvas.Selected != (object)target.s) return;
             string type = typeChoice.SelectedItem?.ToString() ?? "Automatico";
-            if (type == bcr.s.SegmentType) return;
-            bcr.bcm.bbw.BeforeEdit(); bcr.s.SegmentType = type; bcr.bcm.bbw.RefreshViews();
+            if (type == target.s.SegmentType) return;
+            target.owner.window.BeforeEdit(); target.s.SegmentType = type; target.owner.window.RefreshViews();
         }
     }
 

@@ -194,7 +194,7 @@ public sealed partial class MainWindow : Window
             // Any path style other than "Lineare" is shown and stored as "Curvo".
             var pathChoice = new ComboBox { ItemsSource = new[] { "Curvo", "Lineare" }, SelectedItem = s.PathStyle == "Lineare" ? "Lineare" : "Curvo" };
             // The panel is rebuilt after a path change, since the curve buttons depend on it.
-            var segmentHandlers = new fl { pathChoice = pathChoice, bcr = new() { bcm = new() { bbw = this }, s = s, bcp = () => ShowProperties(s) } };
+            var segmentHandlers = new SegmentStyleHandlers { pathChoice = pathChoice, target = new() { owner = new() { window = this }, s = s, rebuildPanel = () => ShowProperties(s) } };
             pathChoice.SelectionChanged += segmentHandlers.OnPathStyleChanged;
             _props.Children.Add(new TextBlock { Text = "Percorso grafico", Margin = new Thickness(0, 8, 0, 2) });
             _props.Children.Add(pathChoice);
