@@ -172,19 +172,19 @@ public sealed partial class MainWindow : Window
         internal void AddWireRow(HarnessWire wire, HarnessRoute route)
         {
             // A handler per row captures this wire for its button.
-            var handler = new gh { bev = this, wire = wire };
+            var handler = new WireRouteRow { panel = this, wire = wire };
             var row = new Avalonia.Controls.StackPanel { Spacing = 4, Margin = new Thickness(0, 4) };
             row.Children.Add(new TextBlock { Text = $"{wire.Id} · {wire.FromConnector}/{wire.FromPin} → {wire.ToConnector}/{wire.ToPin} · {wire.Color} · {wire.SectionMm2:0.##} mm²", FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap });
             row.Children.Add(new TextBlock { Text = route.IsValid ? $"{wire.RouteMode} · {route.SegmentIds.Count} tratti · percorso {route.LengthMm:0.##} mm · riserva {wire.ExtraLengthMm:0.##} mm · totale {HarnessAnalysis.Length(owner._project, wire):0.##} mm" : route.Message, Foreground = route.IsValid ? Brushes.DarkGreen : Brushes.DarkOrange, TextWrapping = TextWrapping.Wrap });
             var show = new Avalonia.Controls.Button { Name = "InspectWireRoute", Content = "PERCORSO FILO" };
-            show.Click += handler.bew;
+            show.Click += handler.OnInspectRoute;
             row.Children.Add(show); body.Children.Add(new Avalonia.Controls.Border { BorderBrush = Brushes.LightGray, BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(0, 0, 0, 10), Child = row });
         }
     }
 
-    private sealed partial class gh
+    private sealed partial class WireRouteRow
     {
         public HarnessWire wire;
-        public RoutePanelState bev;
+        public RoutePanelState panel;
     }
 }

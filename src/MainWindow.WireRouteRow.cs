@@ -19,13 +19,13 @@ namespace ValmeLix
 {
     public sealed partial class MainWindow
     {
-    private sealed partial class gh
+    private sealed partial class WireRouteRow
     {
         // Apre il percorso fisico senza passare dai campi tecnici interni.
-        internal async void bew(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        internal async void OnInspectRoute(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
-            var _project=bev.owner._project;
-            var selected=await new WireRouteWindow(_project,wire).ShowDialog<WireRouteChoice>(bev.window);
+            var project=panel.owner._project;
+            var selected=await new WireRouteWindow(project,wire).ShowDialog<WireRouteChoice>(panel.window);
             // A null result means the dialog was cancelled, so the wire is left as it was and the
             // panels are not refreshed.
             if(selected==null)return;
@@ -35,10 +35,10 @@ namespace ValmeLix
             {
                 // ToList stores a new list on the wire rather than the one held by the dialog
                 // result.
-                bev.owner.BeforeEdit();wire.RouteMode=selected.Mode;wire.RouteSegmentIds=selected.SegmentIds.ToList();bev.owner.RefreshViews();
+                panel.owner.BeforeEdit();wire.RouteMode=selected.Mode;wire.RouteSegmentIds=selected.SegmentIds.ToList();panel.owner.RefreshViews();
             }
-            bev.Rebuild();
-            if(bev.owner._canvas.Selected is HarnessSegment selectedSegment)bev.owner.ShowProperties(selectedSegment);
+            panel.Rebuild();
+            if(panel.owner._canvas.Selected is HarnessSegment selectedSegment)panel.owner.ShowProperties(selectedSegment);
         }
     }
     }
