@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
             // Both checks stop the handler from writing back while the panel is being filled in
             // code, or when the selection has already moved off this segment; the comparison is by
             // reference.
-            if (target.owner.window._updatingProperties || target.owner.window._canvas.Selected != (object)target.s) return;
+            if (target.owner.window._updatingProperties || target.owner.window._canvas.Selected != target.s) return;
             string path = pathChoice.SelectedItem?.ToString() ?? "Curvo";
             // An unchanged choice returns before BeforeEdit, so selecting the same item again
             // records no edit.
@@ -47,7 +47,7 @@ public sealed partial class MainWindow : Window
         }
         internal void OnSegmentTypeChanged(object a, Avalonia.Controls.SelectionChangedEventArgs b)
         {
-            if (target.owner.window._updatingProperties || target.owner.window._canvas.Selected != (object)target.s) return;
+            if (target.owner.window._updatingProperties || target.owner.window._canvas.Selected != target.s) return;
             string type = typeChoice.SelectedItem?.ToString() ?? "Automatico";
             if (type == target.s.SegmentType) return;
             target.owner.window.BeforeEdit(); target.s.SegmentType = type; target.owner.window.RefreshViews();
