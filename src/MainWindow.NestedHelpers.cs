@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
         /// <summary>The segment being edited, its window and the panel rebuild posted after a change.</summary>
         internal sealed class SegmentTarget { public OwnerWindow owner = null!; public HarnessSegment s = null!; public Action rebuildPanel = null!; }
         internal sealed class OwnerWindow { public MainWindow window = null!; }
-        internal void OnPathStyleChanged(object a, Avalonia.Controls.SelectionChangedEventArgs b)
+        internal void OnPathStyleChanged(object sender, Avalonia.Controls.SelectionChangedEventArgs e)
         {
             // Both checks stop the handler from writing back while the panel is being filled in
             // code, or when the selection has already moved off this segment; the comparison is by
@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
             // finished.
             Avalonia.Threading.Dispatcher.UIThread.Post(target.rebuildPanel);
         }
-        internal void OnSegmentTypeChanged(object a, Avalonia.Controls.SelectionChangedEventArgs b)
+        internal void OnSegmentTypeChanged(object sender, Avalonia.Controls.SelectionChangedEventArgs e)
         {
             if (target.owner.window._updatingProperties || target.owner.window._canvas.Selected != target.s) return;
             string type = typeChoice.SelectedItem?.ToString() ?? "Automatico";
@@ -71,8 +71,8 @@ public sealed partial class MainWindow : Window
             stack.Children.Add(new TextBlock { Text = label });
             stack.Children.Add(control);
         }
-        internal void OnConfirm(object a, Avalonia.Interactivity.RoutedEventArgs b) { dialog.Close(true); }
-        internal void OnCancel(object a, Avalonia.Interactivity.RoutedEventArgs b) { dialog.Close(false); }
+        internal void OnConfirm(object sender, Avalonia.Interactivity.RoutedEventArgs e) { dialog.Close(true); }
+        internal void OnCancel(object sender, Avalonia.Interactivity.RoutedEventArgs e) { dialog.Close(false); }
         internal bool MatchesId(ValmeLix.Models.HarnessNode n) { return n.Name.Equals(id, StringComparison.OrdinalIgnoreCase); }
     }
 
@@ -88,7 +88,7 @@ public sealed partial class MainWindow : Window
                 .Select(n => $"{n.Name}   |   {n.Kind}   |   {n.ElectricalDescription}   |   {n.HardwareSpec}")
                 .ToList();
         }
-        internal void OnDelete(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        internal void OnDelete(object sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             // Uses the same filter and order as RefreshList, so the list's SelectedIndex maps to
             // the same node as long as Nodes hasn't changed since the last refresh.
@@ -111,7 +111,7 @@ public sealed partial class MainWindow : Window
             // with the nodes again.
             owner.BeforeEdit(); owner._project.Nodes.Remove(point); RefreshList(); owner.RefreshViews();
         }
-        internal void OnClose(object a, Avalonia.Interactivity.RoutedEventArgs b) { dialog.Close(); }
+        internal void OnClose(object sender, Avalonia.Interactivity.RoutedEventArgs e) { dialog.Close(); }
     }
 
     private sealed class ToolRailBuilder

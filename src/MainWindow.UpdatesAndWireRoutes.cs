@@ -60,14 +60,14 @@ public sealed partial class MainWindow : Window
         await dialog.ShowDialog(this);
     }
 
-    private void OnWindowClosed(object a, EventArgs b)
+    private void OnWindowClosed(object sender, EventArgs e)
     {
         // StudioTheme.Changed is a static event. Its handler would keep this closed window
         // reachable and still receive theme changes.
         StudioTheme.Changed -= OnStudioAppearanceChanged;
     }
 
-    private void OnTabSelectionChanged(object a, SelectionChangedEventArgs e)
+    private void OnTabSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // SelectionChanged is a bubbling routed event, so it also arrives from lists and combo
         // boxes inside the tabs. Only the tab control's own changes refresh headers and the
@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
         RefreshDocumentTab();
     }
 
-    private async void OnWindowOpened(object a, EventArgs b)
+    private async void OnWindowOpened(object sender, EventArgs e)
     {
         ShowStartupPage();
         UpdateProjectHeader();
@@ -89,7 +89,7 @@ public sealed partial class MainWindow : Window
             Avalonia.Threading.Dispatcher.UIThread.Post(async () => await CheckForUpdates(false));
     }
 
-    private void CancelPendingUpdates(object a, EventArgs b)
+    private void CancelPendingUpdates(object sender, EventArgs e)
     {
         _updateCancellation.Cancel();
     }
