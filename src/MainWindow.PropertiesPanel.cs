@@ -20,12 +20,12 @@ public sealed partial class MainWindow : Window
     {
         var body = new StackPanel { Spacing = 9, Margin = new Thickness(22), MaxWidth = 600, HorizontalAlignment = HorizontalAlignment.Center };
         body.Children.Add(new TextBlock { Text = "DATI PROGETTO — " + (mode == HarnessBuildMode.Classic ? "CLASSIC" : "MOTORSPORT"), FontSize = 22, FontWeight = FontWeight.Bold });
-        var name = Field("Nome progetto *", ""); var code = Field("Codice progetto", ""); var rev = Field("Revisione", "REV.00"); var ret = Field("Riserva lavorazione (mm)", "100"); var notes = Field("Note", "");
+        var name = Field("Nome progetto *", ""); var code = Field("Codice progetto", ""); var rev = Field("Revisione", "REV.00"); var allowance = Field("Riserva lavorazione (mm)", "100"); var notes = Field("Note", "");
         var warn = new TextBlock { Foreground = Brushes.DarkRed }; body.Children.Add(warn);
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         var ok = new Button { Content = "CREA PROGETTO", Padding = new Thickness(20, 11), Background = StudioTheme.Accent }; row.Children.Add(ok);
         var back = new Button { Content = "Indietro", Padding = new Thickness(18, 11) }; row.Children.Add(back);
-        BindNewProjectForm(mode, name, code, rev, ret, notes, warn, ok, back);
+        BindNewProjectForm(mode, name, code, rev, allowance, notes, warn, ok, back);
         body.Children.Add(row);
         SetStartupPanel(body);
 

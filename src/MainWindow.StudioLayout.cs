@@ -284,7 +284,7 @@ public sealed partial class MainWindow : Window
                 pinout = button;
                 continue;
             }
-            if (child is Button { Content: { } rot } && rot.ToString()?.Contains("Ribalta") == true)
+            if (child is Button { Content: { } flip } && flip.ToString()?.Contains("Ribalta") == true)
             {
                 _props.Children.Remove(child);
                 transform.Children.Add(child);

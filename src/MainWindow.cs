@@ -149,16 +149,16 @@ public sealed partial class MainWindow : Window
             // The chosen id is kept, so a rebuilt page reopens the same connector.
             _wiringSelectedConnectorId=node.Id;
             // Mantiene l'intestazione coerente con il connettore scelto.
-            var sheetWindow=new Grid(){ColumnDefinitions=new ColumnDefinitions("2*,1*")};
+            var titleGrid=new Grid(){ColumnDefinitions=new ColumnDefinitions("2*,1*")};
             var main=new StackPanel(){Spacing=4};main.Children.Add(new TextBlock{Text="SCHEDA DI CABLAGGIO · CONNETTORE",FontSize=11,Foreground=SheetMuted});
             main.Children.Add(SheetText(node.Name,23,true));main.Children.Add(SheetText($"Codice: {(string.IsNullOrWhiteSpace(node.ConnectorPart)?"DA COMPILARE":node.ConnectorPart)} · {node.PinCount} vie",13));
-            sheetWindow.Children.Add(main);
+            titleGrid.Children.Add(main);
             var project=new StackPanel(){Spacing=3,Margin=new(14,0,0,0)};
             project.Children.Add(SheetText("FC QUAMERIA",13,true));project.Children.Add(SheetText(_project.Name,12));
             // Trim drops the separator left by an empty part, so an empty code with revision B
             // gives " · B", which is shown as "B".
             project.Children.Add(SheetText((_project.ProjectCode+" · "+_project.Revision).Trim(' ','·'),12));
-            Grid.SetColumn(project,1);sheetWindow.Children.Add(project);titleBox.Child=sheetWindow;
+            Grid.SetColumn(project,1);titleGrid.Children.Add(project);titleBox.Child=titleGrid;
             var rows=HarnessDocuments.Sheet(_project,node,_wiringOnlyUsed);
             // The search is a case-insensitive substring match on SearchText over the whole
             // typed text. A blank search keeps every row.
@@ -209,12 +209,12 @@ public sealed partial class MainWindow : Window
                     ToolTip.SetTip(cutButton,w.Id+" · Scorta "+HarnessDocuments.Number(w.ExtraLengthMm)+" mm. Clicca per controllare il percorso fisico.");
                     cutButton.Click+=(_,_)=>Route(w);cutControl=cutButton;
                 }
-                var gaugeWireColor=row.Wire==null?"—":HarnessDocuments.Awg(_project,row.Wire,row.MetadataPin)+" / "+HarnessDocuments.Number(row.Wire.SectionMm2);
+                var gaugeText=row.Wire==null?"—":HarnessDocuments.Awg(_project,row.Wire,row.MetadataPin)+" / "+HarnessDocuments.Number(row.Wire.SectionMm2);
                 // The destination column shows a pin number when there is one, GIUNZIONE when
                 // the destination is a splice, and otherwise MASSA / TERM.
                 Control[] cells={SheetText(row.Depth>0?"↳":row.Pin.ToString(),12,true),functionStack,
                     SheetText(row.Notes,12),SheetText(row.Wire==null?"—":row.DestinationPin>0?$"PIN {row.DestinationPin}":_project.Nodes.Any(n=>IsDestinationSplice(row,n))?"GIUNZIONE":"MASSA / TERM.",12),
-                    SheetText(row.Destination,12),cutControl,SheetText(gaugeWireColor,12),row.Wire==null?SheetText("—",12):ColorCell(row.Wire.Color)};
+                    SheetText(row.Destination,12),cutControl,SheetText(gaugeText,12),row.Wire==null?SheetText("—",12):ColorCell(row.Wire.Color)};
                 for(var c=0;c<cells.Length;c++){var cell=SheetCell(cells[c],bg,c,rowIndex);cell.DataContext=row;grid.Children.Add(cell);}
                 rowIndex++;
             }
