@@ -58,5 +58,5 @@ public sealed class NewProjectWindow : Window
         return button;
     }
 
-    private void Classic(object? _, Avalonia.Interactivity.RoutedEventArgs __) => Close("OPEN");
+    private void OpenExisting(object? _, Avalonia.Interactivity.RoutedEventArgs __) => Close("OPEN");
 }
