@@ -222,7 +222,6 @@ public sealed partial class MainWindow : Window
                 .ShowDialog<List<HarnessPrintPage>?>(this);
             // A null result means the print composer was cancelled.
             if (pages == null) return;
-            var provider = StorageProvider;
             var options = new FilePickerSaveOptions
             {
                 Title = "Salva documento PDF",
@@ -237,7 +236,7 @@ public sealed partial class MainWindow : Window
                     { Patterns = new[] { "*.pdf" } }
                 }
             };
-            var file = await provider.SaveFilePickerAsync(options);
+            var file = await StorageProvider.SaveFilePickerAsync(options);
             var path = file?.TryGetLocalPath();
             // This is null when the picker is cancelled or the chosen file has no local path.
             if (path == null) return;

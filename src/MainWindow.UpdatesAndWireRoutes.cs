@@ -324,7 +324,6 @@ public sealed partial class MainWindow : Window
             foreach (var connection in _project.Wires)
             {
                 var route = HarnessAnalysis.Analyze(_project).Routes.FirstOrDefault(r => r.Wire.Id == connection.Id);
-                var real = route?.Length;
                 // A wire with no analysed route gets an empty segment list. It still appears in
                 // the full list but never in a segment view.
                 var ids = route?.Route.SegmentIds.ToList() ?? new List<string>();

@@ -41,8 +41,7 @@ public sealed class NewProjectWindow : Window
         root.Children.Add(new TextBlock { Text = "La modalità viene salvata nel progetto. I progetti esistenti vengono aperti nella modalità memorizzata.", TextWrapping = Avalonia.Media.TextWrapping.Wrap, Foreground = Brushes.DimGray, FontSize = 12 });
         // Scrolling keeps the open button and the note reachable when the window is at its minimum
         // size.
-        var scroll = new ScrollViewer { Content = root };
-        Content = scroll;
+        Content = new ScrollViewer { Content = root };
     }
 
     /// <summary>
