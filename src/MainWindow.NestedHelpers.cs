@@ -22,35 +22,35 @@ namespace ValmeLix;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class fl
+    private sealed partial class SegmentStyleHandlers
     {
         public ComboBox pathChoice = null!;
         public ComboBox typeChoice = null!;
-        public SegmentClosure bcr = null!;
+        public SegmentTarget target = null!;
         /// <summary>The segment being edited, its window and the panel rebuild posted after a change.</summary>
-        internal sealed class SegmentClosure { public WindowClosure bcm = null!; public HarnessSegment s = null!; public Action bcp = null!; }
-        internal sealed class WindowClosure { public MainWindow bbw = null!; }
-        internal void OnPathStyleChanged(object a, Avalonia.Controls.SelectionChangedEventArgs b)
+        internal sealed class SegmentTarget { public OwnerWindow owner = null!; public HarnessSegment s = null!; public Action rebuildPanel = null!; }
+        internal sealed class OwnerWindow { public MainWindow window = null!; }
+        internal void OnPathStyleChanged(object sender, Avalonia.Controls.SelectionChangedEventArgs e)
         {
             // Both checks stop the handler from writing back while the panel is being filled in
             // code, or when the selection has already moved off this segment; the comparison is by
             // reference.
-            if (bcr.bcm.bbw._updatingProperties || bcr.bcm.bbw._canvas.Selected != (object)bcr.s) return;
+            if (target.owner.window._updatingProperties || target.owner.window._canvas.Selected != target.s) return;
             string path = pathChoice.SelectedItem?.ToString() ?? "Curvo";
             // An unchanged choice returns before BeforeEdit, so selecting the same item again
             // records no edit.
-            if (path == bcr.s.PathStyle) return;
-            bcr.bcm.bbw.BeforeEdit(); bcr.s.PathStyle = path; bcr.bcm.bbw.RefreshViews();
-            // Posted to the UI queue so bcp runs after the current selection-changed handling has
+            if (path == target.s.PathStyle) return;
+            target.owner.window.BeforeEdit(); target.s.PathStyle = path; target.owner.window.RefreshViews();
+            // Posted to the UI queue so rebuildPanel runs after the current selection-changed handling has
             // finished.
-            Avalonia.Threading.Dispatcher.UIThread.Post(bcr.bcp);
+            Avalonia.Threading.Dispatcher.UIThread.Post(target.rebuildPanel);
         }
-        internal void OnSegmentTypeChanged(object a, Avalonia.Controls.SelectionChangedEventArgs b)
+        internal void OnSegmentTypeChanged(object sender, Avalonia.Controls.SelectionChangedEventArgs e)
         {
-            if (bcr.bcm.bbw._updatingProperties || bcr.bcm.bbw._canvas.Selected != (object)bcr.s) return;
+            if (target.owner.window._updatingProperties || target.owner.window._canvas.Selected != target.s) return;
             string type = typeChoice.SelectedItem?.ToString() ?? "Automatico";
-            if (type == bcr.s.SegmentType) return;
-            bcr.bcm.bbw.BeforeEdit(); bcr.s.SegmentType = type; bcr.bcm.bbw.RefreshViews();
+            if (type == target.s.SegmentType) return;
+            target.owner.window.BeforeEdit(); target.s.SegmentType = type; target.owner.window.RefreshViews();
         }
     }
 
@@ -71,8 +71,8 @@ public sealed partial class MainWindow : Window
             stack.Children.Add(new TextBlock { Text = label });
             stack.Children.Add(control);
         }
-        internal void OnConfirm(object a, Avalonia.Interactivity.RoutedEventArgs b) { dialog.Close(true); }
-        internal void OnCancel(object a, Avalonia.Interactivity.RoutedEventArgs b) { dialog.Close(false); }
+        internal void OnConfirm(object sender, Avalonia.Interactivity.RoutedEventArgs e) { dialog.Close(true); }
+        internal void OnCancel(object sender, Avalonia.Interactivity.RoutedEventArgs e) { dialog.Close(false); }
         internal bool MatchesId(ValmeLix.Models.HarnessNode n) { return n.Name.Equals(id, StringComparison.OrdinalIgnoreCase); }
     }
 
@@ -88,7 +88,7 @@ public sealed partial class MainWindow : Window
                 .Select(n => $"{n.Name}   |   {n.Kind}   |   {n.ElectricalDescription}   |   {n.HardwareSpec}")
                 .ToList();
         }
-        internal void OnDelete(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        internal void OnDelete(object sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             // Uses the same filter and order as RefreshList, so the list's SelectedIndex maps to
             // the same node as long as Nodes hasn't changed since the last refresh.
@@ -111,7 +111,7 @@ public sealed partial class MainWindow : Window
             // with the nodes again.
             owner.BeforeEdit(); owner._project.Nodes.Remove(point); RefreshList(); owner.RefreshViews();
         }
-        internal void OnClose(object a, Avalonia.Interactivity.RoutedEventArgs b) { dialog.Close(); }
+        internal void OnClose(object sender, Avalonia.Interactivity.RoutedEventArgs e) { dialog.Close(); }
     }
 
     private sealed class ToolRailBuilder
@@ -172,19 +172,19 @@ public sealed partial class MainWindow : Window
         internal void AddWireRow(HarnessWire wire, HarnessRoute route)
         {
             // A handler per row captures this wire for its button.
-            var handler = new gh { bev = this, wire = wire };
+            var handler = new WireRouteRow { panel = this, wire = wire };
             var row = new Avalonia.Controls.StackPanel { Spacing = 4, Margin = new Thickness(0, 4) };
             row.Children.Add(new TextBlock { Text = $"{wire.Id} · {wire.FromConnector}/{wire.FromPin} → {wire.ToConnector}/{wire.ToPin} · {wire.Color} · {wire.SectionMm2:0.##} mm²", FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap });
             row.Children.Add(new TextBlock { Text = route.IsValid ? $"{wire.RouteMode} · {route.SegmentIds.Count} tratti · percorso {route.LengthMm:0.##} mm · riserva {wire.ExtraLengthMm:0.##} mm · totale {HarnessAnalysis.Length(owner._project, wire):0.##} mm" : route.Message, Foreground = route.IsValid ? Brushes.DarkGreen : Brushes.DarkOrange, TextWrapping = TextWrapping.Wrap });
             var show = new Avalonia.Controls.Button { Name = "InspectWireRoute", Content = "PERCORSO FILO" };
-            show.Click += handler.bew;
+            show.Click += handler.OnInspectRoute;
             row.Children.Add(show); body.Children.Add(new Avalonia.Controls.Border { BorderBrush = Brushes.LightGray, BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(0, 0, 0, 10), Child = row });
         }
     }
 
-    private sealed partial class gh
+    private sealed partial class WireRouteRow
     {
         public HarnessWire wire;
-        public RoutePanelState bev;
+        public RoutePanelState panel;
     }
 }
