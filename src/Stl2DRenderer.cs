@@ -126,8 +126,8 @@ internal static class Stl2DRenderer
         const int W = 900, H = 900; float scale = 800f / maxDim, ox = (W - (maxX - minX) * scale) / 2 - minX * scale, oy = (H - (maxY - minY) * scale) / 2 - minY * scale;
         // Analytic rasterizer with orientation-agnostic barycentrics (mirrored views can
         // change STL triangle winding). For each covered pixel we retain the normal and z_max.
-        var depth = new float[900 * 900]; Array.Fill(depth, float.NegativeInfinity);
-        var normal = new Vector3[900 * 900];
+        var depth = new float[W * H]; Array.Fill(depth, float.NegativeInfinity);
+        var normal = new Vector3[W * H];
         foreach (var t in tris)
         {
             var raw=Vector3.Cross(t.B-t.A,t.C-t.A);if(raw.LengthSquared()<1e-12f)continue;
