@@ -63,8 +63,7 @@ namespace ValmeLix
    // outcome.
    if(!process.HasExited){try{process.Kill(true);}catch{}}
    if(!File.Exists(done)&&!File.Exists(errorPath))throw new TimeoutException("FreeCAD non ha completato la conversione. Verifica se ha mostrato una finestra di errore.");
-   var error=Path.Combine(folder,"error.txt");
-   if(File.Exists(error))throw new InvalidOperationException(File.ReadAllText(error));
+   if(File.Exists(errorPath))throw new InvalidOperationException(File.ReadAllText(errorPath));
    var paths=new[]{"FRONT.png","SIDE.png","TOP.png"}.Select(x=>Path.Combine(folder,x)).ToArray();
    // An image under 1000 bytes counts as not produced.
    if(paths.Any(p=>!File.Exists(p)||new FileInfo(p).Length<1000))
