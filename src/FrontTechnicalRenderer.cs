@@ -27,7 +27,7 @@ internal static class FrontTechnicalRenderer
   using var doc=JsonDocument.Parse(File.ReadAllText(info)); var root=doc.RootElement;
   // Missing values default to view 4, no turns and no flips; the view index is clamped to 0..5.
   var pinoutView=root.TryGetProperty("pinoutView",out var pv)?Math.Clamp(pv.GetInt32(),0,5):4;
-  var grip=root.TryGetProperty("pinTurns",out var turns)?turns.GetInt32():0;
+  var pinTurns=root.TryGetProperty("pinTurns",out var turns)?turns.GetInt32():0;
   var flipH=root.TryGetProperty("pinFlipH",out var fh)&&fh.GetBoolean(); var flipV=root.TryGetProperty("pinFlipV",out var fv)&&fv.GetBoolean();
   var temp=Path.Combine(folder,"_FRONT_GEOM_TEMP.png");
   Stl2DRenderer.RenderTechnical(stl,pinoutView,temp);
@@ -36,7 +36,7 @@ internal static class FrontTechnicalRenderer
    using var source=SKBitmap.Decode(temp)??throw new InvalidDataException("Render tecnico non valido");
    // The mapping handles negative turns: -1 gives 3 and 5 gives 1. Odd quarter turns swap width
    // and height.
-   var quarter=((grip%4)+4)%4; var w=quarter%2==0?source.Width:source.Height; var h=quarter%2==0?source.Height:source.Width;
+   var quarter=((pinTurns%4)+4)%4; var w=quarter%2==0?source.Width:source.Height; var h=quarter%2==0?source.Height:source.Width;
    using var modified=new SKBitmap(w,h,false); using var canvas=new SKCanvas(modified);
    // Canvas transforms apply to the drawing in reverse order: rotate about the centre, then flip,
    // then move to the new centre.
