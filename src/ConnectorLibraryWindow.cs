@@ -366,8 +366,8 @@ public sealed class ConnectorLibraryWindow : Window
 			if (_renders == null || index < 0 || index >= _renders.Length || (pinout&&_step&&_technical==null))
 			{
 				if(_selectedKey==null){_preview.Source=null;return;}
-				var predefined=Path.Combine(Root,_selectedKey);
-				var fallback=pinout?(File.Exists(Path.Combine(predefined,"PINOUT.png"))?Path.Combine(predefined,"PINOUT.png"):Path.Combine(predefined,"FRONT_TECH_STEP.png")):AssetPath(_selectedKey);
+				var folder=Path.Combine(Root,_selectedKey);
+				var fallback=pinout?(File.Exists(Path.Combine(folder,"PINOUT.png"))?Path.Combine(folder,"PINOUT.png"):Path.Combine(folder,"FRONT_TECH_STEP.png")):AssetPath(_selectedKey);
 				_preview.Source = File.Exists(fallback)?new Avalonia.Media.Imaging.Bitmap(fallback):null;return;
 			}
 			// The pinout preview uses the technical views when they exist.
@@ -491,12 +491,12 @@ catch (Exception ex) { _info.Text = "Errore applicazione viste: " + ex.Message; 
 			// a second folder.
 			var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(_source)))[..12]; var view = Math.Max(0, _layout.SelectedIndex); var pinview = Math.Max(0, _pinout.SelectedIndex); var key = (_step ? "STEP_" : "STL_") + hash + "_" + view; var folder = Path.Combine(Root, key); Directory.CreateDirectory(folder);
 			var updatingColorRender = false;
-			var infoPath0=Path.Combine(folder,"info.json");
+			var infoPath=Path.Combine(folder,"info.json");
 			// This is read before info.json is rewritten below, because the new JSON has no
 			// colorRenderVersion and the earlier value would be lost.
-			if(File.Exists(infoPath0))updatingColorRender=System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(infoPath0))?["colorRenderVersion"]?.GetValue<int>() is 1 or 2;
+			if(File.Exists(infoPath))updatingColorRender=System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(infoPath))?["colorRenderVersion"]?.GetValue<int>() is 1 or 2;
 			// The cable exit stored for this key is written back after the rewrite.
-			var anchors=File.Exists(infoPath0)?GetAnchorDefaults(key):((double X,double Y)?)null;
+			var anchors=File.Exists(infoPath)?GetAnchorDefaults(key):((double X,double Y)?)null;
 			for (var i = 0; i < _renders.Length; i++) File.Copy(_renders[i], Path.Combine(folder, $"VIEW_{i}.png"), true);
 			File.WriteAllBytes(AssetPath(key),TransformPng(_renders[view],_layoutQuarterTurns,_layoutFlipH,_layoutFlipV));
 			var transformedPinout=TransformPng(_technical!=null?_technical[pinview]:_renders[pinview],_pinQuarterTurns,_pinFlipH,_pinFlipV);
