@@ -260,7 +260,7 @@ public sealed class ConnectorLibraryWindow : Window
 					_info.Text=_step?"Recupero delle sei viste STEP in corso...":"Recupero delle sei viste STL in corso...";
 					// The task is not awaited, and its own catch reports failures.
 					if(_step)_ = RestoreStepViewsAsync(key,_source);
-					else _ = RestoreOldViewsAsync(key,_source);
+					else _ = RestoreStlViewsAsync(key,_source);
 				}
 			}
 			using var doc=JsonDocument.Parse(File.ReadAllText(Path.Combine(folder,"info.json"))); var root=doc.RootElement;
@@ -302,7 +302,7 @@ public sealed class ConnectorLibraryWindow : Window
 		catch(Exception ex){if(_selectedKey==key)_info.Text="Vista salvata disponibile. Recupero STEP non riuscito: "+ex.Message;Program.LogCrash("STEP restore views",ex);}
 		finally{try{if(Directory.Exists(generated))Directory.Delete(generated,true);}catch{}}
 	}
-	private async Task RestoreOldViewsAsync(string key,string original)
+	private async Task RestoreStlViewsAsync(string key,string original)
 	{
 		try
 		{
