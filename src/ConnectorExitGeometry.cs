@@ -20,21 +20,21 @@ public static class ConnectorExitGeometry
         int right = -1;
         int top = bitmap.Height;
         int bottom = -1;
-        bool borderSeal = false;
+        bool transparentBorder = false;
         for (int y = 0; y < bitmap.Height; y++)
         {
             for (int x = 0; x < bitmap.Width; x++)
             {
                 byte alpha = bitmap.GetPixel(x, y).Alpha;
                 if (alpha < 32 && (x == 0 || y == 0 || x == bitmap.Width - 1 || y == bitmap.Height - 1))
-                    borderSeal = true;
+                    transparentBorder = true;
                 if (alpha < 128)
                     continue;
                 left = Math.Min(left, x); right = Math.Max(right, x);
                 top = Math.Min(top, y); bottom = Math.Max(bottom, y);
             }
         }
-        if (!borderSeal || right - left < 4 || bottom - top < 4)
+        if (!transparentBorder || right - left < 4 || bottom - top < 4)
             return null;
 
         // The larger component of the current direction picks the axis and its sign picks the
