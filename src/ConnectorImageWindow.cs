@@ -77,7 +77,7 @@ public sealed class ConnectorImageWindow : Window
 
         var orientation = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         // Each orientation button changes the state and then rebuilds the preview.
-        Button rotate(string label, Action action)
+        Button OrientationButton(string label, Action action)
         {
             var button = new Button { Content = label };
             button.Click += (_, _) => { action(); RefreshPreview(); };
@@ -85,10 +85,10 @@ public sealed class ConnectorImageWindow : Window
             return button;
         }
         // _turns counts quarter turns without bounds; negative values mean counter-clockwise.
-        rotate("↶ 90°", () => _turns--);
-        rotate("↷ 90°", () => _turns++);
-        rotate("Ribalta ↔", () => _flipH = !_flipH);
-        rotate("Ribalta ↕", () => _flipV = !_flipV);
+        OrientationButton("↶ 90°", () => _turns--);
+        OrientationButton("↷ 90°", () => _turns++);
+        OrientationButton("Ribalta ↔", () => _flipH = !_flipH);
+        OrientationButton("Ribalta ↕", () => _flipV = !_flipV);
         root.Children.Add(orientation);
 
         var border = new Border
