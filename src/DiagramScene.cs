@@ -34,14 +34,14 @@ public sealed class DiagramScene
             else valid.Add((w, from, to));
         }
         var side = new double[] { 120, 120 };
-        int pending = 0;
+        int connectorCount = 0;
         foreach (var node in new[] { master }.Concat(nodes.Where(n => n != master && n.Kind != NodeKind.Splice)))
         {
             bool isMaster = node == master;
             var pins = PinsFor(node);
             // Non-master connectors alternate between the columns at x=1056 and x=1848, each
             // stacked from y=120 with a 96-unit gap.
-            var column = pending % 2;
+            var column = connectorCount % 2;
             var p = isMaster ? new Point(3 * Pitch, 5 * Pitch) : new Point(column == 0 ? 44 * Pitch : 77 * Pitch, side[column]);
             if (positions != null && positions.TryGetValue(node.Id, out var saved)) p = saved;
             else if (project.DiagramConnectors?.GetValueOrDefault(node.Id) is { } stored) p = new Point(stored.X, stored.Y);
@@ -54,7 +54,7 @@ public sealed class DiagramScene
             if (!isMaster)
             {
                 side[column] += box.Bounds.Height + 4 * Pitch;
-                pending++;
+                connectorCount++;
             }
         }
         int spliceCount = 0;
