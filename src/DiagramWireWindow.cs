@@ -17,7 +17,7 @@ public sealed class DiagramWireWindow:Window
  /// ToString supplies the text shown in the connector combo boxes.
  /// </summary>
  private sealed record NodeChoice(Models.HarnessNode Node){public override string ToString()=>Node.Name+" · "+Node.ConnectorPart;}
- private static ComboBox Choice(string[] options){var combo=new ComboBox{ItemsSource=options,SelectedIndex=0,MinWidth=170};return combo;}
+ private static ComboBox Choice(string[] options){return new ComboBox{ItemsSource=options,SelectedIndex=0,MinWidth=170};}
  public DiagramWireWindow(Models.HarnessProject project,Models.HarnessNode? from=null,int fromPin=0,Models.HarnessNode? to=null,int toPin=0)
  {
   _project=project;Title="SOLTABEX | Collega pin — nuovo filo";Width=700;Height=640;MinWidth=620;MinHeight=480;WindowStartupLocation=WindowStartupLocation.CenterOwner;
