@@ -98,7 +98,7 @@ var wires=project.Wires.Where(w=>!w.FromConnector.Equals(oldName,StringCompariso
 // the project and the history unchanged.
 foreach(var pin in pins.Where(x=>!string.IsNullOrWhiteSpace(x.Destination)&&x.DestinationPin>0)){var collision=wires.FirstOrDefault(w=>w.FromConnector.Equals(pin.Destination,StringComparison.OrdinalIgnoreCase)&&w.FromPin==pin.DestinationPin||w.ToConnector.Equals(pin.Destination,StringComparison.OrdinalIgnoreCase)&&w.ToPin==pin.DestinationPin);if(collision is not null){message.Text=$"CONFLITTO: {pin.Destination}/{pin.DestinationPin} è già occupato dal filo {collision.Id}. Per una giunzione multipla servirà una funzione dedicata.";return;}}
 before();
-// Avvenuto: gli errori di validazione tornano PRIMA della push nello storico, così un tentativo fallito non impegna l'undo.
+// Gli errori di validazione tornano PRIMA della push nello storico, così un tentativo fallito non impegna l'undo.
 // A far pin that stays linked to this connector keeps its function.
 foreach(var old in destinations.Where(n=>n.Kind==NodeKind.Connector))foreach(var pin in old.Pins)if(pin.Destination.Equals(oldName,StringComparison.OrdinalIgnoreCase)){pin.Destination="";pin.DestinationPin=0;if(!pins.Any(x=>x.Destination.Equals(old.Name,StringComparison.OrdinalIgnoreCase)&&x.DestinationPin==pin.Number))pin.Function="NON ASSEGNATO";pin.Color="";pin.Awg="";pin.Material="";pin.Notes="";}
 // Back-references were cleared under the old name before the rename. oldWires keeps the previous
