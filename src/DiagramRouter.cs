@@ -17,15 +17,15 @@ internal sealed class DiagramRouter
  /// Grid pitch is 12 units; each cell owns two edge slots, rightward at 2c and downward at 2c+1.
  /// Grid points inside a box inflated by 6 are blocked.
  /// </summary>
- public DiagramRouter(DiagramScene scene){_scene=scene;_width=(int)(scene.Width/12)+1;_height=(int)(scene.Height/12)+1;_blocked=new bool[_width*_height];_edges=new int[_width*_height*2];
-  foreach(var box in scene.Boxes){var inf=box.Bounds.Inflate(6);for(int y=Math.Max(0,(int)(inf.Top/12));y<=Math.Min(_height-1,(int)(inf.Bottom/12)+1);y++)for(int x=Math.Max(0,(int)(inf.Left/12));x<=Math.Min(_width-1,(int)(inf.Right/12)+1);x++)if(inf.Contains(new Avalonia.Point(x*12,y*12)))_blocked[y*_width+x]=true;}}
- private Avalonia.Point Lead(Avalonia.Point pin,DiagramBox box)=>new(pin.X+(pin.X>box.Bounds.Center.X?24:-24),pin.Y);private int Cell(Avalonia.Point p)=>(int)Math.Round(p.Y/12)*_width+(int)Math.Round(p.X/12);private Avalonia.Point ToPoint(int c)=>new(c%_width*12,c/_width*12);
+ public DiagramRouter(DiagramScene scene){_scene=scene;_width=(int)(scene.Width/DiagramScene.Grid)+1;_height=(int)(scene.Height/DiagramScene.Grid)+1;_blocked=new bool[_width*_height];_edges=new int[_width*_height*2];
+  foreach(var box in scene.Boxes){var inf=box.Bounds.Inflate(6);for(int y=Math.Max(0,(int)(inf.Top/DiagramScene.Grid));y<=Math.Min(_height-1,(int)(inf.Bottom/DiagramScene.Grid)+1);y++)for(int x=Math.Max(0,(int)(inf.Left/DiagramScene.Grid));x<=Math.Min(_width-1,(int)(inf.Right/DiagramScene.Grid)+1);x++)if(inf.Contains(new Avalonia.Point(x*DiagramScene.Grid,y*DiagramScene.Grid)))_blocked[y*_width+x]=true;}}
+ private Avalonia.Point Lead(Avalonia.Point pin,DiagramBox box)=>new(pin.X+(pin.X>box.Bounds.Center.X?24:-24),pin.Y);private int Cell(Avalonia.Point p)=>(int)Math.Round(p.Y/DiagramScene.Grid)*_width+(int)Math.Round(p.X/DiagramScene.Grid);private Avalonia.Point ToPoint(int c)=>new(c%_width*DiagramScene.Grid,c/_width*DiagramScene.Grid);
  /// <summary>
  /// Horizontal neighbours use the even slot of the lower cell, vertical ones the odd slot. With
  /// cells 5 and 6 the edge is 10; with 5 and 5+_width it is 11.
  /// </summary>
  private int Edge(int a,int b)=>Math.Min(a,b)*2+(Math.Abs(a-b)==1?0:1);
- private bool GridPath(IReadOnlyList<Avalonia.Point> points)=>points.All(p=>p.X>=0&&p.Y>=0&&p.X<_width*12&&p.Y<_height*12&&Math.Abs(p.X/12-Math.Round(p.X/12))<.001&&Math.Abs(p.Y/12-Math.Round(p.Y/12))<.001);
+ private bool GridPath(IReadOnlyList<Avalonia.Point> points)=>points.All(p=>p.X>=0&&p.Y>=0&&p.X<_width*DiagramScene.Grid&&p.Y<_height*DiagramScene.Grid&&Math.Abs(p.X/DiagramScene.Grid-Math.Round(p.X/DiagramScene.Grid))<.001&&Math.Abs(p.Y/DiagramScene.Grid-Math.Round(p.Y/DiagramScene.Grid))<.001);
  /// <summary>
  /// Checks that every unit edge along the path is free or already held by owner, and claims them
  /// when apply is set. It stops at the first conflict.
