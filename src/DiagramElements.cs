@@ -13,7 +13,7 @@ public sealed class DiagramBox
     /// Rows are 24 apart, starting 24 below the top for splices and 60 for connectors; a connector
     /// at Y=100 puts index 2 at 208.
     /// </summary>
-    public double RowY(int index)=>Bounds.Y+(Junction?24:60)+index*24;
+    public double RowY(int index)=>Bounds.Y+(Junction?DiagramScene.Pitch:60)+index*DiagramScene.Pitch;
     /// <summary>
     /// Master pins sit on the right edge, all others on the left.
     /// </summary>
