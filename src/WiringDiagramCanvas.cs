@@ -459,7 +459,7 @@ internal sealed class WiringDiagramCanvas : Control
         _moved = true;
         // Clamped so a box can't be placed above y 96 or left of x 24, which keeps it clear of the
         // title block.
-        if (_dragBox is not null) _previewBox = new Point(Snap(Math.Max(24, _dragBox.Bounds.X + p.X - _press.X)), Snap(Math.Max(96, _dragBox.Bounds.Y + p.Y - _press.Y)));
+        if (_dragBox is not null) _previewBox = new Point(Snap(Math.Max(Pitch, _dragBox.Bounds.X + p.X - _press.X)), Snap(Math.Max(96, _dragBox.Bounds.Y + p.Y - _press.Y)));
         if (_dragWire is not null)
         {
             _previewRoute = _dragWire.Points.ToList();
