@@ -269,7 +269,7 @@ internal sealed class HarnessLayoutPdf : IDisposable
                 float px = x + Pad;
                 if (i == 5 && row.Source.Color.Length > 0) { Swatch(c, row.Source.Color, px, y + 3); px += 11; }
                 for (int line = 0; line < row.Lines[i].Length; line++)
-                    Text(c, row.Lines[i][line], px, y + Pad + 7.4f + line * LineHeight, 8, row.Lines[i][line].Contains("DA DEFINIRE") ? SKColor.Parse("#A54E00") : Ink, i < 2);
+                    Text(c, row.Lines[i][line], px, y + Pad + 7.4f + line * LineHeight, Font, row.Lines[i][line].Contains("DA DEFINIRE") ? SKColor.Parse("#A54E00") : Ink, i < 2);
                 Stroke(c, new(x, y), new(x, y + row.Height), Line, .35f);
                 x += widths[i];
             }
