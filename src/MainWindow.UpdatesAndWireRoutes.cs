@@ -368,8 +368,8 @@ public sealed partial class MainWindow : Window
                 void commit()
                 {
                     // While either connector is blank, no field of the row is written, including
-                    // gauge, reserve and voltage.
-                    if (string.IsNullOrWhiteSpace(from.Text) || string.IsNullOrWhiteSpace(to.Text)) return;
+                    // gauge, reserve and voltage. A row that Refresh has dropped writes nothing either.
+                    if (row.Parent is null || string.IsNullOrWhiteSpace(from.Text) || string.IsNullOrWhiteSpace(to.Text)) return;
                     BeforeEdit();
                     connection.FromConnector = from.Text.Trim();
                     connection.ToConnector = to.Text.Trim();
@@ -392,8 +392,9 @@ public sealed partial class MainWindow : Window
                 wireVoltage.SelectionChanged += (_, _) => commit();
                 gauge.LostFocus += (_, _) => commit();
                 gauge.SelectionChanged += (_, _) => commit();
-                // The user is at work in this table window (not the main window behind it).
-                reserve.ValueChanged += (_, _) => { if (window.IsLoaded && window.IsPointerOver) commit(); };
+                // Focus moving to the box's own arrows does not leave it.
+                reserve.LostFocus += (_, _) => { if (!reserve.IsKeyboardFocusWithin) commit(); };
+                reserve.Spinned += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(commit);
                 body.Children.Add(row);
             }
         }

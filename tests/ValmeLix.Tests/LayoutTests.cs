@@ -318,7 +318,14 @@ public class LayoutTests
         Assert.Equal("SOLTABEX | Fili nel tratto", table.Title);
         Assert.Single(table.GetVisualDescendants().OfType<Button>(), b => b.Name == "EditPhysicalWireRoute");
         s.Window.MouseMove(new Point(-50, -50)); table.MouseMove(new Point(300, 300));   // the pointer is on the table, off the main window
-        table.GetVisualDescendants().OfType<NumericUpDown>().First().Value = 275; TestApp.Pump();
+        void Type(string digits) { var box = table.GetVisualDescendants().OfType<NumericUpDown>().First().GetVisualDescendants().OfType<TextBox>().First(); box.Focus(); box.SelectAll(); foreach (var digit in digits) table.KeyTextInput(digit.ToString()); }
+        Type("225"); table.KeyPress(Key.Tab, RawInputModifiers.None, PhysicalKey.Tab, null); TestApp.Pump();
+        Assert.Equal(225, w.ExtraLengthMm);   // typed, then left: stored whole
+        Type("250");
+        var up = table.GetVisualDescendants().OfType<RepeatButton>().First(b => b.Name == "PART_IncreaseButton");
+        var arrow = up.TranslatePoint(new Point(up.Bounds.Width / 2, up.Bounds.Height / 2), table)!.Value;
+        table.MouseDown(arrow, MouseButton.Left); table.MouseUp(arrow, MouseButton.Left); TestApp.Pump();   // the arrow, pressed while typing, commits at once
+        Assert.Single(table.GetVisualDescendants().OfType<NumericUpDown>());
         Assert.Equal((275.0, 22, "SENSE"), (w.ExtraLengthMm, w.WireGauge, w.WireVoltageClass));   // the row's combos show and keep them
         var colour = table.GetVisualDescendants().OfType<TextBox>().First(t => t.Text == "Rosso");
         Studio.Commit(colour, "Blu");
