@@ -230,6 +230,8 @@ public class CatalogTests
         Until(() => Shows(library, "STEP elaborato automaticamente."));
         TestApp.Click(library, "EditCadMaterials");
         var colours = (CadMaterialsWindow)Owned(library);
+        // The preview started on opening must not overwrite the messages read below.
+        Until(() => Shows(colours, "Anteprima dei colori scelti."));
         var hex = TestApp.Find<TextBox>(colours, "CadMaterialHex"); var apply = TestApp.Find<Button>(colours, "ApplyCadMaterials");
         TestApp.Find<ComboBox>(colours, "CadColorPalette").SelectedIndex = 3; TestApp.Pump();
         Assert.Equal("#C82D27", hex.Text);

@@ -119,7 +119,8 @@ public class DiagramTests
         Drag(w, before.X, before.Y - 10, 900, before.Y - 10);
         Assert.Equal(900, WiringDiagramCanvas.LabelPoint(label.Points, Project(w).DiagramLabels!["W003"].X).X, 0);
 
-        Click(w, "Salva"); Assert.Contains("Salvato: " + path, Texts(w)); w.Close();
+        Click(w, "Salva"); TestApp.UntilStatus(w, "Salvato: ", "Errore salvataggio");
+        Assert.Contains("Salvato: " + path, Texts(w)); w.Close();
         var again = Open(path: path); var c2 = Canvas(again);
         Assert.Equal(new Point(1056, 492), c2.Scene.Boxes.First(x => x.Node.Name == "B").Bounds.Position);
         Assert.Equal([324, 504, 504, 696], c2.Scene.Traces.First(t => t.Wire.Id == "W002").Points.Select(p => p.X));

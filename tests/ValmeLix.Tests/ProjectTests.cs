@@ -61,7 +61,7 @@ public class ProjectTests
         var window = Open(Sample.Save(Sample.Project()));
         var bad = Path.Combine(Path.GetTempPath(), "bad-" + Guid.NewGuid() + ".fcmh"); File.WriteAllText(bad, "{ non json");
         typeof(MainWindow).GetMethod("OpenProjectFile", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(window, [bad]);
-        TestApp.Pump();
+        TestApp.UntilStatus(window, "Errore apertura");
         Assert.StartsWith("Errore apertura: ", TestApp.Status(window));
         Assert.Equal("Prova", TestApp.Field<HarnessProject>(window, "_project").Name);
         File.Delete(bad);
@@ -79,7 +79,7 @@ public class ProjectTests
         // Ctrl+S is handled while typing in a field too.
         var field = window.GetVisualDescendants().OfType<TextBox>().FirstOrDefault();
         field?.Focus();
-        window.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, "s"); TestApp.Pump(10);
+        window.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, "s"); TestApp.UntilStatus(window, "Salvato: ", "Errore salvataggio");
         Assert.Equal("Salvato: " + path, TestApp.Status(window));
         var saved = JsonSerializer.Deserialize<HarnessProject>(File.ReadAllText(path))!;
         Assert.Equal(2, HarnessWorkbook.Sections(saved).Count());

@@ -46,6 +46,12 @@ public static class TestApp
         return window;
     }
 
+    /// <summary>Waits until the status bar starts with one of the texts: saving and opening a file end after an await.</summary>
+    public static void UntilStatus(MainWindow window, params string[] starts)
+    {
+        for (int i = 0; i < 200 && !starts.Any(Status(window).StartsWith); i++) Pump(1);
+    }
+
     public static T Find<T>(Visual root, string name) where T : Visual
         => root.GetVisualDescendants().OfType<T>().First(c => (c as Avalonia.Controls.Control)?.Name == name);
 
